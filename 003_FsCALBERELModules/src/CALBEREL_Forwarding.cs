@@ -1,0 +1,307 @@
+using FreeSWITCH;
+using CALBEREL.Atlas.Telephony.FreeSwitchXmlLib;
+using CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.OneNumberHelper;
+using FsCALBEREL_Modules.CNO_lib;
+using FsCALBEREL_Modules.Helper;
+using FsCALBEREL_Modules.InternalGateway_lib;
+using System;
+
+namespace FsCALBEREL_Modules
+{
+    /// <summary>
+    /// Dialplan step run after a call to a user fails: picks the busy, no-answer or unavailable
+    /// target for the cause, fires a FORWARDING event, then transfers, bridges or plays a tone, and
+    /// hangs up.
+    /// </summary>
+    public class CALBEREL_Forwarding : IAppPlugin
+    {
+        public void Run(FreeSWITCH.AppContext a_context)
+        {
+            CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Arguments:{0}!", a_context.Arguments);
+            if (string.IsNullOrEmpty(a_context.Arguments))
+            {
+                CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Error, "The argument list may not be empty! HANGUP!");
+                a_context.Session.Hangup("UNSPECIFIED");
+                return;
+            }
+            string chanName = a_context.Session.GetVariable("channel_name");
+            bool forwardingPermitted = a_context.Session.GetVariable("agent_forwarding_permitted") == "true";
+            CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "ChannelName:" + chanName + "!");
+            string diversionNumber1 = a_context.Session.GetVariable("FwdDiversionAddrFormatted");
+            // Loopback legs ending in "a" or "b" without agent_forwarding_permitted return here
+            // without hanging up, so the dialplan keeps control of the agent leg.
+            if (!forwardingPermitted && chanName.StartsWith("loopback") && (chanName.EndsWith("a") || chanName.EndsWith("b")))
+            {
+                string cc_agent = a_context.Session.GetVariable("cc_agent");
+                CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Warning, "IGNORE FORWARDING for the agent " + cc_agent + "!");
+                return;
+            }
+            string[] args = a_context.Arguments.Split(new char[1] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            if (args.Length < 1)
+            {
+                CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Error, "Wrong argument list! HANGUP!");
+                a_context.Session.Hangup("UNSPECIFIED");
+                return;
+            }
+            // Cause lookup order is last_bridge_hangup_cause, then bridge_hangup_cause, then the
+            // second argument; a later source is read only when the earlier ones are empty.
+            string causeString = a_context.Session.GetVariable("last_bridge_hangup_cause");
+            if (string.IsNullOrEmpty(causeString))
+            {
+                causeString = a_context.Session.GetVariable("bridge_hangup_cause");
+            }
+            if (string.IsNullOrEmpty(causeString) && args.Length > 1)
+            {
+                causeString = args[1];
+            }
+            bool outboundSpCallLeg = a_context.Session.GetVariable("outboundSpCallLeg") == "true";
+            string original_callerIDNumber = null;
+            string dispositionCause = a_context.Session.GetVariable("originate_disposition");
+            string agentNr = args[0];
+            CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Disposition Cause {0}", dispositionCause);
+            CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Forwarding Cause {0}", causeString);
+            // An absent subscriber is bridged to fmc_number first; the switch below still runs
+            // afterwards with whatever cause was found.
+            if (dispositionCause == "SUBSCRIBER_ABSENT")
+            {
+                a_context.Session.Execute("bridge", $"{agentNr}/{a_context.Session.GetVariable("fmc_number")}");
+            }
+            // One event object serves every branch. A forwarding branch fires it with its type and
+            // destination before bridging, and it is fired again after the switch.
+            CALBEREL_Event callEvent = CALBEREL_Event.GetNewEvent(CALBEREL_Event.Type.FORWARDING, ToString());
+            callEvent.AddHeader("Uuid", a_context.Session.GetVariable("uuid"));
+            bool playBusyTone = false;
+            switch (causeString)
+            {
+                // A normal or caller-cancelled end is not forwarded; the call just falls through
+                // to the hangup.
+                case "NORMAL_CLEARING":
+                case "ORIGINATOR_CANCEL":
+                    {
+                        CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Hangup!");
+                        break;
+                    }
+                case "NO_ANSWER":
+                case "ALLOTTED_TIMEOUT":
+                    {
+                        string causeStringNoAnswerFromVariables = a_context.Session.GetVariable("FwdNoAnswer");
+                        // With no FwdNoAnswer target, the caller gets the busy tone and the call
+                        // is hung up.
+                        if (string.IsNullOrEmpty(causeStringNoAnswerFromVariables))
+                        {
+                            playBusyTone = true;
+                            break;
+                        }
+                        CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "bridge to {0}/{1}!", agentNr, causeStringNoAnswerFromVariables);
+                        callEvent.AddHeader("ForwardingType", FsXmlLibForwarding.ForwardingTypeToString(ForwardingType.NO_ANSWER));
+                        callEvent.AddHeader("Destination", causeStringNoAnswerFromVariables);
+                        callEvent.FireAndFree(false);
+                        // The exported Diversion header reaches the new leg, so the forward target
+                        // sees the original address and the reason.
+                        if (!string.IsNullOrEmpty(diversionNumber1))
+                        {
+                            a_context.Session.Execute("export", "sip_h_Diversion=" + diversionNumber1 + ";reason=no-answer");
+                        }
+                        // Legs that start from a softphone take the caller ID from the X-calberel
+                        // headers; other legs keep the stored original caller number when there is
+                        // one.
+                        if (outboundSpCallLeg)
+                        {
+                            a_context.Session.Execute("set", "effective_caller_id_name=${sip_h_X-calberel-callerName}");
+                            a_context.Session.Execute("multiset", "effective_caller_id_number=${sip_h_X-calberel-oneNumber} sip_from_uri=${sip_h_X-calberel-oneNumber}@${sip_from_host}:${sip_from_port}");
+                        }
+                        else if (!string.IsNullOrEmpty(original_callerIDNumber = a_context.Session.GetVariable("calberel_orig_caller_id_number")))
+                        {
+                            a_context.Session.Execute("export", "origination_caller_id_number=" + original_callerIDNumber);
+                        }
+                        string fwdGw2;
+                        string result;
+                        // When the target resolves to an internal gateway, the call moves to that
+                        // dialplan context and this step ends without firing the final event or
+                        // hanging up.
+                        if (TryGetInternalFwdInfo(a_context.Session.GetVariable("localGw"), causeStringNoAnswerFromVariables, out fwdGw2, out result))
+                        {
+                            a_context.Session.Transfer(result, "XML", fwdGw2);
+                            return;
+                        }
+                        // routed_internal is emptied before the external bridge, and the
+                        // destination is exported as nolocal, so it is set only on the B-leg.
+                        a_context.Session.Execute("set", "routed_internal=");
+                        a_context.Session.Execute("export", "nolocal:calberel_forward_destination=" + causeStringNoAnswerFromVariables);
+                        // The first argument is the bridge endpoint prefix, e.g. "sofia/gateway/x"
+                        // with target "123" gives "sofia/gateway/x/123".
+                        a_context.Session.Execute("bridge", $"{agentNr}/{causeStringNoAnswerFromVariables}");
+                        break;
+                    }
+                case "RECOVERY_ON_TIMER_EXPIRE":
+                    {
+                        CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Timeout/Unavailable");
+                        string callleg1_UnavailableString = null;
+                        // A mobile softphone uses FwdUnavailableMobile and any other device uses
+                        // FwdUnavailable.
+                        if (a_context.Session.GetVariable("IsSoftphoneMobile") == "true")
+                        {
+                            CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Softphone Mobile is unavailable");
+                            callleg1_UnavailableString = a_context.Session.GetVariable("FwdUnavailableMobile");
+                        }
+                        else
+                        {
+                            CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Softphone Desktop is unavailable");
+                            callleg1_UnavailableString = a_context.Session.GetVariable("FwdUnavailable");
+                        }
+                        // The Diversion header is exported before the reject check, so it is also
+                        // set on calls that end with the busy tone.
+                        if (!string.IsNullOrEmpty(diversionNumber1))
+                        {
+                            a_context.Session.Execute("export", "sip_h_Diversion=" + diversionNumber1 + ";reason=unavailable");
+                        }
+                        if (string.IsNullOrEmpty(callleg1_UnavailableString) || callleg1_UnavailableString == "reject")
+                        {
+                            CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Hangup because reject is set!");
+                            playBusyTone = true;
+                            break;
+                        }
+                        CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "bridge to {0}/{1}!", agentNr, callleg1_UnavailableString);
+                        callEvent.AddHeader("ForwardingType", FsXmlLibForwarding.ForwardingTypeToString(ForwardingType.UNAVAILABLE));
+                        callEvent.AddHeader("Destination", callleg1_UnavailableString);
+                        callEvent.FireAndFree(false);
+                        // Here the softphone caller ID is always set, whether or not the leg is an
+                        // outbound softphone leg.
+                        a_context.Session.Execute("set", "effective_caller_id_name=${sip_h_X-calberel-callerName}");
+                        a_context.Session.Execute("multiset", "effective_caller_id_number=${sip_h_X-calberel-oneNumber} sip_from_uri=${sip_h_X-calberel-oneNumber}@${sip_from_host}:${sip_from_port}");
+                        string callleg1_RouteTargetGwName;
+                        string int_call_fwdNumber;
+                        if (TryGetInternalFwdInfo(a_context.Session.GetVariable("localGw"), callleg1_UnavailableString, out callleg1_RouteTargetGwName, out int_call_fwdNumber))
+                        {
+                            a_context.Session.Transfer(int_call_fwdNumber, "XML", callleg1_RouteTargetGwName);
+                            return;
+                        }
+                        a_context.Session.Execute("set", "routed_internal=");
+                        a_context.Session.Execute("export", "nolocal:calberel_forward_destination=" + callleg1_UnavailableString);
+                        a_context.Session.Execute("bridge", $"{agentNr}/{callleg1_UnavailableString}");
+                        break;
+                    }
+                case "USER_BUSY":
+                // Causes not listed above land here as well; only USER_BUSY uses the busy targets,
+                // and every other cause uses FwdUnavailable.
+                default:
+                    {
+                        string callleg1BusyDestination = "";
+                        if (causeString == "USER_BUSY")
+                        {
+                            bool softphoneTypeIsMobile = a_context.Session.GetVariable("SoftphoneTypeIsMobile") == "true";
+                            callleg1BusyDestination = (softphoneTypeIsMobile ? a_context.Session.GetVariable("FwdBusySpMobile") : a_context.Session.GetVariable("FwdBusy"));
+                            // "campon" means keep no forward target and only play the busy tone.
+                            if (callleg1BusyDestination == "campon")
+                            {
+                                playBusyTone = true;
+                                break;
+                            }
+                            if (!string.IsNullOrEmpty(diversionNumber1))
+                            {
+                                a_context.Session.Execute("export", "sip_h_Diversion=" + diversionNumber1 + ";reason=user-busy");
+                            }
+                        }
+                        else
+                        {
+                            if (!string.IsNullOrEmpty(diversionNumber1))
+                            {
+                                a_context.Session.Execute("export", "sip_h_Diversion=" + diversionNumber1 + ";reason=unavailable");
+                            }
+                            callleg1BusyDestination = a_context.Session.GetVariable("FwdUnavailable");
+                        }
+                        // An empty target or "reject" ends the call with the busy tone instead of
+                        // a forward.
+                        if (string.IsNullOrEmpty(callleg1BusyDestination) || callleg1BusyDestination == "reject")
+                        {
+                            CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Hangup because reject is set!");
+                            playBusyTone = true;
+                            break;
+                        }
+                        // When the originate succeeded, no forward is made, even though a target
+                        // is set.
+                        if (dispositionCause == "SUCCESS")
+                        {
+                            break;
+                        }
+                        CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "bridge to {0}/{1}!", agentNr, callleg1BusyDestination);
+                        callEvent.AddHeader("ForwardingType", FsXmlLibForwarding.ForwardingTypeToString(ForwardingType.BUSY));
+                        callEvent.AddHeader("Destination", callleg1BusyDestination);
+                        callEvent.FireAndFree(false);
+                        if (outboundSpCallLeg)
+                        {
+                            a_context.Session.Execute("set", "effective_caller_id_name=${sip_h_X-calberel-callerName}");
+                            a_context.Session.Execute("multiset", "effective_caller_id_number=${sip_h_X-calberel-oneNumber} sip_from_uri=${sip_h_X-calberel-oneNumber}@${sip_from_host}:${sip_from_port}");
+                        }
+                        else if (!string.IsNullOrEmpty(original_callerIDNumber = a_context.Session.GetVariable("calberel_orig_caller_id_number")))
+                        {
+                            a_context.Session.Execute("export", "origination_caller_id_number=" + original_callerIDNumber);
+                        }
+                        string fwdGw3;
+                        string fwdTarget2;
+                        if (TryGetInternalFwdInfo(a_context.Session.GetVariable("localGw"), callleg1BusyDestination, out fwdGw3, out fwdTarget2))
+                        {
+                            a_context.Session.Transfer(fwdTarget2, "XML", fwdGw3);
+                            return;
+                        }
+                        a_context.Session.Execute("set", "routed_internal=");
+                        a_context.Session.Execute("export", "nolocal:calberel_forward_destination=" + callleg1BusyDestination);
+                        a_context.Session.Execute("bridge", $"{agentNr}/{callleg1BusyDestination}");
+                        break;
+                    }
+            }
+            // The tone is skipped on outbound softphone legs, and the call is then hung up without
+            // it.
+            if (playBusyTone && !outboundSpCallLeg)
+            {
+                // Three loops of 480 Hz on, 480 Hz off at 425 Hz.
+                a_context.Session.Execute("playback", "tone_stream://%(480,480,425);loops=3");
+            }
+            callEvent.FireAndFree(true);
+            // The hangup cause is the full raw argument string, not args[0] or args[1].
+            a_context.Session.Hangup(a_context.Arguments);
+        }
+
+        public override string ToString()
+        {
+            return "CALBEREL_Forwarding";
+        }
+
+        /// <summary>
+        /// Converts the forward number as an inbound callee on the local gateway profile, and
+        /// returns true only if the converted number maps to an internal gateway. A closed database
+        /// or an exception gives false, so the caller bridges the call out.
+        /// </summary>
+        private bool TryGetInternalFwdInfo(string a_localGw, string a_fwdNr, out string a_fwdGw, out string a_fwdNrE164)
+        {
+            a_fwdGw = null;
+            a_fwdNrE164 = null;
+            try
+            {
+                using DB.CALBEREL_SQLite_Executor.DbAccess dbAccess = DB.CALBEREL_SQLite_Executor.CALBERELDb.AccessDatabase();
+                if (dbAccess.IsOpen)
+                {
+                    string newNumber = CNO_Service.GetConvertedNumber(new System.Collections.Generic.Dictionary<string, string>
+                    {
+                        { "profile", a_localGw },
+                        { "number", a_fwdNr },
+                        { "numberrole", "callee" },
+                        { "direction", "inbound" }
+                    }, dbAccess);
+                    string internalGateway = InternalGateway.GetGateway(newNumber, dbAccess);
+                    if (!string.IsNullOrEmpty(internalGateway))
+                    {
+                        a_fwdGw = internalGateway;
+                        a_fwdNrE164 = newNumber;
+                        return true;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Error, ex.Message);
+            }
+            return false;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using CALBEREL.ReleaseTools.PatchInstaller.Core.Model;
+
+namespace CALBEREL.ReleaseTools.PatchInstaller.Core.Abstractions;
+
+/// <summary>
+/// Asks the operator to approve a plan; false means do not install.
+/// </summary>
+public interface IInstallConfirmation
+{
+    bool Confirm(InstallerPlan plan);
+}
