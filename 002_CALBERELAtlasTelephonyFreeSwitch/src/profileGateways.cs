@@ -22,4 +22,36 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib {
             }
         }
     }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.17929")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true)]
+    public class profileGatewaysXPREPROCESS {
+        
+        private string cmdField;
+        
+        private string dataField;
+        
+        [System.Xml.Serialization.XmlAttributeAttribute(Form=System.Xml.Schema.XmlSchemaForm.Qualified)]
+        public string cmd {
+            get {
+                return this.cmdField;
+            }
+            set {
+                this.cmdField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute(Form=System.Xml.Schema.XmlSchemaForm.Qualified)]
+        public string data {
+            get {
+                return this.dataField;
+            }
+            set {
+                this.dataField = value;
+            }
+        }
+    }
 }

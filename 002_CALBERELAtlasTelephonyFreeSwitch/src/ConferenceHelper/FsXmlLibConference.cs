@@ -9,7 +9,7 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.ConferenceHelper
 		/// <summary>
 		/// The match is case-sensitive, and any other text, including null, gives Role.unknown.
 		/// </summary>
-		public static Role StringToRole(string a_role)
+		public static Role StringToRole(this string a_role)
 		{
 			switch (a_role)
 			{
@@ -29,7 +29,7 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.ConferenceHelper
 			}
 			return "unknown";
 		}
-		public static string LanguageToString(Language a_lang)
+		public static string LanguageToString(this Language a_lang)
 		{
 			switch (a_lang)
 			{
@@ -44,7 +44,7 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.ConferenceHelper
 		/// Null or empty input defaults to EN, but text that is not recognised gives UNKNOWN. The
 		/// match ignores case, and full English names are accepted too.
 		/// </summary>
-		public static Language StringToLanguage(string a_lang)
+		public static Language StringToLanguage(this string a_lang)
 		{
 			if (string.IsNullOrEmpty(a_lang))
 			{
@@ -76,7 +76,8 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.ConferenceHelper
 			try
 			{
 				StringBuilder errorString = null;
-				if (FsXmlLibHelper.TryStringToHexString(a_conference.subject, out string hexString, out string error))
+				string hexString = null, error = null;
+				if (FsXmlLibHelper.TryStringToHexString(a_conference.subject, ref hexString, ref error))
 				{
 					a_conference.subject = hexString;
 				}
@@ -87,7 +88,7 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.ConferenceHelper
 					errorString.AppendFormat("Subject error: {0}\n", error);
 				}
 
-				if (FsXmlLibHelper.TryStringToHexString(a_conference.groupName, out hexString, out error))
+				if (FsXmlLibHelper.TryStringToHexString(a_conference.groupName, ref hexString, ref error))
 				{
 					a_conference.groupName = hexString;
 				}
@@ -102,7 +103,7 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.ConferenceHelper
 				{
 					foreach (var member in a_conference.members)
 					{
-						if (FsXmlLibHelper.TryStringToHexString(member.displayName, out hexString, out error))
+						if (FsXmlLibHelper.TryStringToHexString(member.displayName, ref hexString, ref error))
 						{
 							member.displayName = hexString;
 						}
@@ -136,7 +137,8 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.ConferenceHelper
 			try
 			{
 				StringBuilder errorString = null;
-				if (FsXmlLibHelper.TryHexStringToString(a_conference.subject, out string str, out string error))
+				string str = null, error = null;
+				if (FsXmlLibHelper.TryHexStringToString(a_conference.subject, ref str, ref error))
 				{
 					a_conference.subject = str;
 				}
@@ -147,7 +149,7 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.ConferenceHelper
 					errorString.AppendFormat("Subject error: {0}\n", error);
 				}
 
-				if (FsXmlLibHelper.TryHexStringToString(a_conference.groupName, out str, out error))
+				if (FsXmlLibHelper.TryHexStringToString(a_conference.groupName, ref str, ref error))
 				{
 					a_conference.groupName = str;
 				}
@@ -162,7 +164,7 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.ConferenceHelper
 				{
 					foreach (var member in a_conference.members)
 					{
-						if (FsXmlLibHelper.TryHexStringToString(member.displayName, out str, out error))
+						if (FsXmlLibHelper.TryHexStringToString(member.displayName, ref str, ref error))
 						{
 							member.displayName = str;
 						}

@@ -98,7 +98,7 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.OneNumberHelper {
         /// </remarks>
         /// <param name="a_arg">Array to convert to string</param>
         /// <returns>string, empty if parameter null or empty</returns>
-        public static string FmcForwardParamArrayToString(FmcForwardingParam[] a_arg) {
+        public static string FmcForwardParamArrayToString(this FmcForwardingParam[] a_arg) {
             // Stays empty for null or empty input. Otherwise every entry ends with ';', e.g.
             // {a="1", b=null} gives "a=1;b=;".
             string returnString = "";
@@ -126,7 +126,7 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.OneNumberHelper {
         /// </remarks>
         /// <param name="a_arg">String to convert</param>
         /// <returns>FmcForwardParam collection or an empty array</returns>
-        public static FmcForwardingParam[] StringToFmcForwardParamArray(string a_arg) {
+        public static FmcForwardingParam[] StringToFmcForwardParamArray(this string a_arg) {
             List<FmcForwardingParam> localList = new List<FmcForwardingParam>();
 
             if (!String.IsNullOrEmpty(a_arg)) {

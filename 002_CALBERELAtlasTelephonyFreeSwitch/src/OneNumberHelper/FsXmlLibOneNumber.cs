@@ -104,7 +104,7 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.OneNumberHelper
 		/// Joins the params as "name=value;" pairs, so two params give for example "a=1;b=;".
 		/// Params with an empty name are skipped and a null value is written as empty.
 		/// </summary>
-		public static string FmcGwFmcUserParamArrayToString(FmcGwFmcUserParam[] a_arg)
+		public static string FmcGwFmcUserParamArrayToString(this FmcGwFmcUserParam[] a_arg)
 		{
 			string output = "";
 			if (a_arg != null && a_arg.Length != 0)
@@ -123,7 +123,7 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.OneNumberHelper
 		/// Reverses FmcGwFmcUserParamArrayToString. Empty segments between ';' are dropped, and a
 		/// segment without '=' gets an empty value.
 		/// </summary>
-		public static FmcGwFmcUserParam[] StringToFmcGwFmcUserParamArray(string a_arg)
+		public static FmcGwFmcUserParam[] StringToFmcGwFmcUserParamArray(this string a_arg)
 		{
 			List<FmcGwFmcUserParam> list = new List<FmcGwFmcUserParam>();
 			if (!string.IsNullOrEmpty(a_arg))
@@ -174,7 +174,7 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.OneNumberHelper
 		/// <summary>
 		/// Works the same way as FmcGwFmcUserParamArrayToString, but for gateway-level params.
 		/// </summary>
-		public static string FmcGwParamArrayToString(FmcGwParam[] a_arg)
+		public static string FmcGwParamArrayToString(this FmcGwParam[] a_arg)
 		{
 			string output = "";
 			if (a_arg != null && a_arg.Length != 0)
@@ -193,7 +193,7 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.OneNumberHelper
 		/// Works the same way as StringToFmcGwFmcUserParamArray, with the same truncation after a
 		/// second '='.
 		/// </summary>
-		public static FmcGwParam[] StringToFmcGwParamArray(string a_arg)
+		public static FmcGwParam[] StringToFmcGwParamArray(this string a_arg)
 		{
 			List<FmcGwParam> list = new List<FmcGwParam>();
 			if (!string.IsNullOrEmpty(a_arg))
