@@ -6,7 +6,7 @@ namespace CALBEREL.ReleaseTools.PatchInstaller.Core.Model;
 public sealed record InstallerSummary(
     InstallExitCode ExitCode,
     TimeSpan Elapsed,
-    VerificationResult Verification)
+    VerificationResult? Verification)
 {
     public bool Success => ExitCode == InstallExitCode.Success;
 }
