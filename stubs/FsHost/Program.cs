@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Loader;
+using System.Text.Json;
 using FreeSWITCH;
 using FreeSWITCH.Native;
 using FreeSWITCH.Native.NativeImplementation;
@@ -133,7 +134,8 @@ namespace FsHost
         }
 
         // A plug-in the host already knows (e.g. referenced by a test project) is taken as it is;
-        // else it is loaded from its path, its dependencies from its deps.json or its folder.
+        // else it is loaded from its path, its dependencies from its folder or, for a plug-in that
+        // is built but not published, from the NuGet packages its deps.json names.
         private static void LoadPlugin(string path)
         {
             var name = AssemblyName.GetAssemblyName(path);
@@ -149,9 +151,40 @@ namespace FsHost
             AssemblyLoadContext.Default.Resolving += (context, dependency) =>
             {
                 string file = resolver.ResolveAssemblyToPath(dependency) ?? Path.Combine(Path.GetDirectoryName(path), dependency.Name + ".dll");
-                return File.Exists(file) ? context.LoadFromAssemblyPath(file) : null;
+                file = File.Exists(file) ? file : FromPackages(Path.ChangeExtension(path, ".deps.json"), dependency.Name);
+                return file != null && File.Exists(file) ? context.LoadFromAssemblyPath(file) : null;
             };
             AssemblyLoadContext.Default.LoadFromAssemblyPath(path);
+        }
+
+        private static string FromPackages(string depsFile, string assemblyName)
+        {
+            if (!File.Exists(depsFile))
+            {
+                return null;
+            }
+            string packages = Environment.GetEnvironmentVariable("NUGET_PACKAGES")
+                ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".nuget", "packages");
+            using var deps = JsonDocument.Parse(File.ReadAllText(depsFile));
+            foreach (var target in deps.RootElement.GetProperty("targets").EnumerateObject())
+            {
+                foreach (var library in target.Value.EnumerateObject())
+                {
+                    if (!library.Value.TryGetProperty("runtime", out JsonElement runtime))
+                    {
+                        continue;
+                    }
+                    foreach (var asset in runtime.EnumerateObject())
+                    {
+                        if (Path.GetFileNameWithoutExtension(asset.Name) == assemblyName
+                            && deps.RootElement.GetProperty("libraries").GetProperty(library.Name).TryGetProperty("path", out JsonElement dir))
+                        {
+                            return Path.Combine(packages, dir.GetString(), asset.Name);
+                        }
+                    }
+                }
+            }
+            return null;
         }
     }
 }
