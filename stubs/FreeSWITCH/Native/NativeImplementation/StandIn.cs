@@ -292,10 +292,11 @@ namespace FreeSWITCH.Native.NativeImplementation
             }
         }
 
-        /// <summary>The plug-in class of that name (or full name) that implements the interface, among the loaded assemblies.</summary>
+        /// <summary>The plug-in class of that name (or full name) that implements the interface, among the loaded assemblies built on this API.</summary>
         public static Type FindPlugin(string className, Type pluginInterface)
         {
-            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+            string api = typeof(IApiPlugin).Assembly.GetName().Name;
+            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies().Where(a => a.GetReferencedAssemblies().Any(r => r.Name == api)))
             {
                 Type[] types;
                 try
