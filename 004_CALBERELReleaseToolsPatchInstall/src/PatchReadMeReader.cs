@@ -61,7 +61,7 @@ public sealed class PatchReadMeReader
 
         // Only lines starting with "-" count as prerequisites; each is trimmed and HTML-decoded,
         // and entries that end up blank are dropped.
-        return Regex.Matches(section, @"^-\s*(.+)$", RegexOptions.Multiline)
+        return Regex.Matches(section, @"^-[ \t]*(.+)$", RegexOptions.Multiline)
             .Select(m => Clean(m.Groups[1].Value))
             .Where(s => s.Length > 0)
             .ToList();
