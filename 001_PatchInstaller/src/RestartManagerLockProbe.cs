@@ -14,7 +14,7 @@ public sealed class RestartManagerLockProbe : ILockProbe
     private const int CchRmMaxSvcName = 63;
     private const int CchRmSessionKey = 32;
 
-    /// <summary>True when the file exists and cannot be opened for exclusive writing.</summary>
+    /// <summary>True when the file exists and another process keeps it from being opened exclusively.</summary>
     public bool IsLocked(string path)
     {
         if (!File.Exists(path))
@@ -30,6 +30,11 @@ public sealed class RestartManagerLockProbe : ILockProbe
         catch (IOException)
         {
             return true;
+        }
+        catch (UnauthorizedAccessException)
+        {
+            // A read-only or access-denied file is not held by a process; the copy reports it.
+            return false;
         }
     }
 
