@@ -93,6 +93,7 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib
 		RoomSetFlags		= (1<<2),
 		RoomAddFlags		= (1<<3),
 		RoomRemoveFlags		= (1<<4),
+		RoomToggleFlags		= (1<<5),
 	}
 
 
@@ -105,7 +106,8 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib
 		notSet,
 		nothingToDo,
 		ok,
-		error
+		error,
+		partialSuccess
 	}
 	#endregion General Enums
 	#region Conference Enums
@@ -176,7 +178,8 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib
 		ExternalMuteAndLock			=   (1<<6),	// 0x0000_0040
 		UnknownMute					=   (1<<7),	// 0x0000_0080
 		UnknownMuteAndLock			=   (1<<8),	// 0x0000_0100
-		MemberMute					=   (1<<9)	// 0x0000_0200
+		MemberMute					=   (1<<9),	// 0x0000_0200
+		Unmuted						=   (1<<10)	// 0x0000_0400
 	}
 
 	/// <remarks/>
@@ -205,7 +208,13 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib
 		ACTIVATOR = (1 << 1),
 		CREATOR = (1 << 2),
 		MUTE_ONJOIN = (1 << 3),
-		MUTE_ACTIVE = (1 << 4)
+		MUTE_ACTIVE = (1 << 4),
+		FORBID_MULTIJOIN = (1 << 5),
+		SOLO_CONFMEMBER = (1 << 6),
+		LAST_CONFMEMBER = (1 << 7),
+		OTHER = (1 << 8),
+		WEBAPP = (1 << 9),
+		PHONEAPP = (1 << 10)
 	}
 
 	/// <remarks/>
@@ -256,6 +265,8 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib
 		Cti = (1<<1),
 		AnyDevice = (1<<2),
 		Softphone = (1<<3),
+		ISDNAccess = (1<<4),
+		GSMAccess = (1<<5),
 	}
 
 	#endregion Conference Enums
@@ -296,6 +307,9 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib
 
 		/// <remarks/>
 		unknown,
+
+		/// <remarks/>
+		special,
 	}
 
 

@@ -7,6 +7,7 @@ using System.Threading;
 using FreeSWITCH;
 
 using FsCALBEREL_Modules.Helper;
+using AppContext = FreeSWITCH.AppContext;
 
 #endregion
 

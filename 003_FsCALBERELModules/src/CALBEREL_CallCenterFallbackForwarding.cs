@@ -8,7 +8,8 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
 using FsCALBEREL_Modules.Helper;
-using FsCALBEREL_Modules.DB.CALBEREL_SQLite_Executor;
+using static FsCALBEREL_Modules.DB.CALBEREL_SQLite_Executor;
+using AppContext = FreeSWITCH.AppContext;
 
 #endregion
 

@@ -2,7 +2,7 @@ using System;
 using System.Data;
 using FreeSWITCH;
 
-using FsCALBEREL_Modules.DB.CALBEREL_SQLite_Executor;
+using static FsCALBEREL_Modules.DB.CALBEREL_SQLite_Executor;
 using FsCALBEREL_Modules.Helper;
 
 namespace FsCALBEREL_Modules

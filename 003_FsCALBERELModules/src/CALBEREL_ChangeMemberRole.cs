@@ -67,7 +67,7 @@ namespace FsCALBEREL_Modules
 
                     // getConferenceMemberInfo crashes, so we have to emulate the behavior by setting the flags directly
                     using FreeSWITCH.Native.ManagedSession l_UuidChannel = new FreeSWITCH.Native.ManagedSession( l_memberUuid );
-                    SetMuteOnJoinState( l_UuidChannel, ConferenceMuteOnJoinFlags.Unmute );
+                    SetMuteOnJoinState( l_UuidChannel, ConferenceMuteOnJoinFlags.Unmuted );
                 }
 
                 // Builds "<conf> transfer <conf>@<profile>++flags{moderator|mute} <member>". The

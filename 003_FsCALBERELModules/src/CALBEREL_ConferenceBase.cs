@@ -3,7 +3,7 @@ using CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.ConferenceHelper;
 using FreeSWITCH;
 using FreeSWITCH.Native;
 using FsCALBEREL_Modules.DB;
-using FsCALBEREL_Modules.DB.CALBEREL_SQLite_Executor;
+using static FsCALBEREL_Modules.DB.CALBEREL_SQLite_Executor;
 using FsCALBEREL_Modules.Helper;
 using System;
 using System.Collections.Concurrent;
@@ -79,20 +79,20 @@ namespace FsCALBEREL_Modules
             // Falls back to the single member slot created in the constructor. It throws only if
             // no member is given and that slot is missing.
             ConferenceMember member = a_member ?? Conf.members?.FirstOrDefault() ?? throw new ArgumentNullException(nameof(a_member));
-            if (a_validateMemberRole && member.type == Role.UNKNOWN)
+            if (a_validateMemberRole && member.type == Role.unknown)
                 throw new ApplicationException("MemberType may not be Unknown!");
             if (string.IsNullOrWhiteSpace(Conf.name))
                 throw new InvalidOperationException("Name of conference is missing!");
 
             List<string> profileParameter = new List<string>();
             bool isModerator = false;
-            if (a_moderator ?? IsMemberRole(member, Role.MODERATOR, Role.ADMIN))
+            if (a_moderator ?? IsMemberRole(member, Role.moderator, Role.owner))
             {
                 profileParameter.Add("moderator");
                 isModerator = true;
             }
 
-            ConferenceMuteOnJoinFlags muteOnJoinFlags = ConferenceMuteOnJoinFlags.NORMAL;
+            ConferenceMuteOnJoinFlags muteOnJoinFlags = ConferenceMuteOnJoinFlags.None;
             ConfMemberExtendedFlags? confMemberExFlags = null;
 
             // A room with no stored mute-on-join flags keeps NORMAL, so only the app-type check
@@ -102,33 +102,33 @@ namespace FsCALBEREL_Modules
             {
                 // Set default
                 var muteOnJoinMasks = (
-                    ConferenceMuteOnJoinFlags.NORMAL, // Must be first!
-                    ConferenceMuteOnJoinFlags.NORMAL  // Must be second!
+                    ConferenceMuteOnJoinFlags.None, // Must be first!
+                    ConferenceMuteOnJoinFlags.None  // Must be second!
                 );
 
-                if (IsMemberRole(member, Role.MODERATOR, Role.ADMIN))
+                if (IsMemberRole(member, Role.moderator, Role.owner))
                 {
                     muteOnJoinMasks = (
-                        ConferenceMuteOnJoinFlags.MODERATOR,
-                        ConferenceMuteOnJoinFlags.MODERATOR_CALLIE);
+                        ConferenceMuteOnJoinFlags.ModeratorMute,
+                        ConferenceMuteOnJoinFlags.ModeratorMuteAndLock);
                 }
                 else if (IsMemberInternal(member))
                 {
                     muteOnJoinMasks = (
-                        ConferenceMuteOnJoinFlags.INTERNAL_MEMBER,
-                        ConferenceMuteOnJoinFlags.INTERNAL_MEMBER_CALLIE);
+                        ConferenceMuteOnJoinFlags.InternalMute,
+                        ConferenceMuteOnJoinFlags.InternalMuteAndLock);
                 }
                 else if (!string.IsNullOrEmpty(member?.dialinId))
                 {
                     muteOnJoinMasks = (
-                        ConferenceMuteOnJoinFlags.DIALIN_MEMBER,
-                        ConferenceMuteOnJoinFlags.DIALIN_MEMBER_CALLIE);
+                        ConferenceMuteOnJoinFlags.ExternalMute,
+                        ConferenceMuteOnJoinFlags.ExternalMuteAndLock);
                 }
                 else
                 {
                     muteOnJoinMasks = (
-                        ConferenceMuteOnJoinFlags.INTERNAL_MEMBER_ANNOUNCECALL,
-                        ConferenceMuteOnJoinFlags.INTERNAL_MEMBER_ANNOUNCECALL_CALLIE);
+                        ConferenceMuteOnJoinFlags.UnknownMute,
+                        ConferenceMuteOnJoinFlags.UnknownMuteAndLock);
                 }
 
                 // Check flags
@@ -137,32 +137,32 @@ namespace FsCALBEREL_Modules
                 // used when the Item1 bits give nothing above NORMAL. Swapping the tuple order
                 // changes which setting wins.
                 muteOnJoinFlags = value.Value & muteOnJoinMasks.Item1;
-                if (muteOnJoinFlags <= ConferenceMuteOnJoinFlags.NORMAL)
+                if (muteOnJoinFlags <= ConferenceMuteOnJoinFlags.None)
                     muteOnJoinFlags = value.Value & muteOnJoinMasks.Item2;
 
                 // Check if default
-                if (muteOnJoinFlags < ConferenceMuteOnJoinFlags.NORMAL)
-                    muteOnJoinFlags = ConferenceMuteOnJoinFlags.NORMAL;
+                if (muteOnJoinFlags < ConferenceMuteOnJoinFlags.None)
+                    muteOnJoinFlags = ConferenceMuteOnJoinFlags.None;
             }
 
             // The app-type flags are only resolved when no mute-on-join rule applied. PhoneApp
             // wins over WebApp, and anything else becomes Other.
-            if (muteOnJoinFlags == ConferenceMuteOnJoinFlags.NORMAL)
+            if (muteOnJoinFlags == ConferenceMuteOnJoinFlags.None)
             {
-                if ((member.extendedFlags & ConfMemberExtendedFlags.PhoneApp) != 0)
-                    confMemberExFlags = ConfMemberExtendedFlags.PhoneApp;
-                else if ((member.extendedFlags & ConfMemberExtendedFlags.WebApp) != 0)
-                    confMemberExFlags = ConfMemberExtendedFlags.WebApp;
+                if ((member.extendedFlags & ConfMemberExtendedFlags.PHONEAPP) != 0)
+                    confMemberExFlags = ConfMemberExtendedFlags.PHONEAPP;
+                else if ((member.extendedFlags & ConfMemberExtendedFlags.WEBAPP) != 0)
+                    confMemberExFlags = ConfMemberExtendedFlags.WEBAPP;
                 else
-                    confMemberExFlags = ConfMemberExtendedFlags.Other;
+                    confMemberExFlags = ConfMemberExtendedFlags.OTHER;
             }
 
             // In case the moderator not exists yet disable unmute, so that before the moderator join muting is on for all
             if (a_conferenceStarted == false && isModerator)
-                muteOnJoinFlags = ConferenceMuteOnJoinFlags.NORMAL;
+                muteOnJoinFlags = ConferenceMuteOnJoinFlags.None;
 
             // Add mute flag if muted on join or joined via app
-            if ((muteOnJoinFlags > ConferenceMuteOnJoinFlags.NORMAL) || (confMemberExFlags.HasValue && confMemberExFlags.Value > ConfMemberExtendedFlags.Other))
+            if ((muteOnJoinFlags > ConferenceMuteOnJoinFlags.None) || (confMemberExFlags.HasValue && confMemberExFlags.Value > ConfMemberExtendedFlags.OTHER))
                 profileParameter.Add("mute");
 
             string memberNamePart = (Conf.flags & ConferenceFlags.ADHOC) != 0 ? "defaultAdHoc" : "default";
@@ -178,7 +178,7 @@ namespace FsCALBEREL_Modules
 
             // App joiners report UNMUTED even though "mute" was added to the profile. Every other
             // caller reports the computed mute-on-join flag.
-            return (result, isModerator, confMemberExFlags.HasValue && confMemberExFlags.Value > ConfMemberExtendedFlags.Other ? ConferenceMuteOnJoinFlags.UNMUTED : muteOnJoinFlags);
+            return (result, isModerator, confMemberExFlags.HasValue && confMemberExFlags.Value > ConfMemberExtendedFlags.OTHER ? ConferenceMuteOnJoinFlags.Unmuted : muteOnJoinFlags);
         }
 
         protected void SetMuteOnJoinState(ManagedSession a_fsSession, ConferenceMuteOnJoinFlags a_muteOnJoin)
@@ -333,7 +333,7 @@ namespace FsCALBEREL_Modules
                     try { Conf.members[0].dialinId = (string)a_dataRow["dialinId"]; }
                     catch { Conf.members[0].dialinId = ""; }
                     try { Conf.members[0].extendedFlags = CALBEREL_DbHelper.ReadExFlags(a_dataRow["exFlags"]); }
-                    catch { Conf.members[0].extendedFlags = ConfMemberExtendedFlags.Other; }
+                    catch { Conf.members[0].extendedFlags = ConfMemberExtendedFlags.OTHER; }
 
                     //To header must be a guid
                     if (Guid.TryParse(Conf.members[0].toHeader, out var _))
@@ -739,7 +739,7 @@ namespace FsCALBEREL_Modules
 
             // PARTIAL_SUCCESS and the caller's uuid are set on Conf before it is serialized, so
             // the event body shows them.
-            Conf.result = Result.PARTIAL_SUCCESS;
+            Conf.result = Result.partialSuccess;
             Conf.members[0].uuid = a_callerUuid;
 
             dbApiCmd dbApiCmd = new dbApiCmd();

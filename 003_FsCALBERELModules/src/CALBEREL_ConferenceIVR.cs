@@ -9,6 +9,7 @@ using static FsCALBEREL_Modules.Helper.CALBEREL_Log;
 using CALBEREL.Atlas.Telephony.FreeSwitchXmlLib;
 using EnumGetByPinOptions = FsCALBEREL_Modules.CALBEREL_ConferenceBase.EnumGetByPinOptions;
 using System.Linq;
+using AppContext = FreeSWITCH.AppContext;
 
 namespace FsCALBEREL_Modules
 {
@@ -96,7 +97,7 @@ namespace FsCALBEREL_Modules
                 }
                 else
                 {
-                    if (!Conf.flags.HasFlag(ConferenceNonModeratorFlags.WaitForModerator) && !IsModeratorInside(this.FsApi, Conf.name)) 
+                    if (!Conf.flags.HasFlag(ConferenceFlags.WAIT_MOD) && !IsModeratorInside(this.FsApi, Conf.name)) 
                         StreamSound(a_context, this.LanguagePath + "/conference/8000/conf-the_moderator_is_not_yet_present_please_wait.wav");
                     a_context.Session.Execute("conference", FNAC.addConferenceCommand);
                 }
@@ -250,7 +251,7 @@ namespace FsCALBEREL_Modules
                                         if (!tempBolDialinid)
                                         {
                                             Conf.members[0].id = "";
-                                            Conf.members[0].type = Role.listen;
+                                            Conf.members[0].type = Role.member;
                                         }
                                     }
                                     else
@@ -284,7 +285,7 @@ namespace FsCALBEREL_Modules
                                         }
                                         else
                                         {
-                                            if (!Conf.flags.HasFlag(ConferenceNonModeratorFlags.WaitForModerator) && !IsModeratorInside(this.FsApi, Conf.name))
+                                            if (!Conf.flags.HasFlag(ConferenceFlags.WAIT_MOD) && !IsModeratorInside(this.FsApi, Conf.name))
                                                 StreamSound(a_context, this.LanguagePath + "/conference/8000/conf-the_moderator_is_not_yet_present_please_wait.wav");
                                             a_context.Session.Execute("conference", FNAC.addConferenceCommand);
                                         }
@@ -331,7 +332,7 @@ namespace FsCALBEREL_Modules
                             }
                             else
                             {
-                                if (!Conf.flags.HasFlag(ConferenceNonModeratorFlags.WaitForModerator) && !IsModeratorInside(this.FsApi, Conf.name))
+                                if (!Conf.flags.HasFlag(ConferenceFlags.WAIT_MOD) && !IsModeratorInside(this.FsApi, Conf.name))
                                     StreamSound(a_context, this.LanguagePath + "/conference/8000/conf-the_moderator_is_not_yet_present_please_wait.wav");
                                 a_context.Session.Execute("conference", FNAC.addConferenceCommand);
                             }

@@ -9,10 +9,10 @@ using CALBEREL.Atlas.Telephony.FreeSwitchXmlLib;
 using CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.ConferenceHelper;
 using FreeSWITCH;
 using FsCALBEREL_Modules.DB;
-using FsCALBEREL_Modules.DB.Extentions;
 using FsCALBEREL_Modules.Helper;
 using static FsCALBEREL_Modules.DB.CALBEREL_SQLite_Executor;
 using static System.Convert;
+using Action = CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.Action;
 
 namespace FsCALBEREL_Modules
 {
@@ -251,13 +251,13 @@ namespace FsCALBEREL_Modules
 
 			switch (ArgXml.action)
 			{
-				case Action.CREATECOMMONDB:
+				case Action.createCommon:
 				{
 					ActionPart = DB.CALBEREL_DbDefaults.ActionPart.CreateCommon;
 					break;
 				}
 
-				case Action.UNKNOWN:
+				case Action.unknown:
 				{
 					CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, "The ActionType is unknown!");
 
@@ -452,7 +452,7 @@ namespace FsCALBEREL_Modules
 
 				switch (ArgXml.action)
 				{
-					case Action.SET:
+					case Action.set:
 						CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.INFO, "Set AnyDevice");
 						if (!CALBEREL_DbHelper.SetFmcGwEntry(a_dbAccess, item, gwRow, out message))
 						{
@@ -468,7 +468,7 @@ namespace FsCALBEREL_Modules
 
 						break;
 
-					case Action.DELETE:
+					case Action.delete:
 						CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.INFO, "Delete AnyDevice");
 						// A gateway row is deleted only when no user is given; with a user, only
 						// that user is deleted further down.
@@ -486,11 +486,11 @@ namespace FsCALBEREL_Modules
 						}
 						break;
 
-					case Action.GET:
+					case Action.get:
 						CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.INFO, "Get AnyDevice");
 						if (gwRow == null)
 						{
-							item.result = Result.NONE;
+							item.result = Result.notSet;
 							// Returning here skips the remaining gateways and any user lookup for
 							// this one.
 							return true;
@@ -519,7 +519,7 @@ namespace FsCALBEREL_Modules
 				{
 					switch (ArgXml.action)
 					{
-						case Action.SET:
+						case Action.set:
 							// The last argument differs from GET; it is passed as true only for
 							// SET.
 							if (!CALBEREL_DbHelper.GetFmcUserEntry(a_dbAccess, item, out fmcUser, out message, CALBEREL_DbHelper.GetFMCUserEntryFrom.LineNumber, true))
@@ -572,7 +572,7 @@ namespace FsCALBEREL_Modules
 							// This breaks out of the action switch, not out of the gateway loop.
 							break;
 
-						case Action.DELETE:
+						case Action.delete:
 							if (!CALBEREL_DbHelper.DeleteFmcUserEntry(a_dbAccess, item, out message))
 							{
 								// A failed user delete is only a warning and does not end the
@@ -586,7 +586,7 @@ namespace FsCALBEREL_Modules
 
 							break;
 
-						case Action.GET:
+						case Action.get:
 							if (!CALBEREL_DbHelper.GetFmcUserEntry(a_dbAccess, item, out fmcUser, out message, CALBEREL_DbHelper.GetFMCUserEntryFrom.LineNumber))
 							{
 								CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, message);
@@ -632,7 +632,7 @@ namespace FsCALBEREL_Modules
 
 			switch (ArgXml.action)
 			{
-				case Action.SET:
+				case Action.set:
 					CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.INFO, "Set Forwarding");
 
 					if (!CALBEREL_DbHelper.SetOrUpdateFmcForwarding(a_dbAccess, ArgXml.Items, out message))
@@ -643,7 +643,7 @@ namespace FsCALBEREL_Modules
 
 					foreach (FmcForwarding entry in ArgXml.Items)
 					{
-						if (entry.type == ForwardingType.DND)
+						if (entry.type == ForwardingType.dnd)
 						{
 							CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.INFO,
 								"User DND Data Changed:[{0}] LineNumber:[{1}] Int:[{2}] Ext:[{3}] Result:[{4}]\r\n\t{5}",
@@ -653,13 +653,13 @@ namespace FsCALBEREL_Modules
 						{
 							CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.INFO,
 								"User Forward Data Changed:[{0}] LineNumber:[{1}] Type:[{2}] Time:[{3}] Number Int:[{4}] Number Ext:[{5}] Result:[{6}]\r\n\t{7}",
-								entry.changed ? "YES" : "NO", entry.lineName, entry.type, entry.time, entry.state.HasFlag(ForwardState.INTERN) ? entry.numberInt : "", entry.state.HasFlag(ForwardState.EXTERN) ? entry.numberExt : "", entry.result, entry.message);
+								entry.changed ? "YES" : "NO", entry.lineName, entry.type, entry.time, entry.state.HasFlag(ForwardState.internOn) ? entry.numberInt : "", entry.state.HasFlag(ForwardState.externOn) ? entry.numberExt : "", entry.result, entry.message);
 						}
 					}
 
 					break;
 
-				case Action.DELETE:
+				case Action.delete:
 					CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.INFO, "Delete Forwarding");
 
 					foreach (FmcForwarding item in ArgXml.Items)
@@ -684,7 +684,7 @@ namespace FsCALBEREL_Modules
 
 					break;
 
-				case Action.GET:
+				case Action.get:
 					CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.INFO, "Get Forwarding");
 					// GET does no database work here and returns the request unchanged.
 					break;
@@ -706,7 +706,7 @@ namespace FsCALBEREL_Modules
 		{
 			switch (ArgXml.action)
 			{
-				case Action.SET:
+				case Action.set:
 				{
 					// runTransaction records whether this method opened the transaction, so it
 					// commits only its own transaction and never one the caller owns.
@@ -796,7 +796,7 @@ namespace FsCALBEREL_Modules
 										if (!(success = a_dbAccess.ExecuteWithoutResult(
 											sqlInsertConferenceRoom)))
 										{
-											room.result = Result.FAILED;
+											room.result = Result.error;
 											room.message = "\"DB.ExecuteWithoutResult(insertConfRoom)\" returns false or an exception is occurred!";
 
 											// The return skips all remaining rooms, while the
@@ -877,12 +877,12 @@ namespace FsCALBEREL_Modules
 
 									if (success)
 									{
-										entry.result = Result.OK;
+										entry.result = Result.ok;
 										StringBuilder stringBuilder = new StringBuilder();
 
 										// Header rows are inserted only after the member insert
 										// succeeded. A failed header insert is logged, and the
-										// member still keeps Result.OK.
+										// member still keeps Result.ok.
 										if (entry.fromHeaders != null && entry.fromHeaders.Count() > 0)
 										{
 											foreach (string header in entry.fromHeaders)
@@ -933,7 +933,7 @@ namespace FsCALBEREL_Modules
 									}
 									else
 									{
-										entry.result = Result.FAILED;
+										entry.result = Result.error;
 										entry.message = "\"DB.ExecuteWithoutResult(insertConfCall)\" returns false or an exception is occurred!";
 									}
 								}
@@ -967,7 +967,7 @@ namespace FsCALBEREL_Modules
 					break;
 				}
 
-				case Action.GET:
+				case Action.get:
 				{
 					dbApiCmd result = new dbApiCmd();
 					result.action = ArgXml.action;
@@ -1119,7 +1119,7 @@ namespace FsCALBEREL_Modules
 					break;
 				}
 
-				case Action.DELETE:
+				case Action.delete:
 				{
 					foreach (Conference room in ArgXml.Items)
 					{
@@ -1140,13 +1140,13 @@ namespace FsCALBEREL_Modules
 									{
 										CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.INFO, "Delete member[{0}] successfully!",
 											member.name);
-										member.result = Result.OK;
+										member.result = Result.ok;
 									}
 									else
 									{
 										CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, "Could not delete member[{0}]!",
 											member.name);
-										member.result = Result.FAILED;
+										member.result = Result.error;
 									}
 								}
 								catch (Exception ex)
@@ -1166,12 +1166,12 @@ namespace FsCALBEREL_Modules
 								if (a_dbAccess.ExecuteWithoutResult(sqlDelete))
 								{
 									CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.INFO, "Delete conference[{0}] successfully!", room.name);
-									room.result = Result.OK;
+									room.result = Result.ok;
 								}
 								else
 								{
 									CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, "Could not delete conference[{0}]!", room.name);
-									room.result = Result.FAILED;
+									room.result = Result.error;
 								}
 							}
 							catch (Exception ex)
@@ -1184,7 +1184,7 @@ namespace FsCALBEREL_Modules
 					break;
 				}
 
-				case Action.UPDATE:
+				case Action.update:
 				{
 					foreach (Conference room in ArgXml.Items)
 					{
@@ -1193,7 +1193,7 @@ namespace FsCALBEREL_Modules
 
 						switch (room.actionExtension)
 						{
-							case ActionExtension.UPDATEMEMBER:
+							case ActionExtension.UpdateMembers:
 							{
 								int numRoomsChanged = 0;
 
@@ -1203,7 +1203,7 @@ namespace FsCALBEREL_Modules
 									// path replaces the from-headers and counts toward the
 									// update-member header.
 									bool setAdd = true;
-									member.result = Result.OK;
+									member.result = Result.ok;
 									string sql = null;
 									
 									var setType = member.param?.FirstOrDefault(p => p.name == "SetType");
@@ -1249,7 +1249,7 @@ namespace FsCALBEREL_Modules
 												// Only the bits named in SetFlags are compared; if
 												// the stored value already matches the request on
 												// those bits, nothing is written and the member
-												// keeps Result.OK.
+												// keeps Result.ok.
 												if ((oldFlags & externalFlags) == (flags & externalFlags))
 												{
 													continue; // No change for external flags
@@ -1290,7 +1290,7 @@ namespace FsCALBEREL_Modules
 
 										if (!a_dbAccess.ExecuteWithoutResult(sql))
 										{
-											member.result = Result.FAILED;
+											member.result = Result.error;
 											CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.DEBUG,
 												"Could not UPDATE member {0}",
 												member.name);
@@ -1316,7 +1316,7 @@ namespace FsCALBEREL_Modules
 
 												if (!a_dbAccess.ExecuteWithoutResult(sqlRemove))
 												{
-													member.result = Result.FAILED;
+													member.result = Result.error;
 													CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.DEBUG,
 														"Could not delete member from header for the member {0}",
 														member.name
@@ -1367,14 +1367,14 @@ namespace FsCALBEREL_Modules
 											}
 											catch (Exception ex)
 											{
-												member.result = Result.FAILED;
+												member.result = Result.error;
 												CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), ex);
 											}
 										}
 									}
 									catch (Exception ex)
 									{
-										member.result = Result.FAILED;
+										member.result = Result.error;
 										CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), ex);
 									}
 									finally
@@ -1401,7 +1401,7 @@ namespace FsCALBEREL_Modules
 								break;
 							}
 
-							case ActionExtension.UPDATEROOM:
+							case ActionExtension.UpdateRoom:
 							{
 								// These branches are exclusive: a room that carries
 								// muteOnJoinFlags never has its hidden flag or its flags changed
@@ -1419,7 +1419,7 @@ namespace FsCALBEREL_Modules
 									{
 										if (!a_dbAccess.ExecuteWithoutResult(sqlStatement.ToString()))
 										{
-											room.result = Result.FAILED;
+											room.result = Result.error;
 											room.message =
 												string.Format("Could not UPDATE conference {0}", room.name);
 											CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, room.message);
@@ -1427,17 +1427,17 @@ namespace FsCALBEREL_Modules
 										}
 										else
 										{
-											room.result = Result.OK;
+											room.result = Result.ok;
 										}
 									}
 									catch (Exception ex)
 									{
 										CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), ex);
-										room.result = Result.FAILED;
+										room.result = Result.error;
 										room.message = ex.Message;
 									}
 								}
-								else if ((room.actionExtensionFlags & ConferenceActionExtensionFlags.HIDDEN) != 0)
+								else if ((room.actionExtensionFlags & ActionExtensionFlags.RoomSetHidden) != 0)
 								{
 									CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.DEBUG, "Change hidden.");
 
@@ -1452,7 +1452,7 @@ namespace FsCALBEREL_Modules
 									{
 										if (!a_dbAccess.ExecuteWithoutResult(sqlStatement.ToString()))
 										{
-											room.result = Result.FAILED;
+											room.result = Result.error;
 											room.message =
 												string.Format("Could not UPDATE conference (isHidden) {0}", room.name);
 											CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, room.message);
@@ -1460,17 +1460,17 @@ namespace FsCALBEREL_Modules
 										}
 										else
 										{
-											room.result = Result.OK;
+											room.result = Result.ok;
 										}
 									}
 									catch (Exception ex)
 									{
 										CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), ex);
-										room.result = Result.FAILED;
+										room.result = Result.error;
 										room.message = ex.Message;
 									}
 								}
-								else if ((room.actionExtensionFlags & (ConferenceActionExtensionFlags.SET | ConferenceActionExtensionFlags.CLEAR | ConferenceActionExtensionFlags.TOGGLE)) != 0)
+								else if ((room.actionExtensionFlags & (ActionExtensionFlags.RoomAddFlags | ActionExtensionFlags.RoomRemoveFlags | ActionExtensionFlags.RoomToggleFlags)) != 0)
 								{
 									// Flags
 									CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.DEBUG, "Change flags: {0}",
@@ -1484,8 +1484,8 @@ namespace FsCALBEREL_Modules
 										long newFlags = (long)room.flags;
 										// TOGGLE without SET or CLEAR skips the read and the write
 										// entirely, yet it still counts as updated and reports
-										// Result.OK.
-										updated = (room.actionExtensionFlags & (ConferenceActionExtensionFlags.SET | ConferenceActionExtensionFlags.CLEAR)) != 0;
+										// Result.ok.
+										updated = (room.actionExtensionFlags & (ActionExtensionFlags.RoomAddFlags | ActionExtensionFlags.RoomRemoveFlags)) != 0;
 										if (updated)
 										{
 											string sqlStatement = string.Format("SELECT flags FROM {0} WHERE id = '{1}'", "confRoom", EscapeSqlValue(room.name));
@@ -1503,7 +1503,7 @@ namespace FsCALBEREL_Modules
 												// no flags set.
 												long oldFlags = dataTable.Rows[0]["flags"] is DBNull ? 0 : (long)dataTable.Rows[0]["flags"];
 								
-												if ((room.actionExtensionFlags & ConferenceActionExtensionFlags.SET) != 0)
+												if ((room.actionExtensionFlags & ActionExtensionFlags.RoomAddFlags) != 0)
 												{
 													// SET merges the request bits into the stored value.
 													// Example: stored 0b0100 with request 0b0011 gives
@@ -1519,7 +1519,7 @@ namespace FsCALBEREL_Modules
 												}
 												// A write that would leave the stored flags
 												// unchanged is skipped and the room reports
-												// Result.NOCHANGE.
+												// Result.nothingToDo.
 												updated = newFlags != oldFlags;
 											}
 										}
@@ -1534,27 +1534,27 @@ namespace FsCALBEREL_Modules
 
 										if (!success)
 										{
-											room.result = Result.FAILED;
+											room.result = Result.error;
 											room.message = string.Format("Could not UPDATE conference (flags) {0}", room.name);
 											CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, room.message);
 											continue;
 										}
 										else
 										{
-											room.result = updated ? Result.OK : Result.NOCHANGE;
+											room.result = updated ? Result.ok : Result.nothingToDo;
 										}
 									}
 									catch (Exception ex)
 									{
 										CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), ex);
-										room.result = Result.FAILED;
+										room.result = Result.error;
 										room.message = ex.Message;
 									}
 								}
 								else
 								{
 									// No change
-									room.result = Result.NOCHANGE;
+									room.result = Result.nothingToDo;
 								}
 
 								// The update-room header is added even when the room failed or
@@ -1572,7 +1572,7 @@ namespace FsCALBEREL_Modules
 					break;
 				}
 
-				case Action.CLEANUP:
+				case Action.cleanup:
 				{
 					try
 					{
@@ -1650,7 +1650,7 @@ namespace FsCALBEREL_Modules
 					break;
 				}
 
-				case Action.UNKNOWN:
+				case Action.unknown:
 
 				default:
 				{
@@ -1668,7 +1668,7 @@ namespace FsCALBEREL_Modules
 
 			switch (ArgXml.action)
 			{
-				case Action.SET:
+				case Action.set:
 				{
 					foreach (DialParameter dialParameter in ArgXml.Items)
 					{
@@ -1710,7 +1710,7 @@ namespace FsCALBEREL_Modules
 					break;
 				}
 
-				case Action.DELETE:
+				case Action.delete:
 				{
 					foreach (DialParameter dialParameter in ArgXml.Items)
 					{
@@ -1736,7 +1736,7 @@ namespace FsCALBEREL_Modules
 					break;
 				}
 
-				case Action.UNKNOWN:
+				case Action.unknown:
 				default:
 				{
 					CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, "The ActionType may not be \"Unknown\"!");
@@ -1768,7 +1768,7 @@ namespace FsCALBEREL_Modules
 
 			switch (ArgXml.action)
 			{
-				case Action.SET:
+				case Action.set:
 					success = true;
 
 					// Write new entries
@@ -1797,7 +1797,7 @@ namespace FsCALBEREL_Modules
 					}
 					break;
 
-				case Action.GET:
+				case Action.get:
 					// Entry must not be null here; a null list throws and reaches the outer catch.
 					string inNumbers = string.Join(", ", item.Entry.Select(x => "'" + EscapeSqlValue(x.number) + "'"));
 					// The quoted 'number' is a string literal in SQLite, not the column, so the IN
@@ -1856,7 +1856,7 @@ namespace FsCALBEREL_Modules
 					}
 					break;
 
-				case Action.DELETE:
+				case Action.delete:
 					CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.INFO, "Delete InternalNumberMap");
 					// Every mapping for the gateway of the first entry is deleted, whatever
 					// numbers are listed.
@@ -2072,7 +2072,7 @@ namespace FsCALBEREL_Modules
 
 									sql.AppendFormat("\ttimeStamp:{0}\n", row["timeStamp"]);
 									sql.AppendFormat("\tdialinId:{0}\n", row["dialinId"] is DBNull ? "" : row["dialinId"]);
-									sql.AppendFormat("\ttype:{0}\n", (row["type"] is DBNull) ? Role.BROADCAST : ((string)row["type"]).StringToRole());
+									sql.AppendFormat("\ttype:{0}\n", (row["type"] is DBNull) ? Role.unknown : ((string)row["type"]).StringToRole());
 									sql.AppendFormat("\tto_header:{0}\n", row["to_header"] is DBNull ? "" : row["to_header"]);
 									string decodedString = null;
 									string outString = "";
@@ -2083,7 +2083,7 @@ namespace FsCALBEREL_Modules
 									sql.AppendFormat("\tdisplayName:{0}\n", outString);
 									sql.AppendFormat("\txmpp:{0}\n", row["xmpp"] is DBNull ? "" : row["xmpp"]);
 									sql.AppendFormat("\tisInternal:{0}\n", row["isInternal"] is DBNull ? 0 : row["isInternal"]);
-									sql.AppendFormat("\texFlags: {0}\n", row["exFlags"] is DBNull ? ConfMemberExtendedFlags.NONE : CALBEREL_DbHelper.ReadExFlags(row["exflags"]));
+									sql.AppendFormat("\texFlags: {0}\n", row["exFlags"] is DBNull ? ConfMemberExtendedFlags.EMPTY : CALBEREL_DbHelper.ReadExFlags(row["exflags"]));
 									sql.AppendFormat("\textended:{0}\n", row["extended"] is DBNull ? "" : row["extended"]);
 									sql.AppendLine();
 								}

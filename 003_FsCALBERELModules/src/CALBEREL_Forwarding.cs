@@ -93,7 +93,7 @@ namespace FsCALBEREL_Modules
                             break;
                         }
                         CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "bridge to {0}/{1}!", agentNr, causeStringNoAnswerFromVariables);
-                        callEvent.AddHeader("ForwardingType", FsXmlLibForwarding.ForwardingTypeToString(ForwardingType.NO_ANSWER));
+                        callEvent.AddHeader("ForwardingType", FsXmlLibForwarding.ForwardingTypeToString(ForwardingType.time));
                         callEvent.AddHeader("Destination", causeStringNoAnswerFromVariables);
                         callEvent.FireAndFree(false);
                         // The exported Diversion header reaches the new leg, so the forward target
@@ -162,7 +162,7 @@ namespace FsCALBEREL_Modules
                             break;
                         }
                         CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "bridge to {0}/{1}!", agentNr, callleg1_UnavailableString);
-                        callEvent.AddHeader("ForwardingType", FsXmlLibForwarding.ForwardingTypeToString(ForwardingType.UNAVAILABLE));
+                        callEvent.AddHeader("ForwardingType", FsXmlLibForwarding.ForwardingTypeToString(ForwardingType.unavailable));
                         callEvent.AddHeader("Destination", callleg1_UnavailableString);
                         callEvent.FireAndFree(false);
                         // Here the softphone caller ID is always set, whether or not the leg is an
@@ -225,7 +225,7 @@ namespace FsCALBEREL_Modules
                             break;
                         }
                         CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "bridge to {0}/{1}!", agentNr, callleg1BusyDestination);
-                        callEvent.AddHeader("ForwardingType", FsXmlLibForwarding.ForwardingTypeToString(ForwardingType.BUSY));
+                        callEvent.AddHeader("ForwardingType", FsXmlLibForwarding.ForwardingTypeToString(ForwardingType.busy));
                         callEvent.AddHeader("Destination", callleg1BusyDestination);
                         callEvent.FireAndFree(false);
                         if (outboundSpCallLeg)

@@ -269,7 +269,7 @@ namespace FsCALBEREL_Modules
 
                                     CALBEREL_Event ev = CALBEREL_Event.GetNewEvent(CALBEREL_Event.Type.FORWARDING, ToString());
                                     ev.AddHeader("Uuid", LegA.uuid);
-                                    ev.AddHeader("ForwardingType", ForwardingTypeToString(ForwardingType.FORWARD_IMMEDIATE));
+                                    ev.AddHeader("ForwardingType", ForwardingTypeToString(ForwardingType.immediate));
                                     ev.AddHeader("Destination", inPrefixedNumber);
                                     ev.FireAndFree();
 
@@ -418,7 +418,7 @@ namespace FsCALBEREL_Modules
                             // -----------------------
 
                             bool replaceFromHeader = sipReplacement.HasFlag(AnyDeviceSipReplacement.FromHeader);
-                            bool replaceCallerIdNumber = sipReplacement.HasFlag(AnyDeviceSipReplacement.CallerIdNumber);
+                            bool replaceCallerIdNumber = sipReplacement.HasFlag(AnyDeviceSipReplacement.ClipHeader);
                             string ssFromUser = "";
                             bool isConsultationTransfer = LegA.GetVariable("calberel_consultation_transfer") == "true";
                             bool isRoutedInternal = LegA.GetVariable("routed_internal") == "true";
@@ -661,7 +661,7 @@ namespace FsCALBEREL_Modules
                     {
                         CALBEREL_Event ev = CALBEREL_Event.GetNewEvent(CALBEREL_Event.Type.FORWARDING, ToString());
                         ev.AddHeader("Uuid", uuid);
-                        ev.AddHeader("ForwardingType", ForwardingTypeToString(ForwardingType.FORWARD_IMMEDIATE));
+                        ev.AddHeader("ForwardingType", ForwardingTypeToString(ForwardingType.immediate));
                         ev.AddHeader("Destination", gateway.outPrefix + fwdInfo.ForwardImmediate);
                         ev.FireAndFree();
 
@@ -1078,10 +1078,10 @@ namespace FsCALBEREL_Modules
 
                 // Used only to log each change of type once; the INVVALUE start value means the
                 // first entry is always logged.
-                ForwardingType lastForwardType = ForwardingType.INVVALUE;
+                ForwardingType lastForwardType = ForwardingType.unknown;
                 foreach (var item in a_fwds)
                 {
-                    if (item.type == ForwardingType.DND || (a_isIntern && !string.IsNullOrEmpty(item.numberInt)) || (!a_isIntern && !string.IsNullOrEmpty(item.numberExt)))
+                    if (item.type == ForwardingType.dnd || (a_isIntern && !string.IsNullOrEmpty(item.numberInt)) || (!a_isIntern && !string.IsNullOrEmpty(item.numberExt)))
                     {
                         if (lastForwardType != item.type )
                         {
@@ -1091,39 +1091,39 @@ namespace FsCALBEREL_Modules
 
                         switch (item.type)
                         {
-                            case ForwardingType.FORWARD_IMMEDIATE:
+                            case ForwardingType.immediate:
                                 a_fwdInfo.ForwardImmediate = a_isIntern ? item.numberInt : item.numberExt;
                                 break;
 
-                            case ForwardingType.FORWARD_NO_ANSWER:
+                            case ForwardingType.time:
                                 a_fwdInfo.ForwardTime = a_isIntern ? item.numberInt : item.numberExt;
                                 a_fwdInfo.CallTimeout = item.time;
                                 break;
 
-                            case ForwardingType.FORWARD_BUSY:
+                            case ForwardingType.busy:
                                 a_fwdInfo.ForwardBusy = a_isIntern ? item.numberInt : item.numberExt;
                                 break;
 
-                            case ForwardingType.FORWARD_BUSY_SOFTPHONE:
+                            case ForwardingType.busy_2:
                                 a_fwdInfo.ForwardBusySoftphone = a_isIntern ? item.numberInt : item.numberExt;
                                 break;
 
-                            case ForwardingType.FORWARD_BUSY_SOFTPHONEMOBILE:
+                            case ForwardingType.busy_3:
                                 a_fwdInfo.ForwardBusySoftphoneMobile = a_isIntern ? item.numberInt : item.numberExt;
                                 break;
 
-                            case ForwardingType.FORWARD_UNAVAILABLE_SOFTPHONE:
+                            case ForwardingType.unavailable:
                                 a_fwdInfo.ForwardSoftphoneUnavailable = a_isIntern ? item.numberInt : item.numberExt;
                                 break;
 
-                            case ForwardingType.FORWARD_UNAVAILABLE_SOFTPHONEMOBILE:
+                            case ForwardingType.unavailable_2:
                                 a_fwdInfo.ForwardSoftphoneUnavailableMobile = a_isIntern ? item.numberInt : item.numberExt;
                                 break;
 
-                            case ForwardingType.DND:
+                            case ForwardingType.dnd:
                                 // DND is on if either the fixed or the temporary flag is set; a
                                 // later DND entry can switch it off again.
-                                a_fwdInfo.IsDND = item.state.HasFlag(ForwardState.DND_FIXED) || item.state.HasFlag(ForwardState.DND_TEMP);
+                                a_fwdInfo.IsDND = item.state.HasFlag(ForwardState.internOn) || item.state.HasFlag(ForwardState.externOn);
                                 break;
                         }
                     }

@@ -1,7 +1,7 @@
 using FreeSWITCH;
 using FreeSWITCH.Native.NativeImplementation;
 using FreeSWITCH.Native;
-using FsCALBEREL_Modules.DB.CALBEREL_SQLite_Executor;
+using static FsCALBEREL_Modules.DB.CALBEREL_SQLite_Executor;
 using FsCALBEREL_Modules.InternalGateway_lib;
 using FsCALBEREL_Modules.Helper;
 

@@ -1,7 +1,7 @@
 using FreeSWITCH;
 using FreeSWITCH.Native;
 using FreeSWITCH.Native.NativeImplementation;
-using FsCALBEREL_Modules.DB.CALBEREL_SQLite_Executor;
+using static FsCALBEREL_Modules.DB.CALBEREL_SQLite_Executor;
 using System.Data;
 using FsCALBEREL_Modules.Helper;
 

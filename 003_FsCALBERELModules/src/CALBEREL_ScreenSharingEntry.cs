@@ -2,6 +2,7 @@ using FreeSWITCH;
 using FreeSWITCH.Native;
 using FreeSWITCH.Native.NativeImplementation;
 using FsCALBEREL_Modules.Helper;
+using AppContext = FreeSWITCH.AppContext;
 
 namespace FsCALBEREL_Modules
 {
@@ -53,7 +54,7 @@ namespace FsCALBEREL_Modules
                     throw new ApplicationException("Invalid connection ID!");
                 }
 
-                var memberType = CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.Helper.ScreenSharing.InternalMemberType.None;
+                var memberType = CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.Helper.ScreenSharing.InternalMemberType.Unknown;
 
                 foreach (var member in memberList)
                 {

@@ -2,7 +2,8 @@ using FreeSWITCH;
 using System;
 using System.Data;
 using System.Collections.Generic;
-using FsCALBEREL_Modules.DB.CALBEREL_SQLite_Executor;
+using static FsCALBEREL_Modules.DB.CALBEREL_SQLite_Executor;
+using AppContext = FreeSWITCH.AppContext;
 namespace FsCALBEREL_Modules
 {
     /// <summary>

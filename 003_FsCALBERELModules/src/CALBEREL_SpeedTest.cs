@@ -101,7 +101,7 @@ namespace FsCALBEREL_Modules
                     if ((m_options & enumOptionFlags.RESET_DB) != 0)
                     {
                         dbApiCmd l_del = new dbApiCmd();
-                        l_del.action = Action.DeleteAndInsertCommons;
+                        l_del.action = Action.createCommon;
                         // No items: the action alone carries the reset.
                         l_del.Items = null;
                         string l_xmlDel;
@@ -164,7 +164,7 @@ namespace FsCALBEREL_Modules
                         FmcGwFmcUser l_fmcUser = new FmcGwFmcUser();
                         // Gateway and its single user are built once; the loop below mutates the
                         // same user object inside the gateway before each serialization.
-                        l_fmcUser.followMe = FollowMe.server;
+                        l_fmcUser.followMe = FollowMe.enabled;
                         l_fmcUser.tag = @"server";
                         {
                             FmcGwFmcUserParam l_fmcPara_1 = new FmcGwFmcUserParam();
@@ -179,7 +179,7 @@ namespace FsCALBEREL_Modules
                         l_fmcGw.FmcUser = l_fmcUser;
 
                         dbApiCmd l_gwInit = new dbApiCmd();
-                        l_gwInit.action = Action.Update;
+                        l_gwInit.action = Action.update;
                         l_gwInit.Items = new FmcGw[] { l_fmcGw };
 
                         List<FmcForwarding> l_forwardings = new List<FmcForwarding>();
@@ -194,14 +194,14 @@ namespace FsCALBEREL_Modules
                             l_fmcFwd.numberInt = @"667";
                             switch (l_j)
                             {
-                                case 0: l_fmcFwd.type = ForwardingType.allTimes; break;
+                                case 0: l_fmcFwd.type = ForwardingType.immediate; break;
                                 case 1: l_fmcFwd.type = ForwardingType.busy; break;
                                 case 2: l_fmcFwd.type = ForwardingType.immediate; break;
-                                case 3: l_fmcFwd.type = ForwardingType.offline; break;
-                                case 4: l_fmcFwd.type = ForwardingType.noReply; l_fmcFwd.time = 10; break;
-                                case 5: l_fmcFwd.type = ForwardingType.busyAndNoReply; break;
+                                case 3: l_fmcFwd.type = ForwardingType.unavailable; break;
+                                case 4: l_fmcFwd.type = ForwardingType.time; l_fmcFwd.time = 10; break;
+                                case 5: l_fmcFwd.type = ForwardingType.busy_2; break;
                             }
-                            l_fmcFwd.state = ForwardState.on;
+                            l_fmcFwd.state = ForwardState.internOn;
 
                             l_forwardings.Add(l_fmcFwd);
                         }

@@ -121,12 +121,12 @@ namespace FsCALBEREL_Modules
                             // unrecognised roles leave the variable as it was on the channel.
                             switch (role)
                             {
-                                case Role.Moderator:
+                                case Role.moderator:
                                     Helper.CALBEREL_Log.WriteLine(LogLevel.NOTICE,
                                         "Role is moderator.");
                                     session.SetVariable("calberel_conference_role", uuidRolePair.Value);
                                     break;
-                                case Role.Participant:
+                                case Role.member:
                                 default:
                                     Helper.CALBEREL_Log.WriteLine(LogLevel.NOTICE,
                                         "Role is member.");

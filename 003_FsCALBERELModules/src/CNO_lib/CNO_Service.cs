@@ -29,11 +29,11 @@ namespace FsCALBEREL_Modules.CNO_lib
         /// </summary>
         internal static string GetConvertedNumber(Dictionary<string, string> a_arguments, DbAccess a_dbAccess)
         {
+            string inputNumber = string.Empty;
             try
             {
                 string errorMsg;
                 string returnedString = String.Empty;
-                string inputNumber = string.Empty;
                 string resultNumber = null;
                 CnoRules rules = null;
                 EnumLocationType requiredLocType = EnumLocationType.UNKNOWN;

@@ -401,12 +401,12 @@ namespace FsCALBEREL_Modules.DB
                 string _sql = string.Format("SELECT * FROM {0} WHERE gwName = '{1}'", GetStringOfTable(CALBEREL_DbDefaults.Table.FmcGw), EscapeSql(a_fmcGwData.name));
                 if (!(res = a_dbAccess.ExecuteWithResult(_sql, out DataTable _dataTable)))
                 {
-                    a_fmcGwData.result = Result.ERROR;
+                    a_fmcGwData.result = Result.error;
                     a_errorMsg = $"Error occurred while -> {_sql}";
                 }
                 else
                 {
-                    a_fmcGwData.result = Result.SUCCESS;
+                    a_fmcGwData.result = Result.ok;
                 }
 
                 // A missing row is still a success, with a_dataResult null. Only a failed query or
@@ -424,7 +424,7 @@ namespace FsCALBEREL_Modules.DB
             catch (Exception ex)
             {
                 res = false;
-                a_fmcGwData.result = Result.ERROR;
+                a_fmcGwData.result = Result.error;
                 a_errorMsg = ex.Message;
             }
             return res;
@@ -461,7 +461,7 @@ namespace FsCALBEREL_Modules.DB
 
                     if (!(res = a_dbAccess.ExecuteWithoutResult(_sql)))
                     {
-                        a_fmcGwData.result = Result.ERROR;
+                        a_fmcGwData.result = Result.error;
                         a_errorMsg = $"Error occurred while -> {_sql}";
                     }
                     else
@@ -469,13 +469,13 @@ namespace FsCALBEREL_Modules.DB
                         // A successful insert marks the gateway's FmcUser as changed, which means
                         // FmcUser must be set before this call.
                         a_fmcGwData.FmcUser.changed = true;
-                        a_fmcGwData.result = Result.SUCCESS;
+                        a_fmcGwData.result = Result.ok;
                     }
                 }
                 catch (Exception ex)
                 {
                     res = false;
-                    a_fmcGwData.result = Result.ERROR;
+                    a_fmcGwData.result = Result.error;
                     a_errorMsg = ex.Message;
                 }
             }
@@ -505,25 +505,25 @@ namespace FsCALBEREL_Modules.DB
 
                         if (!(res = a_dbAccess.ExecuteWithoutResult(_sql)))
                         {
-                            a_fmcGwData.result = Result.ERROR;
+                            a_fmcGwData.result = Result.error;
                             a_errorMsg = $"Error occurred while -> {_sql}";
                         }
                         else
                         {
-                            a_fmcGwData.result = Result.SUCCESS;
+                            a_fmcGwData.result = Result.ok;
                             a_fmcGwData.changed = true;
                         }
                     }
                     else
                     {
-                        a_fmcGwData.result = Result.SUCCESS;
+                        a_fmcGwData.result = Result.ok;
                         res = true;
                     }
                 }
                 catch (Exception ex)
                 {
                     res = false;
-                    a_fmcGwData.result = Result.ERROR;
+                    a_fmcGwData.result = Result.error;
                     a_errorMsg = ex.Message;
                 }
             }
@@ -546,11 +546,11 @@ namespace FsCALBEREL_Modules.DB
                 if (!(res = a_dbAccess.ExecuteWithoutResult(_sql)))
                 {
                     a_errorMsg = $"Error occurred while -> {_sql}";
-                    a_fmcGwData.result = Result.ERROR;
+                    a_fmcGwData.result = Result.error;
                 }
                 else
                 {
-                    a_fmcGwData.result = Result.SUCCESS;
+                    a_fmcGwData.result = Result.ok;
                     if (a_fmcGwData.FmcUser != null)
                     {
                        a_fmcGwData.FmcUser.changed = true;
@@ -561,7 +561,7 @@ namespace FsCALBEREL_Modules.DB
             {
                 res = false;
                 a_errorMsg = ex.Message;
-                a_fmcGwData.result = Result.ERROR;
+                a_fmcGwData.result = Result.error;
             }
             return res;
         }
@@ -584,7 +584,7 @@ namespace FsCALBEREL_Modules.DB
             catch (Exception ex)
             {
                 res = false;
-                a_fmcGwData.result = Result.ERROR;
+                a_fmcGwData.result = Result.error;
                 a_errorMsg += ex.Message;
             }
             return res;
@@ -770,7 +770,7 @@ namespace FsCALBEREL_Modules.DB
                                             // for fmcBinary forwards.
                                             if (dr.GetString(i) == "dnd")
                                             {
-                                                fmcForwarding.state |= ForwardState.dnd;
+                                                fmcForwarding.state |= ForwardState.internOn;
                                             }
                                             else
                                             {
@@ -781,7 +781,7 @@ namespace FsCALBEREL_Modules.DB
                                         case "numberExt":
                                             if (dr.GetString(i) == "dnd")
                                             {
-                                                fmcForwarding.state |= ForwardState.dndExt;
+                                                fmcForwarding.state |= ForwardState.externOn;
                                             }
                                             else
                                             {
@@ -805,7 +805,7 @@ namespace FsCALBEREL_Modules.DB
                             // Rows of type fmcSpecial are left out of fmcForwardings. If every row
                             // is left out, or the join matched no forward rows, fmcForwardings
                             // stays unset (see 724) rather than becoming an empty array.
-                            if (fmcForwarding.type != ForwardingType.fmcSpecial)
+                            if (fmcForwarding.type != ForwardingType.special)
                             {
                                 fmcForwardings.Add(fmcForwarding);
                             }
@@ -817,7 +817,7 @@ namespace FsCALBEREL_Modules.DB
                         }
                     }
 
-                    a_fmcGwData.result = Result.SUCCESS;
+                    a_fmcGwData.result = Result.ok;
                     res = true;
                     return;
                 });
@@ -825,14 +825,14 @@ namespace FsCALBEREL_Modules.DB
 
                 if (!_lA)
                 {
-                    a_fmcGwData.result = Result.ERROR;
+                    a_fmcGwData.result = Result.error;
                     a_errorMsg += $"Error occurred while -> {_sql}";
                 }
             }
             catch (Exception ex)
             {
                 res = false;
-                a_fmcGwData.result = Result.ERROR;
+                a_fmcGwData.result = Result.error;
                 a_errorMsg += ex.Message;
             }
             return res;
@@ -871,19 +871,19 @@ namespace FsCALBEREL_Modules.DB
 
                     if (!(res = a_dbAccess.ExecuteWithoutResult(_sql)))
                     {
-                        a_fmcGwData.result = Result.ERROR;
+                        a_fmcGwData.result = Result.error;
                         a_errorMsg = $"Error occurred while -> {_sql}";
                     }
                     else
                     {
-                        a_fmcGwData.result = Result.SUCCESS;
+                        a_fmcGwData.result = Result.ok;
                         a_fmcGwData.FmcUser.changed = true;
                     }
                 }
                 catch (Exception ex)
                 {
                     res = false;
-                    a_fmcGwData.result = Result.ERROR;
+                    a_fmcGwData.result = Result.error;
                     a_errorMsg = ex.Message;
                 }
             }
@@ -916,7 +916,7 @@ namespace FsCALBEREL_Modules.DB
 
                         if (!(res = a_dbAccess.ExecuteWithoutResult(_sql)))
                         {
-                            a_fmcGwData.result = Result.ERROR;
+                            a_fmcGwData.result = Result.error;
                             a_errorMsg = $"Error occurred while -> {_sql}";
                         }
                         else
@@ -941,14 +941,14 @@ namespace FsCALBEREL_Modules.DB
                             }
                             
                             a_fmcGwData.FmcUser.changed = true;
-                            a_fmcGwData.result = Result.SUCCESS;
+                            a_fmcGwData.result = Result.ok;
                         }
                     }
                 }
                 catch (Exception ex)
                 {
                     res = false;
-                    a_fmcGwData.result = Result.ERROR;
+                    a_fmcGwData.result = Result.error;
                     a_errorMsg = ex.Message;
                 }
             }
@@ -1024,11 +1024,11 @@ namespace FsCALBEREL_Modules.DB
                 if (!(res = a_dbAccess.ExecuteWithoutResult(_sql)))
                 {
                     a_errorMsg = $"Error occurred while -> {_sql}";
-                    a_fmcGwData.result = Result.ERROR;
+                    a_fmcGwData.result = Result.error;
                 }
                 else
                 {
-                    a_fmcGwData.result = Result.SUCCESS;
+                    a_fmcGwData.result = Result.ok;
                     a_fmcGwData.FmcUser.changed = true;
                 }
             }
@@ -1036,7 +1036,7 @@ namespace FsCALBEREL_Modules.DB
             {
                 res = false;
                 a_errorMsg = ex.Message;
-                a_fmcGwData.result = Result.ERROR;
+                a_fmcGwData.result = Result.error;
             }
             return res;
         }
@@ -1072,7 +1072,7 @@ namespace FsCALBEREL_Modules.DB
             catch (Exception ex)
             {
                 res = false;
-                a_fmcGwData.result = Result.ERROR;
+                a_fmcGwData.result = Result.error;
                 a_errorMsg += ex.Message;
             }
             return res;
@@ -1127,19 +1127,19 @@ namespace FsCALBEREL_Modules.DB
                         // that flag; otherwise the number itself, but only when dnd is set.
                         // Without dnd the column is stored as an empty string, whatever numberInt
                         // holds.
-                        if (fmcForwarding.type == ForwardingType.fmcBinary && fmcForwarding.state.HasFlag(ForwardState.dnd))
+                        if (fmcForwarding.type == ForwardingType.dnd && fmcForwarding.state.HasFlag(ForwardState.internOn))
                         {
                             internalNr = "dnd";
                         }
-                        else if (fmcForwarding.state.HasFlag(ForwardState.dnd) && fmcForwarding.state.HasFlag(ForwardState.campon))
+                        else if (fmcForwarding.state.HasFlag(ForwardState.internOn) && fmcForwarding.state.HasFlag(ForwardState.internCampOn))
                         {
                             internalNr = "campon";
                         }
-                        else if (fmcForwarding.state.HasFlag(ForwardState.dnd) && fmcForwarding.state.HasFlag(ForwardState.reject))
+                        else if (fmcForwarding.state.HasFlag(ForwardState.internOn) && fmcForwarding.state.HasFlag(ForwardState.internReject))
                         {
                             internalNr = "reject";
                         }
-                        else if (fmcForwarding.state.HasFlag(ForwardState.dnd) && !string.IsNullOrEmpty(fmcForwarding.numberInt))
+                        else if (fmcForwarding.state.HasFlag(ForwardState.internOn) && !string.IsNullOrEmpty(fmcForwarding.numberInt))
                         {
                             internalNr = fmcForwarding.numberInt;
                         }
@@ -1147,19 +1147,19 @@ namespace FsCALBEREL_Modules.DB
                         // The same mapping applies to numberExt, using the dndExt, campon2 and
                         // reject2 flags. Without dndExt the column is stored empty.
                         string externalNr = "";
-                        if (fmcForwarding.type == ForwardingType.fmcBinary && fmcForwarding.state.HasFlag(ForwardState.dndExt))
+                        if (fmcForwarding.type == ForwardingType.dnd && fmcForwarding.state.HasFlag(ForwardState.externOn))
                         {
                             externalNr = "dnd";
                         }
-                        if (fmcForwarding.state.HasFlag(ForwardState.dndExt) && fmcForwarding.state.HasFlag(ForwardState.campon2))
+                        if (fmcForwarding.state.HasFlag(ForwardState.externOn) && fmcForwarding.state.HasFlag(ForwardState.externCampOn))
                         {
                             externalNr = "campon";
                         }
-                        else if (fmcForwarding.state.HasFlag(ForwardState.dndExt) && fmcForwarding.state.HasFlag(ForwardState.reject2))
+                        else if (fmcForwarding.state.HasFlag(ForwardState.externOn) && fmcForwarding.state.HasFlag(ForwardState.externReject))
                         {
                             externalNr = "reject";
                         }
-                        else if (fmcForwarding.state.HasFlag(ForwardState.dndExt) && !string.IsNullOrEmpty(fmcForwarding.numberExt))
+                        else if (fmcForwarding.state.HasFlag(ForwardState.externOn) && !string.IsNullOrEmpty(fmcForwarding.numberExt))
                         {
                             externalNr = fmcForwarding.numberExt;
                         }
@@ -1180,19 +1180,19 @@ namespace FsCALBEREL_Modules.DB
 
                         if (!(res = a_dbAccess.ExecuteWithoutResult(_sql)))
                         {
-                            fmcForwarding.result = Result.ERROR;
+                            fmcForwarding.result = Result.error;
                             a_errorMsg = $"Error occurred while -> {_sql}";
                         }
                         else
                         {
                             fmcForwarding.changed = true;
-                            fmcForwarding.result = Result.SUCCESS;
+                            fmcForwarding.result = Result.ok;
                         }
                     }
                     catch (Exception ex)
                     {
                         res = false;
-                        fmcForwarding.result = Result.ERROR;
+                        fmcForwarding.result = Result.error;
                         a_errorMsg = $"{a_errorMsg}\r\n{ex.Message}";
                     }
                 }
@@ -1242,11 +1242,11 @@ namespace FsCALBEREL_Modules.DB
                 if (!(res = a_dbAccess.ExecuteWithoutResult(_sql)))
                 {
                     a_errorMsg = $"Error occurred while -> {_sql}";
-                    a_fmcForwarding.result = Result.ERROR;
+                    a_fmcForwarding.result = Result.error;
                 }
                 else
                 {
-                    a_fmcForwarding.result = Result.SUCCESS;
+                    a_fmcForwarding.result = Result.ok;
                     a_fmcForwarding.changed = true;
                 }
             }
@@ -1254,7 +1254,7 @@ namespace FsCALBEREL_Modules.DB
             {
                 res = false;
                 a_errorMsg = ex.Message;
-                a_fmcForwarding.result = Result.ERROR;
+                a_fmcForwarding.result = Result.error;
             }
             return res;
         }
@@ -1402,7 +1402,7 @@ namespace FsCALBEREL_Modules.DB
                 return ReadExFlags(strVal);
             }
 
-            return ConfMemberExtendedFlags.forbidMultiJoin;
+            return ConfMemberExtendedFlags.FORBID_MULTIJOIN;
         }
         /// <summary>
         /// Text that is not an integer, including null or empty text, also gives forbidMultiJoin.
@@ -1414,7 +1414,7 @@ namespace FsCALBEREL_Modules.DB
                 return (ConfMemberExtendedFlags)val;
             }
 
-            return ConfMemberExtendedFlags.forbidMultiJoin;
+            return ConfMemberExtendedFlags.FORBID_MULTIJOIN;
         }
         /// <summary>
         /// Only the soloConfMember and lastConfMember bits are persisted; every other flag is
@@ -1422,7 +1422,7 @@ namespace FsCALBEREL_Modules.DB
         /// </summary>
         public static int WriteExFlags(ConfMemberExtendedFlags a_flags)
         {
-            var val = (int)a_flags & (int)(ConfMemberExtendedFlags.soloConfMember | ConfMemberExtendedFlags.lastConfMember);
+            var val = (int)a_flags & (int)(ConfMemberExtendedFlags.SOLO_CONFMEMBER | ConfMemberExtendedFlags.LAST_CONFMEMBER);
             return val == 0? 0 : val;
         }
         #endregion

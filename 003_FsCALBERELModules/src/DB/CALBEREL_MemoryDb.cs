@@ -42,8 +42,8 @@ static class CALBEREL_MemoryDb
 
         return cmd.action switch
         {
-            Action.Add => HandleAdd(conference, isMemoryDb),
-            Action.Del => HandleDel(conference, isMemoryDb),
+            Action.set => HandleAdd(conference, isMemoryDb),
+            Action.delete => HandleDel(conference, isMemoryDb),
             _          => isMemoryDb
         };
     }

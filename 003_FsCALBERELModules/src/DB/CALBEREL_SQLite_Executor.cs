@@ -248,7 +248,7 @@ namespace FsCALBEREL_Modules.DB
                 {
                     if (CALBEREL_Helper.IsLinux())
                     {
-                        m_library = NativeLibrary.Load(Libname);
+                        m_library = System.Runtime.InteropServices.NativeLibrary.Load(Libname);
 
                         // A load failure is logged but setup goes on, so later symbol lookups
                         // return IntPtr.Zero.
@@ -272,7 +272,7 @@ namespace FsCALBEREL_Modules.DB
 
             public IntPtr GetFunctionPointer(string name)
             {
-                if (NativeLibrary.TryGetExport(m_library, name, out IntPtr pointer))
+                if (System.Runtime.InteropServices.NativeLibrary.TryGetExport(m_library, name, out IntPtr pointer))
                 {
                     return pointer;
                 }

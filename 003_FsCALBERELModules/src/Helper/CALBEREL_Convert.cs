@@ -8,7 +8,7 @@ namespace FsCALBEREL_Modules.Helper
         /// Converts an object to bool. Checks if the object is DBNull value before conversion.
         /// </summary>
         /// <returns>False if DBNull value.</returns>
-        public static bool ToBooleanWithDBNullCheck(object a_val)
+        public static bool ToBooleanWithDBNullCheck(this object a_val)
         {
             // A DBNull value gives false; a plain null goes on to Convert.ToBoolean, which also
             // gives false. Strings other than "True" or "False" throw.
@@ -38,7 +38,7 @@ namespace FsCALBEREL_Modules.Helper
         /// Converts an object to string. Checks if the object is DBNull value before conversion.
         /// </summary>
         /// <returns>The given default (an empty string unless set) if DBNull value.</returns>
-        public static string ToStringWithDBNullCheck(object a_val, string a_defaultIfDBNull="")
+        public static string ToStringWithDBNullCheck(this object a_val, string a_defaultIfDBNull="")
         {
             if (DBNull.Value.Equals(a_val))
             {

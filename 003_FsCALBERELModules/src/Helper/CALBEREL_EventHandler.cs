@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using FreeSWITCH;
 using FreeSWITCH.Native;
+using Native = FreeSWITCH.Native;
 using System.Threading.Tasks;
 
 namespace FsCALBEREL_Modules.Helper

@@ -1,5 +1,6 @@
 using FreeSWITCH;
 using FreeSWITCH.Native;
+using Native = FreeSWITCH.Native;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

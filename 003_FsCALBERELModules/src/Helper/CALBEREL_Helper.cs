@@ -11,7 +11,7 @@ using System.Text.RegularExpressions;
 
 namespace FsCALBEREL_Modules.Helper
 {
-    internal class CALBEREL_Helper
+    internal static class CALBEREL_Helper
     {
         public enum ConfMemberType
         {
@@ -130,19 +130,19 @@ namespace FsCALBEREL_Modules.Helper
             {
                 // Unknown language values fall back to en/us.
                 default:
-                case Language.EN_US:
+                case Language.UNKNOWN:
                     return "en/us";
 
-                case Language.EN_GB:
+                case Language.EN:
                     return "en/gb";
 
-                case Language.DE_DE:
+                case Language.DE:
                     return "de/de";
 
-                case Language.FR_FR:
+                case Language.FR:
                     return "fr/fr";
 
-                case Language.IT_IT:
+                case Language.IT:
                     return "it/it";
             }
         }
@@ -155,20 +155,20 @@ namespace FsCALBEREL_Modules.Helper
                 {
                     // A plain "en" maps to en/gb, while null or unknown strings map to en/us.
                     case "en":
-                        return LanguageToPath(Language.EN_GB);
+                        return LanguageToPath(Language.EN);
 
                     case "de":
-                        return LanguageToPath(Language.DE_DE);
+                        return LanguageToPath(Language.DE);
 
                     case "fr":
-                        return LanguageToPath(Language.FR_FR);
+                        return LanguageToPath(Language.FR);
 
                     case "it":
-                        return LanguageToPath(Language.IT_IT);
+                        return LanguageToPath(Language.IT);
                 };
             }
 
-            return LanguageToPath(Language.EN_US);
+            return LanguageToPath(Language.UNKNOWN);
         }
 
         public static void DeleteFolderRecursive(DirectoryInfo a_baseDir, List<string> a_exclude)
@@ -220,7 +220,7 @@ namespace FsCALBEREL_Modules.Helper
             }
         }
 
-        public static bool TryGetDictionaryFromString(string a_keyValueString, out Dictionary<string, string>? a_dictionary, string[] a_seperator = null)
+        public static bool TryGetDictionaryFromString(this string a_keyValueString, out Dictionary<string, string>? a_dictionary, string[] a_seperator = null)
         {
             bool convert = false;
             a_dictionary = null;

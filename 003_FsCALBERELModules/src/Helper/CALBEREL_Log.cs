@@ -52,5 +52,40 @@ namespace FsCALBEREL_Modules.Helper
             // exception text still reach the format step of Log.WriteLine.
             Log.WriteLine(LogLevel.Err, msg, new object[] { });
         }
+
+        /// <summary>
+        /// The forms without a file info name the calling method instead; all end in the form
+        /// above.
+        /// </summary>
+        private static string CallerInfo()
+        {
+            var method = new System.Diagnostics.StackFrame(2).GetMethod();
+            return string.Format("{0}:{1}(...)", method?.DeclaringType?.Name, method?.Name);
+        }
+
+        public static void WriteLine(LogLevel a_logLvl, string a_msg, params object[] a_params)
+        {
+            WriteLine(CallerInfo(), a_logLvl, a_msg, a_params);
+        }
+
+        public static void WriteLine(Func<string> a_msg, LogLevel a_logLvl, params object[] a_params)
+        {
+            WriteLine(CallerInfo(), a_logLvl, a_msg(), a_params);
+        }
+
+        public static void WriteLine(string a_msg, LogLevel a_logLvl)
+        {
+            WriteLine(CallerInfo(), a_logLvl, a_msg);
+        }
+
+        public static void WriteLine(string a_msg)
+        {
+            WriteLine(CallerInfo(), LogLevel.INFO, a_msg);
+        }
+
+        public static void WriteLine(Exception a_exception)
+        {
+            WriteLine(CallerInfo(), a_exception);
+        }
     }
 }
