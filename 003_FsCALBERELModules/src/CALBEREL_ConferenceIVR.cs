@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using static FsCALBEREL_Modules.Helper.CALBEREL_Log;
 using CALBEREL.Atlas.Telephony.FreeSwitchXmlLib;
-using EnumGetByPinOptions = FsCALBEREL_Modules.CALBEREL_ConferenceBase.EnumGetByPinOptions;
 using System.Linq;
 using AppContext = FreeSWITCH.AppContext;
 

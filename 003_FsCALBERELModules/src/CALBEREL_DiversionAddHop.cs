@@ -50,7 +50,7 @@ namespace FsCALBEREL_Modules
 
     public static class DiversionStackHelper
     {
-        public static string AddHop(string a_existingStack, string a_addr, string a_reason, string a_displayName)
+        public static string AddHop(string a_existingStack, string a_addr, string a_reason, string a_displayName = null)
         {
             // The display name is quoted only when present, so an empty name leaves no empty
             // quotes in the hop.

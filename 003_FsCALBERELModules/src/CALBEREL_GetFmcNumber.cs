@@ -21,6 +21,7 @@ using static FsCALBEREL_Modules.InternalGateway_lib.InternalGateway;
 using FsCALBEREL_Modules.DB;
 using FsCALBEREL_Modules.Helper;
 using FsCALBEREL_Modules.InternalGateway_lib;
+using ForwardingType = CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.ForwardingType;
 
 namespace FsCALBEREL_Modules
 {

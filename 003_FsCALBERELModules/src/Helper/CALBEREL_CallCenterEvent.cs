@@ -8,7 +8,7 @@ namespace FsCALBEREL_Modules.Helper
     /// Base for custom "callcenter::info" events; each subclass level adds its own headers on top
     /// of the CC-Action header.
     /// </summary>
-    class CALBEREL_CallCenterEvent
+    class CALBEREL_CallCenterEvent : IDisposable
     {
         protected Event m_fsEvent { get; set; }
 
@@ -47,6 +47,11 @@ namespace FsCALBEREL_Modules.Helper
         public void Close()
         {
             m_fsEvent.Dispose();
+        }
+
+        public void Dispose()
+        {
+            Close();
         }
     }
 
