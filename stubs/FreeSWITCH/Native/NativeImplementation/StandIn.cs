@@ -228,6 +228,8 @@ namespace FreeSWITCH.Native.NativeImplementation
             {
                 case "managedcore":
                     return RunApiPlugin(args);
+                case "managedrun":
+                    return RunBackgroundPlugin(args);
                 case "bgapi":
                     string job = Guid.NewGuid().ToString();
                     lock (s_jobs)
@@ -292,7 +294,7 @@ namespace FreeSWITCH.Native.NativeImplementation
             }
         }
 
-        /// <summary>The plug-in class of that name (or full name) that implements the interface, among the loaded assemblies built on this API.</summary>
+        /// <summary>The plug-in class of that name (or full name, any case) that implements the interface, among the loaded assemblies built on this API.</summary>
         public static Type FindPlugin(string className, Type pluginInterface)
         {
             string api = typeof(IApiPlugin).Assembly.GetName().Name;
@@ -307,7 +309,9 @@ namespace FreeSWITCH.Native.NativeImplementation
                 {
                     types = ex.Types.Where(t => t != null).ToArray();
                 }
-                Type found = types.FirstOrDefault(t => (t.Name == className || t.FullName == className)
+                // FreeSWITCH's managed module finds plug-ins by name case-insensitively.
+                Type found = types.FirstOrDefault(t => (string.Equals(t.Name, className, StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(t.FullName, className, StringComparison.OrdinalIgnoreCase))
                     && !t.IsAbstract && pluginInterface.IsAssignableFrom(t));
                 if (found != null)
                 {
@@ -335,6 +339,32 @@ namespace FreeSWITCH.Native.NativeImplementation
                 Log.WriteLine(LogLevel.ERR, "Api plugin {0} failed: {1}", className, ex.ToString());
             }
             return stream.ToString();
+        }
+
+        // managedrun: the api plug-in's ExecuteBackground on its own task; the answer comes at once.
+        private static string RunBackgroundPlugin(string args)
+        {
+            SplitClass(args, out string className, out string rest);
+            Type type = FindPlugin(className, typeof(IApiPlugin));
+            if (type == null)
+            {
+                return "-ERR No api plugin " + className + " found\n";
+            }
+            lock (s_jobs)
+            {
+                s_jobs.Add(Task.Run(() =>
+                {
+                    try
+                    {
+                        ((IApiPlugin)Activator.CreateInstance(type)).ExecuteBackground(new ApiBackgroundContext(rest));
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.WriteLine(LogLevel.ERR, "Api plugin {0} failed in background: {1}", className, ex.ToString());
+                    }
+                }));
+            }
+            return "+OK\n";
         }
 
         private static void SplitClass(string args, out string className, out string rest)
