@@ -38,7 +38,7 @@ namespace FsCALBEREL_Modules
                 var context = hcArgs[0];
                 var calleeNumber = hcArgs[1];             // callee number to check
 
-                var (targetNumber, targetDomain) = CALBEREL_HaveChannelToSelector.BuildDestination(context, calleeNumber, extend, account);
+                var (targetNumber, targetDomain) = CALBEREL_HaveChannelToSelector.BuildDestination(calleeNumber, context, extend, account);
 
                 CALBEREL_Log.WriteLine(() => $"Find channel for destination number {targetNumber} and context {targetDomain}.", LogLevel.Info);
 
