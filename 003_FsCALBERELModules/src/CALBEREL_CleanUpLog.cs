@@ -30,7 +30,7 @@ namespace FsCALBEREL_Modules
             {
                 // The path is relative to the working directory; missing elements along the chain
                 // throw and are only logged.
-                IEnumerable<XElement> param = from el in XElement.Load(@"conf\autoload_configs\logfile.conf.xml").Element("profiles").Element("profile").Element("settings").Elements("param")
+                IEnumerable<XElement> param = from el in XElement.Load(@"conf/autoload_configs/logfile.conf.xml").Element("profiles").Element("profile").Element("settings").Elements("param")
                                               where (string)el.Attribute("name") == "logfile"
                                               select el;
 
