@@ -1270,9 +1270,15 @@ namespace FsCALBEREL_Modules
 										}
 										else
 										{
+											// Stored hex-encoded, as SET writes it and GET reads it.
+											string displayNameString = "", hexError = null;
+											if (!String.IsNullOrEmpty(member.displayName) && !FsXmlLibHelper.TryStringToHexString(member.displayName, ref displayNameString, ref hexError))
+											{
+												CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, hexError);
+											}
 											sql = string.Format("UPDATE {0} SET dialinId='{1}', type='{2}', xmpp='{3}', displayName='{4}', dnReference='{5}' WHERE id='{6}';",
 																"confMember", EscapeSqlValue(member.dialinId), member.type, EscapeSqlValue(member.xmppAddress),
-																EscapeSqlValue(member.displayName), EscapeSqlValue(member.dnReference), EscapeSqlValue(member.name));
+																displayNameString, EscapeSqlValue(member.dnReference), EscapeSqlValue(member.name));
 										}
 									}
 
@@ -1800,9 +1806,7 @@ namespace FsCALBEREL_Modules
 				case Action.get:
 					// Entry must not be null here; a null list throws and reaches the outer catch.
 					string inNumbers = string.Join(", ", item.Entry.Select(x => "'" + EscapeSqlValue(x.number) + "'"));
-					// The quoted 'number' is a string literal in SQLite, not the column, so the IN
-					// test compares that literal text.
-					var sqlSelect = $"SELECT * FROM 'internalNumberMap' where 'number' IN ({inNumbers})";
+					var sqlSelect = $"SELECT * FROM 'internalNumberMap' where number IN ({inNumbers})";
 					dbApiCmd outCmd = new dbApiCmd();
 					outCmd.action = ArgXml.action;
 					DataTable dt = null;
@@ -1818,8 +1822,6 @@ namespace FsCALBEREL_Modules
 
 					if (success && dt.Rows.Count > 0)
 					{
-						// The rows read are collected but never assigned to outCmd, so the reply
-						// XML contains no items.
 						var entries = new List<InternalNumberMapEntry>();
 						foreach (DataRow entry in dt.Rows)
 						{
@@ -1829,6 +1831,7 @@ namespace FsCALBEREL_Modules
 								gwName = entry["gwName"].ToString()
 							});
 						}
+						outCmd.Items = new object[] { new InternalNumberMap() { Entry = entries.ToArray() } };
 					}
 
 					try

@@ -179,7 +179,7 @@ namespace FsCALBEREL_Modules
                         l_fmcGw.FmcUser = l_fmcUser;
 
                         dbApiCmd l_gwInit = new dbApiCmd();
-                        l_gwInit.action = Action.update;
+                        l_gwInit.action = Action.set;
                         l_gwInit.Items = new FmcGw[] { l_fmcGw };
 
                         List<FmcForwarding> l_forwardings = new List<FmcForwarding>();

@@ -787,8 +787,6 @@ namespace FsCALBEREL_Modules.DB
                                             {
                                                 fmcForwarding.numberExt = dr.GetString(i);
                                             }
-
-                                            fmcForwarding.numberExt = dr.GetString(i);
                                             errorMsg += dr[dr.GetName(i)]?.ToString();
                                             break;
                                         case "time":
