@@ -85,6 +85,7 @@ namespace FsCALBEREL_Modules
                     return;
                 }
                 SetConferenceLanguage(a_context.Session);
+                LanguagePath = a_context.Session.GetVariable("sound_prefix");
                 FireGuidUuidMapEvent(a_context.Session.GetVariable("uuid"));
                 bool? AreTherePreexistingMembers = IsConferenceStarted(this.FsApi);
                 (string addConferenceCommand, bool playSoundBeforJoin, ConferenceMuteOnJoinFlags newMuteOnJoinState) FNAC = FormatAddMemberData(null, null, false, AreTherePreexistingMembers);
