@@ -156,6 +156,8 @@ namespace FsCALBEREL_Modules {
                         a_context.Session.SetVariable("call_timeout", l_callTimeout.ToString());
                     }
                 }
+                else
+                    l_callTimeout = 30;
             }
 
             // Runs after every branch above and overwrites what they set with the parsed value, so

@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 using FreeSWITCH;
 using FreeSWITCH.Native;
 
-using Written.FreeSwitch.FreeSwitchXmlLib;
+using CALBEREL.Atlas.Telephony.FreeSwitchXmlLib;
 
 using FsCALBEREL_Modules.Helper;
 using FsCALBEREL_Modules.DB;

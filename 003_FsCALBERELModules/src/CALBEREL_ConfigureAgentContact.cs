@@ -83,6 +83,10 @@ namespace FsCALBEREL_Modules
                     {
                         var removeExeApi = new Api(null);
 
+                        // The agent whose contact is cleared is the one stored for the line.
+                        if (CALBEREL_DbHelper.GetFmcUserEntry(db, fmcGw, out fmcGwFmcUser, out answer, CALBEREL_DbHelper.GetFMCUserEntryFrom.LineNumber, true) && fmcGwFmcUser != null)
+                            agentContact = fmcGwFmcUser.agentName;
+
                         // A failed delete is only logged. The contact is still cleared and +OK is
                         // returned.
                         if (CALBEREL_DbHelper.DeleteAgentNameFromUserEntry(db, fmcGw.FmcUser, out answer) == false)
