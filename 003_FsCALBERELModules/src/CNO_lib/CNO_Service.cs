@@ -461,9 +461,7 @@ namespace FsCALBEREL_Modules.CNO_lib
             // come back unchanged.
             if (numberType == EnumNumberType.E164)
             {
-                // This call is given a freshly created CnoRules, not the profile rules passed into
-                // this method.
-                return TryRemoveGatewayInPrefixFromE164Number(dbAccess, new CnoRules(),
+                return TryRemoveGatewayInPrefixFromE164Number(dbAccess, rules,
                                                               number, profileName);
             }
             else
