@@ -67,7 +67,7 @@ namespace FsCALBEREL_Modules
                 a_context.Session.Execute("bridge", $"{agentNr}/{a_context.Session.GetVariable("fmc_number")}");
             }
             // One event object serves every branch. A forwarding branch fires it with its type and
-            // destination before bridging, and it is fired again after the switch.
+            // destination before bridging, and it is only freed after the switch.
             CALBEREL_Event callEvent = CALBEREL_Event.GetNewEvent(CALBEREL_Event.Type.FORWARDING, ToString());
             callEvent.AddHeader("Uuid", a_context.Session.GetVariable("uuid"));
             bool playBusyTone = false;

@@ -568,7 +568,7 @@ namespace FsCALBEREL_Modules
                             string sipTo = $"<sip:{sipToUser}@{atHost}>";
                             LegA.SetVariable("FwdDiversionAddrFormatted", sipTo);
 
-                            if (fwdInfo.IsFwdImmediate)
+                            if (fwdInfo != null && fwdInfo.IsFwdImmediate)
                             {
                                 LegA.SetVariable("IsForwardAlways", "true");
 
@@ -589,7 +589,7 @@ namespace FsCALBEREL_Modules
                                 LegA.Execute("export", "sip_h_Diversion=" + sipTo + ";reason=unconditional");
                                 varsToSet.AppendFormat(";IsForwardAlways=true");
                             }
-                            else
+                            else if (fwdInfo != null)
                             {
                                 // Softphone users get only the softphone busy targets, and other
                                 // users only the plain busy target; the unavailable targets are
@@ -703,7 +703,7 @@ namespace FsCALBEREL_Modules
         // Reached by goto from every failure, including exceptions. The caller then gets "-ERR"
         // instead of a number, and execution falls through to done.
         error:
-            CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Error, "Enter \"error\"-part Error: ", errMsg);
+            CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Error, "Enter \"error\"-part Error: {0}", errMsg);
             CALBEREL_Event logEv = CALBEREL_Event.GetNewLogEvent(CALBEREL_Event.Type.LOG, CALBEREL_Event.LogType.ERROR, ToString(), [a_context.Arguments]);
             logEv.AddBody(errMsg);
             logEv.FireAndFree();
