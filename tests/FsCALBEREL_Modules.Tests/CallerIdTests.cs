@@ -104,11 +104,14 @@ public class CallerIdTests
     }
 
     [Theory]
-    [InlineData("+49 (30) 1234", "1234")]
-    [InlineData("100@pbx", "100")]
-    [InlineData("anonymous", "")]
-    public void HaveChannelToLooksUpTheLongestDigitRun(string a_number, string a_like) =>
-        Assert.Equal(a_like, Helper.CALBEREL_HaveChannelToSelector.BuildApiLikeArgument(a_number));
+    [InlineData("+4930100", "show channels like 4930100 as json")]
+    [InlineData("0049-30-100", "show channels like 0049 as json")]
+    [InlineData("anonymous", null)]
+    public void HaveChannelToLooksUpTheLongestDigitRun(string a_number, string a_command)
+    {
+        Assert.Equal("NO", m_host.Line($"managedcore CALBEREL_HaveChannelTo default {a_number} false - own"));
+        Assert.Equal(a_command, StandIn.Commands.SingleOrDefault());
+    }
 
     [Theory]
     [InlineData("addr:|100@pbx]|[reason:|no-answer", "<sip:100@pbx>;reason=no-answer;counter=1")]
