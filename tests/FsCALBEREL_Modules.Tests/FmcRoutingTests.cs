@@ -25,6 +25,9 @@ public class FmcRoutingTests
     // A user SET carries its gateway's data (the row is updated from it); gw1: out prefix "0",
     // in prefix "9", redirecting id via global extension 999.
     void StoreUser(string a_gw, string a_line, string a_ext, string a_fmc, bool a_softphone = false, string a_redirectingId = "", params FmcForwarding[] a_fwds)
+        => Store(UserCommand(a_gw, a_line, a_ext, a_fmc, a_softphone, a_redirectingId, a_fwds));
+
+    static dbApiCmd UserCommand(string a_gw, string a_line, string a_ext, string a_fmc, bool a_softphone, string a_redirectingId, params FmcForwarding[] a_fwds)
     {
         dbApiCmd cmd = FsXmlLibOneNumber.GetCommandObjectSetFmcNumber(a_gw, a_line);
         var gw = (FmcGw)cmd.Items[0];
@@ -33,8 +36,7 @@ public class FmcRoutingTests
             gw.outPrefix = "0"; gw.inPrefix = "9"; gw.useRedirectingId = true; gw.diversionPattern = @"^sip:(\d+)@"; gw.globalExtension = "999";
         }
         var user = gw.FmcUser;
-        user.isActive = a_ext != "108";                                         // 108: an inactive line (CTI calls)
-        user.isFollowMeEnabled = true;
+        user.isActive = user.isFollowMeEnabled = true;
         user.isSoftphoneEnabled = a_softphone;
         (user.extension, user.fmcNumber, user.fromNumber, user.fromName, user.redirectingId) = (a_ext, a_fmc, a_line, "N" + a_ext, a_redirectingId);
         foreach (var fwd in a_fwds)
@@ -42,8 +44,13 @@ public class FmcRoutingTests
             (fwd.lineName, fwd.gwName) = (a_line, a_gw);
         }
         user.fmcForwardings = a_fwds.Length == 0 ? null : a_fwds;
+        return cmd;
+    }
+
+    void Store(dbApiCmd a_cmd)
+    {
         string message = null;
-        Assert.EndsWith("+OK", m_host.Line("managedcore CALBEREL_DB " + cmd.ObjectToXmlString(ref message)));
+        Assert.EndsWith("+OK", m_host.Line("managedcore CALBEREL_DB " + a_cmd.ObjectToXmlString(ref message)));
     }
 
     void StoreUsers()
@@ -55,7 +62,12 @@ public class FmcRoutingTests
         StoreUser("gw1", "+4930102", "102", "1703333333", false, "", Fwd(ForwardingType.immediate, ForwardState.externOn, "", "+4940200"));
         StoreUser("gw1", "+4930103", "103", "1704444444", false, "", Fwd(ForwardingType.dnd, ForwardState.internOn | ForwardState.externOn));
         StoreUser("gw1", "+4930104", "104", "1705555555", true);
-        StoreUser("gw1", "+4930108", "108", "1709999999", true);
+        dbApiCmd inactive = UserCommand("gw1", "+4930108", "108", "1709999999", true, "");
+        ((FmcGw)inactive.Items[0]).FmcUser.isActive = false;
+        Store(inactive);
+        dbApiCmd clip = UserCommand("gw1", "+4930107", "107", "1708888888", false, "4930107");
+        ((FmcGw)clip.Items[0]).FmcUser.param = new[] { new FmcGwFmcUserParam { name = "Clip", value = "+4930999" }, new FmcGwFmcUserParam { name = "FromHeaderAsCLIP", value = "true" } };
+        Store(clip);
         StoreUser("gw1", "+4930105", "105", "1706666666", false, "105",
             Fwd(ForwardingType.busy, ForwardState.internOn | ForwardState.externOn, "201", "0301111"),
             Fwd(ForwardingType.time, ForwardState.externOn, "", "0302222", 20),
@@ -152,6 +164,25 @@ public class FmcRoutingTests
 
         Assert.Equal("01709999999", answer);
         Assert.Equal(("true", "false"), (StandIn.FindCall("a1").Variables["calberel_is_CTI_call"], StandIn.FindCall("a1").Variables["SoftphoneEnabled"]));
+    }
+
+    // Caller id on leg A for a user with parameters (redirecting id 4930107, FromHeaderAsCLIP).
+    [Theory]
+    [InlineData("]|[sipReplacement:|ClipHeader", "4930107", "0891234@${sip_from_host}:${sip_from_port}")]
+    [InlineData("]|[sipReplacement:|FromHeader", null, "4930107@${sip_from_host}:${sip_from_port}")]
+    [InlineData("]|[from:|0301", "0301", null)]
+    [InlineData("", "0897777", null)]                                             // FromHeaderAsCLIP: the From user
+    public void GetFmcNumberCallerIdOnLegA(string a_args, string a_callerId, string a_fromUri)
+    {
+        StoreUsers();
+        StandIn.NewCall("a1", new Dictionary<string, string> { ["channel_name"] = "sofia/internal/x", ["caller_id_number"] = "0891234", ["sip_from_user"] = "0897777" });
+
+        Assert.Equal("01708888888", m_host.Line("managedcore CALBEREL_GetFmcNumber gateway:|gw1]|[to:|9107]|[uuid:|a1" + a_args));
+
+        var actions = StandIn.FindCall("a1").Actions;
+        Assert.Contains("EXECUTE export nolocal:calberel_clip=+4930999", actions);
+        Assert.Equal(a_callerId, actions.Where(a => a.StartsWith("EXECUTE export origination_caller_id_number=")).Select(a => a.Split('=')[1]).SingleOrDefault());
+        Assert.Equal(a_fromUri, actions.Where(a => a.StartsWith("EXECUTE export sip_from_uri=")).Select(a => a.Split('=', 2)[1]).SingleOrDefault());
     }
 
     // Which forwarding reaches which channel variable, per type, state and caller side.
