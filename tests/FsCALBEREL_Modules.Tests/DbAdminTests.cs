@@ -268,6 +268,28 @@ public class DbAdminTests
         Assert.Equal("room3", Scalar("SELECT id FROM confRoom WHERE id = 'room3'"));
     }
 
+    // A stored user with an agent name whose AnyDevice/FollowMe state changes fires calberel::device.
+    [Theory]
+    [InlineData("agent1", false, "False")]
+    [InlineData("agent1", true, null)]                                              // nothing changed
+    [InlineData("", false, null)]                                                   // no agent
+    public void FmcUserChangeOfAnAgentFiresDeviceEvent(string a_agent, bool a_active, string a_expected)
+    {
+        Db(Cmd(Action.set, Gateway()));
+        using (var dbAccess = CALBEREL_SQLite_Executor.CALBERELDb.AccessDatabase())
+        {
+            Assert.True(dbAccess.ExecuteWithoutResult($"UPDATE fmcUserData SET agentName = '{a_agent}'"));
+        }
+        FmcGw gw = Gateway();
+        gw.FmcUser.isActive = a_active;
+
+        Assert.Equal("+OK", Db(Cmd(Action.set, gw)));
+
+        var device = StandIn.Events.SingleOrDefault(e => e.Subclass == "calberel::device");
+        Assert.Equal(a_expected, device?.Header("CALBEREL-New-AnyDevice-Enabled"));
+        Assert.Equal(a_expected == null ? null : "agent1", device?.Header("CALBEREL-Agent-Name"));
+    }
+
     [Theory]
     [InlineData(true, "gw1")]                                                       // a user given: only the user goes
     [InlineData(false, null)]                                                       // the gateway, its users cascade
