@@ -40,8 +40,7 @@ public class CallCenterTests
             FmcGwFmcUser user = ((FmcGw)cmd.Items[0]).FmcUser;
             (user.isActive, user.extension, user.fromNumber, user.fromName) = (true, ext, line, "A");
             user.param = e164 ? new[] { new FmcGwFmcUserParam { name = "AgentContactAsE164", value = "true" } } : null;
-            string message = null;
-            Assert.EndsWith("+OK", m_host.Line("managedcore CALBEREL_DB " + cmd.ObjectToXmlString(ref message)));
+            Assert.EndsWith("+OK", m_host.Db(cmd));
         }
     }
 

@@ -25,8 +25,7 @@ public class CallerIdTests
         user.isActive = a_active; user.isFollowMeEnabled = a_followMe; user.isSoftphoneEnabled = a_softphone;
         user.fmcNumber = "0170" + a_line;
         user.param = a_extended?.StringToFmcGwFmcUserParamArray();
-        string msg = "";
-        return m_host.Line("managedcore CALBEREL_DB " + cmd.ObjectToXmlString(ref msg));
+        return m_host.Db(cmd);
     }
 
     static StandIn.Call Call(string a_uuid, params string[] a_vars) =>

@@ -33,8 +33,7 @@ public class CnoTests
 
     void Store(dbApiCmd a_cmd)
     {
-        string message = null;
-        Assert.EndsWith("+OK", m_host.Line("managedcore CALBEREL_DB " + a_cmd.ObjectToXmlString(ref message)));
+        Assert.EndsWith("+OK", m_host.Db(a_cmd));
     }
 
     static dbApiCmd User(string a_gw, string a_line, bool a_followMe, Action<FmcGw> a_gateway = null)

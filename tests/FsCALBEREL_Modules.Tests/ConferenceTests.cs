@@ -31,8 +31,7 @@ public class ConferenceTests
         { name = a_name + m_room, type = a_type, xmppAddress = a_xmpp + "@xmpp.test", toHeader = "dialin7|x", dialinId = a_dialinId, isInternalUser = a_internal, fromHeaders = [a_from] };
         var room = new Conference { name = m_room, language = Language.DE, memberPassword = "1111", moderatorPassword = "9999", muteOnJoinFlags = a_mute, flags = a_flags, extended = a_extended,
             members = [M("mod1", Role.moderator, Mod, "", true, "+4989100"), M("ext1", Role.member, Ext, "42", false, "+4989200"), M("int1", Role.member, Int, "", true, "+4989300")] };
-        string message = null;
-        Assert.EndsWith("+OK", m_host.Line("managedcore CALBEREL_DB " + new dbApiCmd { action = Action.set, Items = [room] }.ObjectToXmlString(ref message)));
+        Assert.EndsWith("+OK", m_host.Db(new dbApiCmd { action = Action.set, Items = [room] }));
     }
 
     // FreeSWITCH's answer to `conference <room> xml_list`: the room running with one member.

@@ -26,14 +26,6 @@ public class DbAdminTests
         Assert.EndsWith("+OK", m_host.Line("managedcore CALBEREL_DB createCommonDB"));
     }
 
-    static string Xml(dbApiCmd a_cmd)
-    {
-        string message = null;
-        return a_cmd.ObjectToXmlString(ref message);
-    }
-
-    string Db(dbApiCmd a_cmd) => m_host.Line("managedcore CALBEREL_DB " + Xml(a_cmd));
-
     // The answer of a GET: the reply XML, then "+OK".
     static dbApiCmd Reply(string a_answer)
     {
@@ -82,12 +74,12 @@ public class DbAdminTests
     public void ConferenceSetThenGetAnswersTheStoredRoom()
     {
         dbApiCmd set = Cmd(Action.set, Room());
-        Assert.Equal("+OK", Db(set));
+        Assert.Equal("+OK", m_host.Db(set));
         var setEvent = StandIn.Events.Single(e => e.Subclass == "calberel::conference");
         Assert.Equal("initialized", setEvent.Header("CALBEREL-Action"));
         Assert.Contains("Weekly call", setEvent.Body);
 
-        var room = (Conference)Reply(Db(Cmd(Action.get, new Conference { name = "room1", members = new[] { Member("room1m1"), Member("room1m2") } }))).Items.Single();
+        var room = (Conference)Reply(m_host.Db(Cmd(Action.get, new Conference { name = "room1", members = new[] { Member("room1m1"), Member("room1m2") } }))).Items.Single();
 
         Assert.Equal(("Weekly call", "Team A", Language.DE, "2222", ConferenceMuteOnJoinFlags.ModeratorMute), (room.subject, room.groupName, room.language, room.memberPassword, room.muteOnJoinFlags));
         Assert.Equal(new[] { ("Alice", Role.member, true), ("Bob", Role.moderator, false) }, room.members.Select(m => (m.displayName, m.type, m.isInternalUser)));
@@ -97,11 +89,11 @@ public class DbAdminTests
     [Fact]
     public void FmcGatewaySetThenGetAnswersUserAndForwardings()
     {
-        Assert.Equal("+OK", Db(Cmd(Action.set, Gateway())));
+        Assert.Equal("+OK", m_host.Db(Cmd(Action.set, Gateway())));
         Assert.Contains(StandIn.Events, e => e.Subclass == "calberel::fmc" && e.Body.Contains("+491701234567"));
 
         // The FMC GET answers +OK; the request filled with the stored data is the event body.
-        Assert.Equal("+OK", Db(FsXmlLibOneNumber.GetCommandObjectGetFmcNumber("+49891234100", "gw1")));
+        Assert.Equal("+OK", m_host.Db(FsXmlLibOneNumber.GetCommandObjectGetFmcNumber("+49891234100", "gw1")));
         var gw = (FmcGw)Reply(StandIn.Events.Last().Body + "+OK").Items.Single();
 
         Assert.Equal(("0", "00", "999", Result.ok), (gw.inPrefix, gw.outPrefix, gw.globalExtension, gw.result));
@@ -116,24 +108,24 @@ public class DbAdminTests
     [Fact]
     public void CnoDataSetIsReadByTheCnoServiceAndDeleteRemovesIt()
     {
-        Assert.Equal("+OK", Db(CnoDataHelper.GetCommandObjectSetCnoData("gw1", "89", "49", "1234", 3, "00", "0")));
+        Assert.Equal("+OK", m_host.Db(CnoDataHelper.GetCommandObjectSetCnoData("gw1", "89", "49", "1234", 3, "00", "0")));
         Assert.Equal("calberel::cno", StandIn.Events.Last().Subclass);
         Assert.Equal("+49891234567", m_host.Line("managedcore CALBEREL_CnoService profile:|gw1]|[number:|0891234567"));
 
-        Assert.Equal("+OK", Db(CnoDataHelper.GetCommandObjectDeleteCnoData("gw1")));
+        Assert.Equal("+OK", m_host.Db(CnoDataHelper.GetCommandObjectDeleteCnoData("gw1")));
         Assert.Null(Scalar("SELECT gwName FROM cnoData WHERE gwName = 'gw1'"));
     }
 
     [Fact]
     public void InternalNumberMapSetGetDelete()
     {
-        Assert.Equal("+OK", Db(InternalNumberHelper.GetCommandObjectSetInternalNumberMap(new[] { "+49891234100", "+49891234101" }, "gw1")));
+        Assert.Equal("+OK", m_host.Db(InternalNumberHelper.GetCommandObjectSetInternalNumberMap(new[] { "+49891234100", "+49891234101" }, "gw1")));
 
-        var map = (InternalNumberMap)Reply(Db(InternalNumberHelper.GetCommandObjectGetInternalNumberGateway("+49891234101"))).Items.Single();
+        var map = (InternalNumberMap)Reply(m_host.Db(InternalNumberHelper.GetCommandObjectGetInternalNumberGateway("+49891234101"))).Items.Single();
         Assert.Equal(("+49891234101", "gw1"), (map.Entry.Single().number, map.Entry.Single().gwName));
 
-        Assert.Equal("+OK", Db(InternalNumberHelper.GetCommandObjectDeleteInternalNumberMap("gw1")));
-        Assert.Null(Reply(Db(InternalNumberHelper.GetCommandObjectGetInternalNumberGateway("+49891234101"))).Items);
+        Assert.Equal("+OK", m_host.Db(InternalNumberHelper.GetCommandObjectDeleteInternalNumberMap("gw1")));
+        Assert.Null(Reply(m_host.Db(InternalNumberHelper.GetCommandObjectGetInternalNumberGateway("+49891234101"))).Items);
     }
 
     [Theory]
@@ -141,10 +133,10 @@ public class DbAdminTests
     [InlineData(false, "conference-destroy", "0|0|0")]                              // no members: the room, its members cascade
     public void ConferenceDelete(bool a_member, string a_action, string a_counts)
     {
-        Db(Cmd(Action.set, Room()));
+        m_host.Db(Cmd(Action.set, Room()));
         dbApiCmd delete = a_member ? FsXmlLibConference.GetDeleteConferenceMemberObj("room1", "room1m1") : FsXmlLibConference.GetDeleteConferenceObj("room1");
 
-        Assert.Equal("+OK", Db(delete));
+        Assert.Equal("+OK", m_host.Db(delete));
 
         Assert.Equal(a_action, StandIn.Events.Last().Header("CALBEREL-Action"));
         Assert.Equal(a_counts, Scalar("SELECT (SELECT count(*) FROM confRoom WHERE id = 'room1') || '|' || (SELECT count(*) FROM confMember WHERE id = 'room1m1') || '|' || (SELECT count(*) FROM confMember WHERE id = 'room1m2')"));
@@ -170,7 +162,7 @@ public class DbAdminTests
         const string user = "bbbbbbbb-0000-0000-0000-000000000001";
         foreach (string guid in new[] { "aaaaaaaa-0000-0000-0000-000000000001", "aaaaaaaa-0000-0000-0000-000000000002" })
         {
-            Db(Cmd(Action.set, new Conference
+            m_host.Db(Cmd(Action.set, new Conference
             {
                 name = guid, cnoServiceId = "svc", moderatorPassword = "9", memberPassword = "8", language = Language.DE, extended = "autoAuthEnabled=true;autoAuthWithAnnouncedDialInCall=1",
                 members = new[] { new ConferenceMember { name = "c" + guid[^1], type = Role.member, toHeader = "5000", xmppAddress = "x" + user + "@ucserver.local", isInternalUser = true, fromHeaders = new[] { "+4989777" } } },
@@ -178,7 +170,7 @@ public class DbAdminTests
         }
         if (a_announce)
         {
-            Assert.Equal("+OK", Db(Cmd(Action.set, new Conference
+            Assert.Equal("+OK", m_host.Db(Cmd(Action.set, new Conference
             {
                 name = "aaaaaaaa-0000-0000-0000-000000000002",
                 members = new[] { new ConferenceMember { name = "a2", id = user, isInternalUser = true, idIsXPhoneUser = true, dialInType = ConferenceDialInType.ISDNAccess, param = new[] { new ConferenceMemberParam { name = "AnnounceDialInCall" } } } },
@@ -191,7 +183,7 @@ public class DbAdminTests
 
         Assert.Equal(a_announce, call.Actions.Contains("EXECUTE conference aaaaaaaa-0000-0000-0000-000000000002@default"));
         Assert.Equal(!a_announce, call.Actions.Any(a => a.StartsWith("PLAYANDGETDIGITS")));
-        Db(FsXmlLibConference.GetDeleteConferenceObj("aaaaaaaa-0000-0000-0000-000000000002"));  // forgets the announcement
+        m_host.Db(FsXmlLibConference.GetDeleteConferenceObj("aaaaaaaa-0000-0000-0000-000000000002"));  // forgets the announcement
     }
 
     [Theory]
@@ -205,7 +197,7 @@ public class DbAdminTests
             set.param = new[] { new dbApiCmdParam { name = "MemoryDb" } };
         }
 
-        Assert.Equal("+OK", Db(set));
+        Assert.Equal("+OK", m_host.Db(set));
 
         Assert.Equal(a_expected, Scalar("SELECT id FROM confRoom WHERE id = 'room2'"));
     }
@@ -220,7 +212,7 @@ public class DbAdminTests
     [InlineData("RemoveFlags", "SELECT flags FROM confRoom WHERE id = 'room1'", "1")]              // 1|4 - 4
     public void ConferenceUpdate(string a_kind, string a_sql, string a_expected)
     {
-        Db(Cmd(Action.set, Room(a_flags: ConferenceFlags.EMPTY | ConferenceFlags.LOCKED)));
+        m_host.Db(Cmd(Action.set, Room(a_flags: ConferenceFlags.EMPTY | ConferenceFlags.LOCKED)));
         var room = new Conference { name = "room1", actionExtension = a_kind.StartsWith("Set") || a_kind == "Member" ? ActionExtension.UpdateMembers : ActionExtension.UpdateRoom };
         switch (a_kind)
         {
@@ -233,14 +225,14 @@ public class DbAdminTests
             case "RemoveFlags": (room.actionExtensionFlags, room.flags) = (ActionExtensionFlags.RoomRemoveFlags, ConferenceFlags.LOCKED); break;
         }
 
-        Assert.Equal("+OK", Db(Cmd(Action.update, room)));
+        Assert.Equal("+OK", m_host.Db(Cmd(Action.update, room)));
 
         string hex = "", error = null;
         FsXmlLibHelper.TryStringToHexString("Bobby", ref hex, ref error);
         Assert.Equal(a_expected.Replace("hex:Bobby", hex), Scalar(a_sql));
         if (a_kind == "Member")
         {
-            var member = ((Conference)Reply(Db(Cmd(Action.get, new Conference { name = "room1", members = new[] { Member("room1m2") } }))).Items[0]).members[0];
+            var member = ((Conference)Reply(m_host.Db(Cmd(Action.get, new Conference { name = "room1", members = new[] { Member("room1m2") } }))).Items[0]).members[0];
             Assert.Equal("Bobby", member.displayName);
             Assert.Equal(new[] { "+4930111", "+4930222" }, member.fromHeaders);
         }
@@ -252,15 +244,15 @@ public class DbAdminTests
     [InlineData(true, "room1")]
     public void ConferenceCleanupRemovesOldRoomsButTheNamed(bool a_butNot, string a_room1)
     {
-        Db(Cmd(Action.set, Room("room1")));
-        Db(Cmd(Action.set, Room("room2")));
-        Db(Cmd(Action.set, Room("room3")));
+        m_host.Db(Cmd(Action.set, Room("room1")));
+        m_host.Db(Cmd(Action.set, Room("room2")));
+        m_host.Db(Cmd(Action.set, Room("room3")));
         using (var dbAccess = CALBEREL_SQLite_Executor.CALBERELDb.AccessDatabase())
         {
             Assert.True(dbAccess.ExecuteWithoutResult("UPDATE confRoom SET timeStamp = 0 WHERE id IN ('room1', 'room2')"));
         }
 
-        Assert.Equal("+OK", Db(FsXmlLibConference.GetCleanupConferencesObj(a_butNot ? new List<Conference> { new Conference { name = "room1" } } : null)));
+        Assert.Equal("+OK", m_host.Db(FsXmlLibConference.GetCleanupConferencesObj(a_butNot ? new List<Conference> { new Conference { name = "room1" } } : null)));
 
         Assert.Equal("cleanup", StandIn.Events.Last().Header("CALBEREL-Action"));
         Assert.Equal(a_room1, Scalar("SELECT id FROM confRoom WHERE id = 'room1'"));
@@ -275,7 +267,7 @@ public class DbAdminTests
     [InlineData("", false, null)]                                                   // no agent
     public void FmcUserChangeOfAnAgentFiresDeviceEvent(string a_agent, bool a_active, string a_expected)
     {
-        Db(Cmd(Action.set, Gateway()));
+        m_host.Db(Cmd(Action.set, Gateway()));
         using (var dbAccess = CALBEREL_SQLite_Executor.CALBERELDb.AccessDatabase())
         {
             Assert.True(dbAccess.ExecuteWithoutResult($"UPDATE fmcUserData SET agentName = '{a_agent}'"));
@@ -283,7 +275,7 @@ public class DbAdminTests
         FmcGw gw = Gateway();
         gw.FmcUser.isActive = a_active;
 
-        Assert.Equal("+OK", Db(Cmd(Action.set, gw)));
+        Assert.Equal("+OK", m_host.Db(Cmd(Action.set, gw)));
 
         var device = StandIn.Events.SingleOrDefault(e => e.Subclass == "calberel::device");
         Assert.Equal(a_expected, device?.Header("CALBEREL-New-AnyDevice-Enabled"));
@@ -295,9 +287,9 @@ public class DbAdminTests
     [InlineData(false, null)]                                                       // the gateway, its users cascade
     public void FmcDelete(bool a_user, string a_gateway)
     {
-        Db(Cmd(Action.set, Gateway()));
+        m_host.Db(Cmd(Action.set, Gateway()));
 
-        Assert.Equal("+OK", Db(a_user ? FsXmlLibOneNumber.GetCommandObjectDeleteFmcNumber("+49891234100", "gw1") : FsXmlLibOneNumber.GetCommandObjectDeleteFmcGateway("gw1")));
+        Assert.Equal("+OK", m_host.Db(a_user ? FsXmlLibOneNumber.GetCommandObjectDeleteFmcNumber("+49891234100", "gw1") : FsXmlLibOneNumber.GetCommandObjectDeleteFmcGateway("gw1")));
 
         Assert.Equal(a_gateway, Scalar("SELECT gwName FROM fmcGwData WHERE gwName = 'gw1'"));
         Assert.Null(Scalar("SELECT lineNumber FROM fmcUserData WHERE gwName = 'gw1'"));
@@ -307,9 +299,9 @@ public class DbAdminTests
     [Fact]
     public void ForwardingSetStoresNumbersByStateAndDeleteClearsTheLine()
     {
-        Db(Cmd(Action.set, Gateway()));
+        m_host.Db(Cmd(Action.set, Gateway()));
 
-        Assert.Equal("+OK", Db(FsXmlLibForwarding.GetCommandObjectSetForwarding(new[]
+        Assert.Equal("+OK", m_host.Db(FsXmlLibForwarding.GetCommandObjectSetForwarding(new[]
         {
             new FmcForwarding { gwName = "gw1", lineName = "+49891234100", type = ForwardingType.immediate, state = ForwardState.internOn, numberInt = "300", numberExt = "+4930" },
             new FmcForwarding { gwName = "gw1", lineName = "+49891234100", type = ForwardingType.unavailable, state = ForwardState.externOn | ForwardState.externReject, numberExt = "+4931" },
@@ -319,7 +311,7 @@ public class DbAdminTests
         Assert.Equal("300|", Scalar($"SELECT numberInt || '|' || numberExt FROM fmcForwardData WHERE forwardType = {(int)ForwardingType.immediate}"));
         Assert.Equal("|reject", Scalar($"SELECT numberInt || '|' || numberExt FROM fmcForwardData WHERE forwardType = {(int)ForwardingType.unavailable}"));
 
-        Assert.Equal("+OK", Db(FsXmlLibForwarding.GetCommandObjectDeleteForwarding(new[] { new FmcForwarding { gwName = "gw1", lineName = "+49891234100" } })));
+        Assert.Equal("+OK", m_host.Db(FsXmlLibForwarding.GetCommandObjectDeleteForwarding(new[] { new FmcForwarding { gwName = "gw1", lineName = "+49891234100" } })));
         Assert.Equal("0", Scalar("SELECT count(*) FROM fmcForwardData"));
     }
 
@@ -334,8 +326,8 @@ public class DbAdminTests
     [InlineData("custom -s", "Error: No valid target is set!+OK")]
     public void CustomShowsTheStoredRows(string a_args, string a_expected)
     {
-        Db(Cmd(Action.set, Room()));
-        Db(Cmd(Action.set, Gateway()));
+        m_host.Db(Cmd(Action.set, Room()));
+        m_host.Db(Cmd(Action.set, Gateway()));
 
         string answer = m_host.Line("managedcore CALBEREL_DB " + a_args);
 
@@ -346,7 +338,7 @@ public class DbAdminTests
     [Fact]
     public void SpeedTestFillsTheStoreAndWritesUserFiles()
     {
-        Db(Cmd(Action.set, Gateway()));
+        m_host.Db(Cmd(Action.set, Gateway()));
 
         Assert.Equal("", m_host.Line("managedcore CALBEREL_SpeedTest -rd -f -u 3"));
         StandIn.WaitBackground();

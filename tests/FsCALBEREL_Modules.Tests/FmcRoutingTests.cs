@@ -49,8 +49,7 @@ public class FmcRoutingTests
 
     void Store(dbApiCmd a_cmd)
     {
-        string message = null;
-        Assert.EndsWith("+OK", m_host.Line("managedcore CALBEREL_DB " + a_cmd.ObjectToXmlString(ref message)));
+        Assert.EndsWith("+OK", m_host.Db(a_cmd));
     }
 
     void StoreUsers()

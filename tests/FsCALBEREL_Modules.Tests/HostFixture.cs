@@ -1,3 +1,4 @@
+using CALBEREL.Atlas.Telephony.FreeSwitchXmlLib;
 using FreeSWITCH.Native.NativeImplementation;
 using FsHost;
 using Xunit;
@@ -28,6 +29,13 @@ public sealed class HostFixture : IDisposable
 
     // One console line through the host, e.g. "managedcore CALBEREL_DB help".
     public string Line(string line) => Host.Line(line);
+
+    // A dbApiCmd serialized as its callers do it and sent to CALBEREL_DB.
+    public string Db(dbApiCmd cmd)
+    {
+        string message = null;
+        return Line("managedcore CALBEREL_DB " + cmd.ObjectToXmlString(ref message));
+    }
 
     public void Dispose()
     {
