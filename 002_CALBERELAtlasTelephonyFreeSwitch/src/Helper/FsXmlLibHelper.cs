@@ -10,10 +10,16 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib
 	{
 		/// <summary>
 		/// Serializes to one line with a utf-8 declaration, as the text travels as an API argument.
-		/// Returns null and sets a_message when serializing fails.
+		/// Returns null and sets a_message when serializing fails. No object (CALBEREL_DB's plain
+		/// createCommonDB word comes without a request) gives null and no message.
 		/// </summary>
 		public static string ObjectToXmlString(this object a_object, ref string a_message)
 		{
+			if (a_object == null)
+			{
+				return null;
+			}
+
 			try
 			{
 				XmlSerializer serializer = new XmlSerializer(a_object.GetType());
