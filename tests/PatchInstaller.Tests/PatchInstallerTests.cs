@@ -29,10 +29,10 @@ public sealed class PatchInstallerTests
         // Applications, then pools, then services go down before anything is copied; pools come
         // back and the server manager starts last.
         int Index(string call) => rig.Calls.IndexOf(call);
-        Assert.True(Index("kill ServerMng") < Index("stop pool XPhoneConnectSites"));
-        Assert.True(Index("stop pool XPhoneConnectApi") < Index("stop service AtlasTelephony"));
+        Assert.True(Index("kill ServerMng") < Index($"stop pool {Rig.FirstPool}"));
+        Assert.True(Index($"stop pool {Rig.LastPool}") < Index("stop service AtlasTelephony"));
         Assert.True(Index("stop service AtlasTelephony") < Index("gac Lib.dll"));
-        Assert.True(Index("gac Lib.dll") < Index("start pool XPhoneConnectSites"));
+        Assert.True(Index("gac Lib.dll") < Index($"start pool {Rig.FirstPool}"));
         Assert.Equal("start /install/ServerMng.exe", rig.Calls[^1]);
         Assert.Contains("Run finished: Success", File.ReadAllText(rig.LogPath));
     }
@@ -90,7 +90,7 @@ public sealed class PatchInstallerTests
         Assert.Equal(partlyPatched ? "App v2" : "App v1", rig.Text("/install/App.dll"));
         // Rollback advice is given only once files may have changed, and pools stay down then.
         Assert.Equal(partlyPatched, rig.Output.Contains("An UNDO backup exists"));
-        Assert.DoesNotContain("start pool XPhoneConnectSites", rig.Calls);
+        Assert.DoesNotContain($"start pool {Rig.FirstPool}", rig.Calls);
         if (failure == "lock timeout") Assert.Contains("ServerMng.exe (PID 42)", rig.Output);
     }
 

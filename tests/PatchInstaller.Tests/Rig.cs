@@ -16,7 +16,9 @@ namespace PatchInstaller.Tests;
 /// </summary>
 internal sealed class Rig : IRegistryReader, IEnvironment, IProcessControl, IGac, IIisControl, IServiceControl, ILockProbe, IFileUnblocker
 {
-    public const string Key = @"HKEY_LOCAL_MACHINE\SOFTWARE\CALBEREL\XPhoneServer";
+    public static readonly InstallerOptions Defaults = new() { PatchRoot = "/patch" };
+    public static readonly string Key = Defaults.RegistryKey;
+    public static readonly string FirstPool = Defaults.IisPoolNames[0], LastPool = Defaults.IisPoolNames[^1];
 
     public MockFileSystem Fs { get; } = new(new Dictionary<string, MockFileData>
     {
