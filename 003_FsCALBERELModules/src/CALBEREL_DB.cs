@@ -2006,10 +2006,9 @@ namespace FsCALBEREL_Modules
 						sql.Clear(); // No select all!
 						sql.AppendFormat("SELECT DISTINCT {0}.id as id, {0}.type as type, {0}.to_header as to_header, {0}.cr_id as cr_id, {1}.memberPin as memberPin, {0}.isInternal as isInternal, {0}.dialinId as dialinId, {0}.exFlags as exFlags, {0}.timeStamp as timeStamp, {0}.displayName as displayName, {0}.extended as extended, {0}.xmpp as xmpp\r\n" +
 										"                                        FROM {0}, {1}\r\n" +
-										"                                        WHERE {3}{1}.memberPin = '{2}'\r\n" +
+										"                                        WHERE {0}.cr_id = {1}.id" + (string.IsNullOrEmpty(customTargetArg) ? "" : " AND {1}.memberPin = '{2}'") + "\r\n" +
 										"                                        ORDER BY {1}.memberPin ASC;",
-										"confMember", "confRoom", EscapeSqlValue(customTargetArg),
-										string.IsNullOrEmpty(customTargetArg) ? "" : "confMember.cr_id = confRoom.id AND ");
+										"confMember", "confRoom", EscapeSqlValue(customTargetArg));
 					}
 
 

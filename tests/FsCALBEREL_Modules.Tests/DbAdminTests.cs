@@ -106,6 +106,17 @@ public class DbAdminTests
     }
 
     [Fact]
+    public void FmcGatewaySetWithoutUserStoresTheGateway()
+    {
+        FmcGw gw = Gateway();
+        gw.FmcUser = null;
+
+        Assert.Equal("+OK", m_host.Db(Cmd(Action.set, gw)));
+
+        Assert.Equal("999", Scalar("SELECT globalExtension FROM fmcGwData WHERE gwName = 'gw1'"));
+    }
+
+    [Fact]
     public void CnoDataSetIsReadByTheCnoServiceAndDeleteRemovesIt()
     {
         Assert.Equal("+OK", m_host.Db(CnoDataHelper.GetCommandObjectSetCnoData("gw1", "89", "49", "1234", 3, "00", "0")));
@@ -305,11 +316,13 @@ public class DbAdminTests
         {
             new FmcForwarding { gwName = "gw1", lineName = "+49891234100", type = ForwardingType.immediate, state = ForwardState.internOn, numberInt = "300", numberExt = "+4930" },
             new FmcForwarding { gwName = "gw1", lineName = "+49891234100", type = ForwardingType.unavailable, state = ForwardState.externOn | ForwardState.externReject, numberExt = "+4931" },
+            new FmcForwarding { gwName = "gw1", lineName = "+49891234100", type = ForwardingType.dnd, state = ForwardState.internOn | ForwardState.externOn, numberExt = "+4917000500" },
         })));
 
         Assert.Equal("calberel::forwarding", StandIn.Events.Last().Subclass);
         Assert.Equal("300|", Scalar($"SELECT numberInt || '|' || numberExt FROM fmcForwardData WHERE forwardType = {(int)ForwardingType.immediate}"));
         Assert.Equal("|reject", Scalar($"SELECT numberInt || '|' || numberExt FROM fmcForwardData WHERE forwardType = {(int)ForwardingType.unavailable}"));
+        Assert.Equal("dnd|dnd", Scalar($"SELECT numberInt || '|' || numberExt FROM fmcForwardData WHERE forwardType = {(int)ForwardingType.dnd}"));
 
         Assert.Equal("+OK", m_host.Db(FsXmlLibForwarding.GetCommandObjectDeleteForwarding(new[] { new FmcForwarding { gwName = "gw1", lineName = "+49891234100" } })));
         Assert.Equal("0", Scalar("SELECT count(*) FROM fmcForwardData"));
@@ -320,6 +333,7 @@ public class DbAdminTests
     [InlineData("custom -s confRoom 2222", "meetingId/memberPin:2222\n")]
     [InlineData("custom -s confRoom 9999", "\tNo results\n")]
     [InlineData("custom --show confMember 2222", "\tto_header:101\n")]
+    [InlineData("custom -s confMember", "meetingId/memberPin:2222\n")]
     [InlineData("custom -s sipGw", "SIP Gateway:gw1\n\tprefixIn:0\n")]
     [InlineData("custom -r", "+OK\n+OK")]
     [InlineData("custom confRoom", "Error: No valid option is set!+OK")]

@@ -466,9 +466,8 @@ namespace FsCALBEREL_Modules.DB
                     }
                     else
                     {
-                        // A successful insert marks the gateway's FmcUser as changed, which means
-                        // FmcUser must be set before this call.
-                        a_fmcGwData.FmcUser.changed = true;
+                        // A successful insert marks the gateway as changed, as the UPDATE below does.
+                        a_fmcGwData.changed = true;
                         a_fmcGwData.result = Result.ok;
                     }
                 }
@@ -1149,7 +1148,7 @@ namespace FsCALBEREL_Modules.DB
                         {
                             externalNr = "dnd";
                         }
-                        if (fmcForwarding.state.HasFlag(ForwardState.externOn) && fmcForwarding.state.HasFlag(ForwardState.externCampOn))
+                        else if (fmcForwarding.state.HasFlag(ForwardState.externOn) && fmcForwarding.state.HasFlag(ForwardState.externCampOn))
                         {
                             externalNr = "campon";
                         }
