@@ -127,7 +127,7 @@ namespace FsCALBEREL_Modules {
                 return;
             }
 
-            // Stays 30 when timeoutN is missing or does not parse.
+            // call_timeout is 30 when timeoutN is missing or does not parse.
             int l_callTimeout = 30;
             String l_callTimeoutStr;
             if (!l_dic.TryGetValue(string.Format("timeout{0}", l_counter_int), out l_callTimeoutStr))
@@ -157,12 +157,8 @@ namespace FsCALBEREL_Modules {
                     }
                 }
                 else
-                    l_callTimeout = 30;
+                    a_context.Session.SetVariable("call_timeout", "30");
             }
-
-            // Runs after every branch above and overwrites what they set with the parsed value, so
-            // a timeout of 5 ends up as "5", not "15".
-            a_context.Session.SetVariable("call_timeout", l_callTimeout.ToString());
 
 
             // The counter is saved before the transfer, so the next run on this session uses the
@@ -170,9 +166,8 @@ namespace FsCALBEREL_Modules {
             l_counter_int++;
             a_context.Session.SetVariable("CallCenterFallbackFwdDestCounter", l_counter_int.ToString());
 
-            // l_dic["queue"] throws KeyNotFoundException when no queue key is set, and that
-            // exception is not caught in this method.
-            using ( CALBEREL_CallCenterEventForwardMemberTo l_callEvent = new CALBEREL_CallCenterEventForwardMemberTo( l_dic["queue"], a_context.Session.GetUuid(), l_dest ) )
+            // The queue is optional: without it the event has no CC-Queue header.
+            using ( CALBEREL_CallCenterEventForwardMemberTo l_callEvent = new CALBEREL_CallCenterEventForwardMemberTo( l_dic.GetValueOrDefault("queue"), a_context.Session.GetUuid(), l_dest ) )
             {
                 l_callEvent.FireAndFree();
             }

@@ -61,11 +61,11 @@ namespace FsCALBEREL_Modules
                 string logPath = String.Empty;                
 
                 // For "log/", GetDirectoryName returns "log", which is not empty, so the Uri
-                // branch is taken.
+                // branch is taken; a relative folder lies below the working directory.
                 if (String.IsNullOrEmpty(Path.GetDirectoryName(logFile)))
                     logPath = logFile;
                 else
-                    logPath = new Uri(Path.GetDirectoryName(logFile)).LocalPath;
+                    logPath = new Uri(Path.GetFullPath(Path.GetDirectoryName(logFile))).LocalPath;
 
 
                 string logPrefix = "xcc.log.";

@@ -568,7 +568,7 @@ namespace FsCALBEREL_Modules
                             string sipTo = $"<sip:{sipToUser}@{atHost}>";
                             LegA.SetVariable("FwdDiversionAddrFormatted", sipTo);
 
-                            if (fwdInfo.IsFwdImmediate)
+                            if (fwdInfo != null && fwdInfo.IsFwdImmediate)
                             {
                                 LegA.SetVariable("IsForwardAlways", "true");
 
@@ -589,7 +589,7 @@ namespace FsCALBEREL_Modules
                                 LegA.Execute("export", "sip_h_Diversion=" + sipTo + ";reason=unconditional");
                                 varsToSet.AppendFormat(";IsForwardAlways=true");
                             }
-                            else
+                            else if (fwdInfo != null)
                             {
                                 // Softphone users get only the softphone busy targets, and other
                                 // users only the plain busy target; the unavailable targets are

@@ -78,11 +78,9 @@ namespace FsCALBEREL_Modules
 
                     if (doHangup)
                     {
-                        // The member list here is taken from the third argument itself, so its
-                        // '|'-separated entries are used as session UUIDs to flag for parking
-                        // after their bridge ends.
-                        string[] members = doHangupStr.Split(new char[1] { '|' },
-                            StringSplitOptions.RemoveEmptyEntries);
+                        // The UUIDs of the first argument are flagged for parking after their
+                        // bridge ends.
+                        IEnumerable<string> members = uuidRoleMap.Keys;
 
                         Helper.CALBEREL_Log.WriteLine(LogLevel.DEBUG,
                             "CALBEREL -> set park_after_bridge = true for obsolete members");

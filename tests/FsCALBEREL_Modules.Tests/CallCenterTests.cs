@@ -137,10 +137,10 @@ public class CallCenterTests
     }
 
     [Theory]
-    [InlineData("5", "5")]
-    [InlineData("0", "0")]
+    [InlineData("5", "15")]
+    [InlineData("0", "15")]
     [InlineData("abc", "30")]
-    public void FallbackCallTimeoutIsTheGivenValueElse30(string a_timeout, string a_callTimeout)
+    public void FallbackCallTimeoutIsAtLeast15Else30(string a_timeout, string a_callTimeout)
     {
         var call = StandIn.NewCall("c1", new Dictionary<string, string> { ["CallCenterFallbackFwdDest"] = Fallback.Replace("timeout0:|20", "timeout0:|" + a_timeout) });
 
@@ -165,6 +165,16 @@ public class CallCenterTests
         Assert.DoesNotContain(call.Actions, a => a.StartsWith("TRANSFER") || a.StartsWith("HANGUP"));
         Assert.False(call.Variables.ContainsKey("CallCenterFallbackFwdDestCounter"));
         Assert.Empty(StandIn.Events);
+    }
+
+    [Fact]
+    public void FallbackWithoutAQueueTransfers()
+    {
+        var call = StandIn.NewCall("c1", new Dictionary<string, string> { ["CallCenterFallbackFwdDest"] = "count:|1]|[dest0:|5000]|[gateway0:|default" });
+
+        m_host.Line("app c1 CALBEREL_CallCenterFallbackForwarding");
+
+        Assert.Equal("TRANSFER 5000 XML default", call.Actions.Last());
     }
 
     [Fact]

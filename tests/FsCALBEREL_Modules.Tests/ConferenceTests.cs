@@ -184,18 +184,22 @@ public class ConferenceTests
         Assert.DoesNotContain(StandIn.Commands, c => c.Contains(" transfer "));
     }
 
-    [Fact]
-    public void UuidConferenceBridgeParksAndTransfersBothCalls()
+    // "yes": the listed calls are also to be parked after their bridge ends.
+    [Theory]
+    [InlineData("no")]
+    [InlineData("yes")]
+    public void UuidConferenceBridgeParksAndTransfersBothCalls(string a_hangup)
     {
         var (u1, u2) = (StandIn.NewCall("u1"), StandIn.NewCall("u2"));
 
-        Assert.Equal("+OK", m_host.Line("managedcore CALBEREL_UuidConferenceBridge u1:moderator|u2:member room9 no fr"));
+        Assert.Equal("+OK", m_host.Line($"managedcore CALBEREL_UuidConferenceBridge u1:moderator|u2:member room9 {a_hangup} fr"));
 
         Assert.Equal(new[] { "uuid_park u1", "uuid_park u2" }, StandIn.Commands);
         foreach (var call in new[] { u1, u2 })
         {
             Assert.Equal(("room9", Path.Combine(m_host.BaseDir, "sounds") + "/fr/fr/callie"), (call.Variables["calberel_conference_name"], call.Variables["sound_prefix"]));
             Assert.Equal(new[] { "SLEEP 100", "TRANSFER conference XML default" }, call.Actions);
+            Assert.Equal(a_hangup == "yes" ? "2|true" : "|", call.Variables.GetValueOrDefault("park_timeout") + "|" + call.Variables.GetValueOrDefault("park_after_bridge"));
         }
         Assert.Equal("moderator", u1.Variables["calberel_conference_role"]);
         Assert.False(u2.Variables.ContainsKey("calberel_conference_role"));

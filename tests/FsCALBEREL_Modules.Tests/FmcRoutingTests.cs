@@ -153,6 +153,18 @@ public class FmcRoutingTests
         Assert.Equal(new[] { "0301234", "+4940200" }, forwards);
     }
 
+    [Fact]
+    public void GetFmcNumberCtiCallToAnInactiveLineAnswersTheFmcNumber()
+    {
+        StoreUsers();
+        StandIn.NewCall("a1", new Dictionary<string, string> { ["channel_name"] = "sofia/internal/x", ["calberel_agent_profile"] = "agents" });
+
+        string answer = m_host.Line("managedcore CALBEREL_GetFmcNumber gateway:|gw1]|[to:|+4930108]|[uuid:|a1");
+
+        Assert.Equal("01709999999", answer);
+        Assert.Equal(("true", "false"), (StandIn.FindCall("a1").Variables["calberel_is_CTI_call"], StandIn.FindCall("a1").Variables["SoftphoneEnabled"]));
+    }
+
     // Caller id on leg A for a user with parameters (redirecting id 4930107, FromHeaderAsCLIP).
     [Theory]
     [InlineData("]|[sipReplacement:|ClipHeader", "4930107", "0891234@${sip_from_host}:${sip_from_port}")]

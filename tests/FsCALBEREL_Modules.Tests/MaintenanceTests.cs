@@ -116,6 +116,19 @@ public class MaintenanceTests
         Assert.Equal(a_kept, Names(dir));
     }
 
+    // A relative logfile value, or none (FreeSWITCH's default "log/"), lies below the working directory.
+    [Theory]
+    [InlineData("cleanup", "log/cleanup/xcc.log")]
+    [InlineData("", null)]
+    public void CleanUpLogFindsARelativeLogFolder(string a_sub, string a_value)
+    {
+        string dir = Files(Path.Combine(m_host.BaseDir, "log", a_sub), ("xcc.log.1", 10 * 86400), ("xcc.log.2", 0));
+
+        CleanUpLog("5", a_value == null ? Array.Empty<string>() : new[] { a_value });
+
+        Assert.Equal(new[] { "xcc.log.2" }, Names(dir));
+    }
+
     [Theory]
     [InlineData("The logfile.conf.xml have more then one attribute with the name logfile! 2", "a", "b")]
     [InlineData("The param -> logfile element have an empty value attribute!", "")]
