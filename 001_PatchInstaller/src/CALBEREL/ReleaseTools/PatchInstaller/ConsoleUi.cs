@@ -199,9 +199,8 @@ public sealed class ConsoleUi
                 _phaseHadError = true;
             }
 
-            // Error tracking happens before the header is painted, but once a header has been
-            // painted it stays in the running style. The red X therefore only shows for a phase
-            // whose header was never painted.
+            // Error tracking happens before the header is painted; a phase with an error closes
+            // with its header repainted with the red X (FinalizePhase).
             EnsureRichHeader();
             WriteStep(GlyphFor(level), GlyphColourFor(level), message.TrimStart(), TextColourFor(level));
         }
@@ -480,8 +479,9 @@ public sealed class ConsoleUi
         EndStatusLine();
 
         // The header is still pending only when the phase produced no events at all, so the header
-        // is painted here once, already carrying its final mark.
-        if (_phasePending)
+        // is painted here once, already carrying its final mark. A phase that reported an error is
+        // closed with its header repainted with the red X.
+        if (_phasePending || _phaseHadError)
         {
             // The phase ended without reporting anything — show its header
             // with a completion mark rather than leaving it out.
