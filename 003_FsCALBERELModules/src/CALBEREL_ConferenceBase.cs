@@ -317,9 +317,10 @@ namespace FsCALBEREL_Modules
 
                 if (!a_roomOnly)
                 {
-                    Conf.members[0].type = FsXmlLibConference.StringToRole((string)a_dataRow["type"]);
                     // The PIN-only query has no member columns, so each member field falls back to
                     // a neutral value when its column is missing.
+                    try { Conf.members[0].type = FsXmlLibConference.StringToRole((string)a_dataRow["type"]); }
+                    catch { Conf.members[0].type = Role.member; }
                     try { Conf.members[0].name = (string)a_dataRow["id"]; }
                     catch { Conf.members[0].name = ""; }
                     try

@@ -491,9 +491,8 @@ namespace FsCALBEREL_Modules
 						if (gwRow == null)
 						{
 							item.result = Result.notSet;
-							// Returning here skips the remaining gateways and any user lookup for
-							// this one.
-							return true;
+							// The next gateway follows; this one has no user lookup.
+							continue;
 						}
 						else
 						{
@@ -948,6 +947,8 @@ namespace FsCALBEREL_Modules
 					catch (Exception ex)
 					{
 						CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), ex);
+						ErrorString = ex.Message;
+						Error = true;
 					}
 					finally
 					{
@@ -961,6 +962,8 @@ namespace FsCALBEREL_Modules
 						catch (Exception ex)
 						{
 							CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), ex);
+							ErrorString = ex.Message;
+							Error = true;
 						}
 					}
 
@@ -1235,11 +1238,13 @@ namespace FsCALBEREL_Modules
 
 												if (!a_dbAccess.ExecuteWithResult(sqlSelect, out var rows))
 												{
+													member.result = Result.error;
 													continue;
 												}
 
 												if(rows.Rows?.Count != 1)
 												{
+													member.result = Result.error;
 													continue;
 												}
 
@@ -1682,8 +1687,8 @@ namespace FsCALBEREL_Modules
 						// stay written.
 						if (string.IsNullOrEmpty(dialParameter.gwName) || string.IsNullOrEmpty(dialParameter.countryCode))
 						{
-							CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, "gwName and countryCode may not be null or empty!");
-
+							CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, ErrorString = "gwName and countryCode may not be null or empty!");
+							Error = true;
 							return false;
 						}
 
@@ -1703,13 +1708,18 @@ namespace FsCALBEREL_Modules
 											);
 						try
 						{
-							// The return value is ignored, so a failed write still counts as
-							// success.
-							a_dbAccess.ExecuteWithoutResult(sqlInsert);
+							// A failed write is answered with -ERR.
+							if (!a_dbAccess.ExecuteWithoutResult(sqlInsert))
+							{
+								ErrorString = $"Error occurred while -> {sqlInsert}";
+								Error = true;
+							}
 						}
 						catch (Exception ex)
 						{
 							CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), ex);
+							ErrorString = ex.Message;
+							Error = true;
 						}
 					}
 
@@ -1722,8 +1732,8 @@ namespace FsCALBEREL_Modules
 					{
 						if (string.IsNullOrEmpty(dialParameter.gwName))
 						{
-							CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, "gwName may not be null or empty!");
-
+							CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, ErrorString = "gwName may not be null or empty!");
+							Error = true;
 							return false;
 						}
 

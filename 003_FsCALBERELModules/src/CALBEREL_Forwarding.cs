@@ -60,11 +60,13 @@ namespace FsCALBEREL_Modules
             string agentNr = args[0];
             CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Disposition Cause {0}", dispositionCause);
             CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Forwarding Cause {0}", causeString);
-            // An absent subscriber is bridged to fmc_number first; the switch below still runs
-            // afterwards with whatever cause was found.
+            // An absent subscriber is bridged to fmc_number first; the switch below then runs with
+            // the cause and disposition of that bridge.
             if (dispositionCause == "SUBSCRIBER_ABSENT")
             {
                 a_context.Session.Execute("bridge", $"{agentNr}/{a_context.Session.GetVariable("fmc_number")}");
+                causeString = a_context.Session.GetVariable("last_bridge_hangup_cause") ?? a_context.Session.GetVariable("bridge_hangup_cause") ?? causeString;
+                dispositionCause = a_context.Session.GetVariable("originate_disposition");
             }
             // One event object serves every branch. A forwarding branch fires it with its type and
             // destination before bridging, and it is only freed after the switch.
@@ -258,8 +260,8 @@ namespace FsCALBEREL_Modules
                 a_context.Session.Execute("playback", "tone_stream://%(480,480,425);loops=3");
             }
             callEvent.FireAndFree(true);
-            // The hangup cause is the full raw argument string, not args[0] or args[1].
-            a_context.Session.Hangup(a_context.Arguments);
+            // The hangup cause is the cause found above (none: an empty one).
+            a_context.Session.Hangup(causeString ?? "");
         }
 
         public override string ToString()

@@ -150,7 +150,7 @@ namespace FsCALBEREL_Modules
                     {
                         // m_agent_profile must be set before the to-header lookup, which reads it.
                         // The forward-target lookup further down reads it again.
-                        m_agent_profile = LegA.GetVariable("calberel_agent_profile");
+                        m_agent_profile = LegA?.GetVariable("calberel_agent_profile");
                         if (!TryGetNumberViaToHeader(dbAccess, gateway, toHeader, out userData, out errMsg, agentProfileContainsLocK, agentprofile))
                             goto error;
                     }
@@ -170,7 +170,7 @@ namespace FsCALBEREL_Modules
                     bool isVariableForwardUser = false;
 
                     CALBEREL_ForwardingInfo fwdInfo = null;
-                    string channelName = LegA.GetVariable("channel_name") ?? "";
+                    string channelName = LegA?.GetVariable("channel_name") ?? "";
 
                     // Activate FollowMe for CTI-SP Call
                     if (gateway.FmcUser.isSoftphoneEnabled && !gateway.FmcUser.isFollowMeEnabled && !channelName.Contains("B2Bua") && !channelName.Contains("loopback"))
@@ -205,7 +205,7 @@ namespace FsCALBEREL_Modules
                                 // in "a" or "b" is refused unless agent_forwarding_permitted is
                                 // "true". The call is hung up and the method returns with nothing
                                 // written to the stream; the finally block still disposes LegA.
-                                if (LegA.GetVariable("agent_forwarding_permitted") != "true" && channelName.StartsWith("loopback"))
+                                if (LegA?.GetVariable("agent_forwarding_permitted") != "true" && channelName.StartsWith("loopback"))
                                 {
                                     if (channelName.EndsWith("a") || channelName.EndsWith("b"))
                                     {
@@ -256,20 +256,20 @@ namespace FsCALBEREL_Modules
                                     // "transfer|<gateway>|<converted number>". The method returns
                                     // before the report event and the variable setup below.
                                     CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Error, $"Transfer to number:{inPrefixedNumber} gateway:{gw} inbound dialplan!");
-                                    string diversion = LegA.GetVariable("calberel_diversion");
+                                    string diversion = LegA?.GetVariable("calberel_diversion");
                                     if( string.IsNullOrEmpty( diversion ) )
-                                        diversion = LegA.GetVariable("sip_h_X-calberel-diversion");
+                                        diversion = LegA?.GetVariable("sip_h_X-calberel-diversion");
                                     if( string.IsNullOrEmpty( diversion ) )
-                                        diversion = LegA.GetVariable("sip_h_Diversion");
-                                    diversion = DiversionStackHelper.AddHop( diversion, fmcUser.lineNumber+"@"+ LegA.GetVariable("sip_to_host"), "unconditional" );
-                                    LegA.SetVariable( "calberel_diversion", diversion );
+                                        diversion = LegA?.GetVariable("sip_h_Diversion");
+                                    diversion = DiversionStackHelper.AddHop( diversion, fmcUser.lineNumber+"@"+ LegA?.GetVariable("sip_to_host"), "unconditional" );
+                                    LegA?.SetVariable( "calberel_diversion", diversion );
                                     // calberel_forwarded is set on this leg and on legs created
                                     // from it. A later run for a non-softphone follow-me user
                                     // turns it into routed_internal and clears it.
-                                    LegA.Execute("export", "calberel_forwarded=true");
+                                    LegA?.Execute("export", "calberel_forwarded=true");
 
                                     CALBEREL_Event ev = CALBEREL_Event.GetNewEvent(CALBEREL_Event.Type.FORWARDING, ToString());
-                                    ev.AddHeader("Uuid", LegA.uuid);
+                                    ev.AddHeader("Uuid", LegA?.uuid);
                                     ev.AddHeader("ForwardingType", ForwardingTypeToString(ForwardingType.immediate));
                                     ev.AddHeader("Destination", inPrefixedNumber);
                                     ev.FireAndFree();

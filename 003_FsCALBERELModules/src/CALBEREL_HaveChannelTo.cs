@@ -107,8 +107,9 @@ namespace FsCALBEREL_Modules
                 return null;
             }
 
+            using var api = new Api(null);
             var channels = CALBEREL_HaveChannelToSelector.ParseShowChannelsJson(
-                new Api(null).ExecuteString($"show channels like {channelPattern} as json"));
+                api.ExecuteString($"show channels like {channelPattern} as json"));
             
              return CALBEREL_HaveChannelToSelector.SelectBestMatch(channels, context, number);
         }

@@ -11,7 +11,8 @@ namespace FsCALBEREL_Modules
         {
             try
             {
-                var recDisclaimersList = new Api(null).Execute("global_getvar", "audio_rec_no_msg_list");
+                using var api = new Api(null);
+                var recDisclaimersList = api.Execute("global_getvar", "audio_rec_no_msg_list");
                 if (string.IsNullOrEmpty(recDisclaimersList))
                 {
                     CALBEREL_Log.WriteLine(() => $"'audio_rec_no_msg_list' is empty!", LogLevel.Info);

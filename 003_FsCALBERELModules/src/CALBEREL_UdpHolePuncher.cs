@@ -84,8 +84,10 @@ namespace FsCALBEREL_Modules
             if (ipv6Candidates.Count > 0)
             {
                 // The IPv6 source is looked up through DNS from the given IPv4 address; the first
-                // non link local IPv6 result is used.
-                var localIpHostEntry = Dns.GetHostEntry(localIp);
+                // non link local IPv6 result is used. An address without a DNS entry has none.
+                IPHostEntry localIpHostEntry = null;
+                try { localIpHostEntry = Dns.GetHostEntry(localIp); }
+                catch (SocketException) { }
                 var localIpAddresses = localIpHostEntry?.AddressList.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetworkV6 && !a.IsIPv6LinkLocal);
     
                 if(localIpAddresses == null)

@@ -132,9 +132,8 @@ namespace FsCALBEREL_Modules
                             }
                         }
 
-                        // The Api is built on the session after its using block has disposed it;
-                        // uuid_park is addressed by the UUID argument.
-                        Api api = new Api(session);
+                        // uuid_park is addressed by the UUID argument, so the Api needs no session.
+                        using Api api = new Api(null);
                         string result = api.Execute("uuid_park", uuidRolePair.Key);
                         Helper.CALBEREL_Log.WriteLine(LogLevel.DEBUG, "CALBEREL -> {0}", result);
                     }

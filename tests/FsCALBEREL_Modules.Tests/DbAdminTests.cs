@@ -117,6 +117,29 @@ public class DbAdminTests
     }
 
     [Fact]
+    public void FmcUserThatIsNotWrittenAnswersAnError()
+    {
+        m_host.Db(Cmd(Action.set, Gateway()));
+        using (var dbAccess = CALBEREL_SQLite_Executor.CALBERELDb.AccessDatabase())
+        {
+            Assert.True(dbAccess.ExecuteWithoutResult("CREATE TRIGGER full BEFORE INSERT ON fmcUserData BEGIN SELECT RAISE(ABORT, 'disk full'); END;"));
+        }
+        FmcGw gw = Gateway();
+        gw.FmcUser.lineNumber = "+49891234101";
+
+        Assert.StartsWith("-ERR Error occurred while -> INSERT INTO 'fmcUserData'", m_host.Db(Cmd(Action.set, gw)));
+    }
+
+    [Fact]
+    public void CnoDataSetWithoutCountryCodeAnswersAnError()
+    {
+        dbApiCmd set = CnoDataHelper.GetCommandObjectSetCnoData("gw1", "89", "49", "1234", 3);
+        ((DialParameter)set.Items[0]).countryCode = "";
+
+        Assert.Equal("-ERR gwName and countryCode may not be null or empty!", m_host.Db(set));
+    }
+
+    [Fact]
     public void CnoDataSetIsReadByTheCnoServiceAndDeleteRemovesIt()
     {
         Assert.Equal("+OK", m_host.Db(CnoDataHelper.GetCommandObjectSetCnoData("gw1", "89", "49", "1234", 3, "00", "0")));

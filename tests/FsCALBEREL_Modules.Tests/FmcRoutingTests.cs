@@ -121,6 +121,17 @@ public class FmcRoutingTests
         Assert.Equal(a_expected, answer);
     }
 
+    // uuid is optional: without a call the number is still answered.
+    [Theory]
+    [InlineData("9100", "01701234567")]
+    [InlineData("9102", "transfer|gw2|+4940200")]
+    public void GetFmcNumberWithoutUuid(string a_to, string a_expected)
+    {
+        StoreUsers();
+
+        Assert.Equal(a_expected, m_host.Line($"managedcore CALBEREL_GetFmcNumber gateway:|gw1]|[to:|{a_to}"));
+    }
+
     [Theory]
     [InlineData("gateway:|gw1")]                                                  // one argument
     [InlineData("gateway:|gw1]|[uuid:|a1")]                                       // no to
@@ -212,7 +223,7 @@ public class FmcRoutingTests
 
         Assert.Equal(new[] { "EXECUTE managedcore CALBEREL_Forwarding sofia/gateway/gw1", "EXECUTE export sip_h_Diversion=<sip:105@h>;reason=user-busy",
             "EXECUTE export origination_caller_id_number=0891234", "EXECUTE set routed_internal=", "EXECUTE export nolocal:calberel_forward_destination=0301111",
-            "EXECUTE bridge sofia/gateway/gw1/0301111", "HANGUP sofia/gateway/gw1" }, call.Actions);
+            "EXECUTE bridge sofia/gateway/gw1/0301111", "HANGUP USER_BUSY" }, call.Actions);
         var forward = StandIn.Events.Single(e => e.Subclass == "calberel::forwarding");
         Assert.Equal(("f1", "busy", "0301111"), (forward.Header("CALBEREL-Uuid"), forward.Header("CALBEREL-ForwardingType"), forward.Header("CALBEREL-Destination")));
     }
@@ -227,7 +238,7 @@ public class FmcRoutingTests
     [InlineData("FwdUnavailable=0304444", "NO_ROUTE_DESTINATION", "EXECUTE bridge gw/0304444")]      // other causes: unavailable target
     [InlineData("FwdBusySpMobile=0303333 SoftphoneTypeIsMobile=true", "USER_BUSY", "EXECUTE bridge gw/0303333")]
     [InlineData("FwdBusy=+4940200 localGw=gw1", "USER_BUSY", "TRANSFER +4940200 XML gw2")]          // internal target: transfer
-    [InlineData("FwdBusy=0301111", "NORMAL_CLEARING", "HANGUP gw NORMAL_CLEARING")]
+    [InlineData("FwdBusy=0301111", "NORMAL_CLEARING", "HANGUP NORMAL_CLEARING")]
     [InlineData("FwdBusy=0301111 channel_name=loopback/x-a", "USER_BUSY", null)]                     // agent leg: left alone
     public void ForwardingPerCause(string a_vars, string a_cause, string a_expected)
     {

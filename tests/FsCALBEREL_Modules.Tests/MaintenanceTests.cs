@@ -74,6 +74,7 @@ public class MaintenanceTests
     [InlineData("folder:|recordings]|[deleteCriteria:|lastChangeTime]|[criteriaValue:|0]|[criteriaUnit:|hours", "The key word 'criteriaValue' is missing, or")]
     [InlineData("folder:|recordings]|[deleteCriteria:|lastChangeTime]|[criteriaValue:|1]|[criteriaUnit:|Hours", "The unit 'Hours' is not supported!")]
     [InlineData("folder:|log]|[deleteCriteria:|lastChangeTime]|[criteriaValue:|1]|[criteriaUnit:|hours", "The folder 'log' is not supported!")]
+    [InlineData("folder:|{recordings}]|[deleteCriteria:|lastChangeTime]|[criteriaValue:|1]|[criteriaUnit:|hours", "The folder '{recordings}' is not supported!")]
     [InlineData("folder:|recordings]|[folder:|recordings]|[criteriaValue:|1]|[criteriaUnit:|hours", "Argument list error: An item with the same key")]
     public void CleanUpFolderRejectsAMissingOrWrongKey(string a_args, string a_error)
     {
@@ -213,24 +214,26 @@ public class MaintenanceTests
     }
 
     // Runs the app on a call whose remote SDP has a candidate for each listener.
-    (List<int> First, List<int> Second) HolePunch(string a_args, Dictionary<string, string> a_vars)
+    (List<int> First, List<int> Second) HolePunch(string a_args, Dictionary<string, string> a_vars, string a_moreSdp = "")
     {
         using UdpClient first = Listener(), second = Listener();
         a_vars["switch_r_sdp"] = "v=0\nm=audio 40000 RTP/AVP 0\n"
             + $"a=candidate:1 1 udp 2130706431 127.0.0.1 {Port(first)} typ host generation 0\n"
             + "a=candidate:2 1 udp 2130706431 not-an-address 1 typ host\n"
-            + $"a=candidate:3 1 udp 2130706431 127.0.0.1 {Port(second)} typ host generation 0\n";
+            + $"a=candidate:3 1 udp 2130706431 127.0.0.1 {Port(second)} typ host generation 0\n" + a_moreSdp;
         StandIn.NewCall("hole", a_vars);
         m_host.Line("app hole CALBEREL_UdpHolePuncher " + a_args);
         return (Received(first), Received(second));
     }
 
-    [Fact]
-    public void UdpHolePuncherSendsABindingRequestFromEachLocalPortToEachCandidate()
+    [Theory]
+    [InlineData("127.0.0.1", "")]
+    [InlineData("127.0.0.2", "a=candidate:4 1 udp 2130706431 2001:db8::1 40000 typ host\n")]    // an IPv6 candidate; the address has no DNS entry
+    public void UdpHolePuncherSendsABindingRequestFromEachLocalPortToEachCandidate(string a_local, string a_moreSdp)
     {
         int audio = FreePort(), video = FreePort();
 
-        var (first, second) = HolePunch("127.0.0.1", new() { ["local_media_port"] = audio.ToString(), ["local_video_port"] = video.ToString() });
+        var (first, second) = HolePunch(a_local, new() { ["local_media_port"] = audio.ToString(), ["local_video_port"] = video.ToString() }, a_moreSdp);
 
         var expected = new[] { audio, video }.OrderBy(p => p);
         Assert.Equal(expected, first);

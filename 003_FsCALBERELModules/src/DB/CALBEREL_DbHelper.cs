@@ -886,7 +886,7 @@ namespace FsCALBEREL_Modules.DB
             }
             else
             {
-
+                res = true;
                 try
                 {
                     // An UPDATE is issued only when a stored field differs from the new one, so an
@@ -949,7 +949,7 @@ namespace FsCALBEREL_Modules.DB
                     a_errorMsg = ex.Message;
                 }
             }
-            return true;
+            return res;
         }
 
         public static bool DeleteAgentNameFromUserEntry(CALBEREL_SQLite_Executor.DbAccess a_dbAccess, FmcGwFmcUser a_actualFmcUserData, out string a_errorMsg)

@@ -224,9 +224,9 @@ namespace FsCALBEREL_Modules.DB
             // DbCounter erhöhen
             var tempCounter = Interlocked.Increment(ref m_dbAccessCounter);
 
-            // The connection is passed as it is now; if it is not open, the DbAccess reports
-            // IsOpen false and each Execute method throws.
-            return new DbAccess(m_dbAccessSemaphore, Connection, $@"'{m_dbName}-{tempCounter}'");
+            // The connection is read once access is granted; if it is not open, the DbAccess
+            // reports IsOpen false and each Execute method throws.
+            return new DbAccess(m_dbAccessSemaphore, () => Connection, $@"'{m_dbName}-{tempCounter}'");
         }
 
         //Durch den lock ist der Code gegen Zugriff von außen gesichert
@@ -292,10 +292,8 @@ namespace FsCALBEREL_Modules.DB
             /// The constructor itself waits on the semaphore, so creating an instance means holding
             /// the database until Dispose.
             /// </summary>
-            public DbAccess(SemaphoreSlim a_dbSemaphore, SqliteConnection? a_connection, string a_logPrefix)
+            public DbAccess(SemaphoreSlim a_dbSemaphore, Func<SqliteConnection?> a_connection, string a_logPrefix)
             {
-                m_connection = a_connection;
-
                 m_dbSemaphore = a_dbSemaphore;
                 m_logPrefix = a_logPrefix;
 
@@ -305,7 +303,8 @@ namespace FsCALBEREL_Modules.DB
                 m_dbSemaphore.Wait();
 
                 CALBEREL_Log.WriteLine(AppendLogPrefix("Access granted"), LogLevel.DEBUG);
-
+                // Read after the wait, so a connection reopened meanwhile is the one used.
+                m_connection = a_connection();
                 // Captured once at grant time; the Execute methods check the live state again on
                 // every call.
                 m_isOpen = m_connection != null && m_connection.State == ConnectionState.Open;
@@ -459,15 +458,22 @@ namespace FsCALBEREL_Modules.DB
 
             /// <summary>
             /// Rollback is never called here; Dispose also commits, so an abandoned transaction is
-            /// committed, not discarded.
+            /// committed, not discarded. A failed commit throws; the transaction is then disposed
+            /// (rolled back) all the same, so the connection can open the next one.
             /// </summary>
             public void Commit()
             {
                 if (m_transaction != null)
                 {
-                    m_transaction.Commit();
-                    m_transaction.Dispose();
-                    m_transaction = null;
+                    try
+                    {
+                        m_transaction.Commit();
+                    }
+                    finally
+                    {
+                        m_transaction.Dispose();
+                        m_transaction = null;
+                    }
 
                     CALBEREL_Log.WriteLine(AppendLogPrefix($"CLOSE Transaction"), LogLevel.DEBUG);
                 }
@@ -501,7 +507,10 @@ namespace FsCALBEREL_Modules.DB
                     {
                         Commit();
                     }
-                    catch { }
+                    catch (Exception e)
+                    {
+                        try { CALBEREL_Log.WriteLine(AppendLogPrefix($"Commit failed, the transaction is rolled back: {e.Message}"), LogLevel.CRIT); } catch { }
+                    }
 
                     try
                     {

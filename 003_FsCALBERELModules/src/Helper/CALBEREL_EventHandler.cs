@@ -104,9 +104,10 @@ namespace FsCALBEREL_Modules.Helper
             string l_currentKey = (a_EVENT.ToString() + "_" + string.Join("_", a_evtData));
 
             CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERR, "Adding event binding key:" + l_currentKey);
-            // On a duplicate key the fresh binding is not stored or disposed and stays bound.
+            // On a duplicate key the fresh binding is not stored; it is disposed, so only the first stays bound.
             if (!m_EventBindings.TryAdd(l_currentKey, l_newBinding))
             {
+                l_newBinding.Item1.Dispose();
                 CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERR, "Failed to bind to event (bind already exists for the specified data): " + a_EVENT.ToString());
                 return false;
             }
@@ -155,8 +156,11 @@ namespace FsCALBEREL_Modules.Helper
                             if ((l_profileName.Length > 0) && (l_profileGateway.Length > 0))
                             {
                                 // The profile is rescanned before the listener is removed, so the
-                                // callback runs only after the rescan has been issued.
-                                m_FsApi.ExecuteString(string.Format("sofia profile {0} rescan {1}", l_profileName, l_profileGateway));
+                                // callback runs only after the rescan has been issued. Only a
+                                // registered gateway is rescanned, and once: every binding runs
+                                // this handler, and the first one removes the key.
+                                if (m_EventBindings.ContainsKey(EVENT.SOFIA_GATEWAY_DELETE + "_" + l_profileName + "_" + l_profileGateway))
+                                    m_FsApi.ExecuteString(string.Format("sofia profile {0} rescan {1}", l_profileName, l_profileGateway));
                                 RemoveListener(EVENT.SOFIA_GATEWAY_DELETE, new[] { l_profileName, l_profileGateway });
                             }
                             else { CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERR, "Event did not contain expected headers"); }

@@ -193,8 +193,11 @@ namespace FsCALBEREL_Modules.Helper
             foreach (var file in a_baseDir.GetFiles())
             {
                 file.IsReadOnly = false;
+                file.Delete();
             }
-            a_baseDir.Delete(true);
+            // A folder that still holds an excluded subfolder stays.
+            if (a_baseDir.GetDirectories().Length == 0)
+                a_baseDir.Delete();
         }
 
         public static void DeleteFolderContentsRecursive(DirectoryInfo a_baseDir, List<string> a_exclude)

@@ -48,9 +48,9 @@ namespace FsCALBEREL_Modules.Helper
         public static void WriteLine(string a_fileInfo, Exception a_exception)
         {
             string msg = string.Format("[CALBEREL] {0} => Exception occurred:{1}", a_fileInfo, a_exception.Message);
-            // The message is already formatted and is passed with no params, so braces in the
-            // exception text still reach the format step of Log.WriteLine.
-            Log.WriteLine(LogLevel.Err, msg, new object[] { });
+            // The message is already formatted and is passed as a param, so braces in the
+            // exception text never reach the format step of Log.WriteLine.
+            Log.WriteLine(LogLevel.Err, "{0}", new object[] { msg });
         }
 
         /// <summary>
