@@ -1796,17 +1796,22 @@ namespace FsCALBEREL_Modules
 							{
 								var sql = $"INSERT INTO 'internalNumberMap' ('number', 'gwName') VALUES ('{EscapeSqlValue(entry.number)}', '{EscapeSqlValue(entry.gwName)}')";
 
+								// A number that is not written (e.g. one already mapped) is answered with -ERR.
 								try
 								{
 									if (!a_dbAccess.ExecuteWithoutResult(sql))
 									{
 										success = false;
+										ErrorString = $"Error occurred while -> {sql}";
+										Error = true;
 									}
 								}
 								catch (Exception ex)
 								{
 									CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), ex);
 									success = false;
+									ErrorString = ex.Message;
+									Error = true;
 								}
 							}
 						}

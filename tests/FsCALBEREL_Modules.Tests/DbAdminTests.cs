@@ -154,6 +154,8 @@ public class DbAdminTests
     public void InternalNumberMapSetGetDelete()
     {
         Assert.Equal("+OK", m_host.Db(InternalNumberHelper.GetCommandObjectSetInternalNumberMap(new[] { "+49891234100", "+49891234101" }, "gw1")));
+        Assert.StartsWith("-ERR Error occurred while -> INSERT INTO 'internalNumberMap'",                   // already mapped
+            m_host.Db(InternalNumberHelper.GetCommandObjectSetInternalNumberMap(new[] { "+49891234100" }, "gw2")));
 
         var map = (InternalNumberMap)Reply(m_host.Db(InternalNumberHelper.GetCommandObjectGetInternalNumberGateway("+49891234101"))).Items.Single();
         Assert.Equal(("+49891234101", "gw1"), (map.Entry.Single().number, map.Entry.Single().gwName));
