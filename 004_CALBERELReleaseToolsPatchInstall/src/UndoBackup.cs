@@ -118,14 +118,14 @@ public sealed class UndoBackup
             CopyInto(tool, fileSystem.Path.Combine(gacBackupPath, fileSystem.Path.GetFileName(tool)));
         }
 
-        foreach (var dlls in fileSystem.Directory.GetFiles(gacSourcePath, "*.dll", SearchOption.TopDirectoryOnly))
+        foreach (var dll in fileSystem.Directory.GetFiles(gacSourcePath, "*.dll", SearchOption.TopDirectoryOnly))
         {
             // Back up the version the target GAC currently holds: what the installer replaces.
-            var installed = gac.FindInstalledAssembly(dlls);
+            var installed = gac.FindInstalledAssembly(dll);
             // Assemblies absent from the GAC are new and get no backup entry.
             if (installed is not null)
             {
-                CopyInto(installed, fileSystem.Path.Combine(gacBackupPath, fileSystem.Path.GetFileName(dlls)));
+                CopyInto(installed, fileSystem.Path.Combine(gacBackupPath, fileSystem.Path.GetFileName(dll)));
             }
         }
     }
