@@ -64,7 +64,7 @@ internal class Program
                     ui.Report(LogLevel.Warning, "Cancelled by the operator.");
                     // Exit code 6 marks an operator cancel at the prompt, distinct from 1 for
                     // missing elevation.
-                    return 6;
+                    return (int)InstallExitCode.AbortedByOperator;
 
                 default:
                     break; // Any other choice keeps the patch root in the script folder.
