@@ -9,10 +9,10 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.InternalNumberHelper
 		{
 			dbApiCmd cmdObj = new dbApiCmd();
 			cmdObj.action = Action.get;
-			var getNumberEntry = new InternalNumberMap();
+			var numberMap = new InternalNumberMap();
 			// Only the number is set, so the lookup is made by number alone.
-			getNumberEntry.Entry = new InternalNumberMapEntry[] { new InternalNumberMapEntry() { number = a_number } };
-			cmdObj.Items = new object[] { getNumberEntry };
+			numberMap.Entry = new InternalNumberMapEntry[] { new InternalNumberMapEntry() { number = a_number } };
+			cmdObj.Items = new object[] { numberMap };
 
 			return cmdObj;
 		}
@@ -21,10 +21,10 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.InternalNumberHelper
         {
 			dbApiCmd cmdObj = new dbApiCmd();
 			cmdObj.action = Action.delete;
-			var getNumberEntry = new InternalNumberMap();
+			var numberMap = new InternalNumberMap();
 			// Only gwName is set, so the delete targets every entry that has this gateway name.
-			getNumberEntry.Entry = new InternalNumberMapEntry[] { new InternalNumberMapEntry() { gwName = a_gateway } };
-			cmdObj.Items = new object[] { getNumberEntry };
+			numberMap.Entry = new InternalNumberMapEntry[] { new InternalNumberMapEntry() { gwName = a_gateway } };
+			cmdObj.Items = new object[] { numberMap };
 
 			return cmdObj;
 		}
@@ -60,8 +60,7 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.InternalNumberHelper
 		public static InternalNumberMapEntry[] DictionaryToInternalNumberArray(Dictionary<string, string> entries)
 		{
 			// Throws if entries is null.
-			var gets = entries.Select(x => new InternalNumberMapEntry { number = x.Key, gwName = x.Value }).ToArray();
-			return gets;
+			return entries.Select(x => new InternalNumberMapEntry { number = x.Key, gwName = x.Value }).ToArray();
 		}
 	}
 }

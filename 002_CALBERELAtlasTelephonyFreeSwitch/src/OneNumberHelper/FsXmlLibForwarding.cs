@@ -46,10 +46,9 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.OneNumberHelper {
 
             dbApiCmd localCmd = new dbApiCmd();
             localCmd.action = Action.delete;
-            FmcForwarding[] datalayerObjects = a_forwardings;
             // The caller's array is stored as is, not copied, so later changes to it show up in
             // the command.
-            localCmd.Items = datalayerObjects;
+            localCmd.Items = a_forwardings;
             return localCmd;
 
         }
@@ -67,8 +66,7 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.OneNumberHelper {
 
             dbApiCmd localCmd = new dbApiCmd();
             localCmd.action = Action.get;
-            FmcForwarding[] datalayerObjects = a_forwardings;
-            localCmd.Items = datalayerObjects;
+            localCmd.Items = a_forwardings;
             return localCmd;
         }
 
@@ -85,8 +83,7 @@ namespace CALBEREL.Atlas.Telephony.FreeSwitchXmlLib.OneNumberHelper {
 
             dbApiCmd localCmd = new dbApiCmd();
             localCmd.action = Action.set;
-            FmcForwarding[] datalayerObjects = a_forwardings;
-            localCmd.Items = datalayerObjects;
+            localCmd.Items = a_forwardings;
             return localCmd;
         }
 
