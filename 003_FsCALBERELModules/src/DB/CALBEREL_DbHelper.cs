@@ -624,20 +624,20 @@ namespace FsCALBEREL_Modules.DB
                 switch (a_from)
                 {
                     case GetFMCUserEntryFrom.LineNumber:
-                        var gwName = "";
+                        var gwFilter = "";
                         // An empty gateway name drops the gwName filter. The lookup then matches
                         // the lineNumber on every gateway, and the gwName branch at 622 fills in
                         // the name from whatever row is read last.
                         if (!string.IsNullOrEmpty(a_fmcGwData.name))
                         {
-                            gwName = $"ud.gwName = '{EscapeSql(a_fmcGwData.name)}' AND ";
+                            gwFilter = $"ud.gwName = '{EscapeSql(a_fmcGwData.name)}' AND ";
                         }
 
                         _sql = "SELECT ud.lineNumber, ud.active, ud.gwName, ud.redirectingId, ud.extension, ud.fmcNumber, ud.fromNumber, ud.fromName, ud.agentName, ud.followMe, ud.followMeEnabled, ud.softphoneEnabled, ud.videoSupported, ud.tag, ud.extended as userExtended, fd.forwardType, fd.numberInt, fd.numberExt, fd.time, fd.extended as fwdExtended " +
                                "FROM fmcUserData ud " +
                                "LEFT OUTER JOIN fmcForwardData fd " +
                                "ON ud.lineNumber = fd.lineNumber AND ud.gwName = fd.gwName " +
-                               $"WHERE {activeFilter}{gwName}ud.lineNumber = '{EscapeSql(a_fmcGwData.FmcUser.lineNumber)}'";
+                               $"WHERE {activeFilter}{gwFilter}ud.lineNumber = '{EscapeSql(a_fmcGwData.FmcUser.lineNumber)}'";
                         break;
 
                     case GetFMCUserEntryFrom.Extension:
@@ -673,7 +673,7 @@ namespace FsCALBEREL_Modules.DB
                 // columns repeat on each row and are simply overwritten, while each row adds one
                 // FmcForwarding. When the user has no forward rows, the LEFT OUTER JOIN still
                 // returns one row, with NULL forward columns.
-                var _lA = a_dbAccess.ExecuteWithResult(_sql, dr =>
+                var _readOk = a_dbAccess.ExecuteWithResult(_sql, dr =>
                 {
                     if (dr.HasRows)
                     {
@@ -820,7 +820,7 @@ namespace FsCALBEREL_Modules.DB
                 });
                 a_dataResult = dataResult;
 
-                if (!_lA)
+                if (!_readOk)
                 {
                     a_fmcGwData.result = Result.error;
                     a_errorMsg += $"Error occurred while -> {_sql}";
