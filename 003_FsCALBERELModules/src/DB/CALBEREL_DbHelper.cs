@@ -1419,8 +1419,7 @@ namespace FsCALBEREL_Modules.DB
         /// </summary>
         public static int WriteExFlags(ConfMemberExtendedFlags a_flags)
         {
-            var val = (int)a_flags & (int)(ConfMemberExtendedFlags.SOLO_CONFMEMBER | ConfMemberExtendedFlags.LAST_CONFMEMBER);
-            return val == 0? 0 : val;
+            return (int)a_flags & (int)(ConfMemberExtendedFlags.SOLO_CONFMEMBER | ConfMemberExtendedFlags.LAST_CONFMEMBER);
         }
         #endregion
     }
