@@ -188,7 +188,7 @@ namespace FsCALBEREL_Modules.DB
         }
         #endregion
 
-        #region Prediction Model Helper
+        #region Parse Helper
 
         /// <summary>
         /// Convert a string to enumerated CALBEREL_DbDefaults.ActionType.XXX
@@ -626,7 +626,7 @@ namespace FsCALBEREL_Modules.DB
                     case GetFMCUserEntryFrom.LineNumber:
                         var gwFilter = "";
                         // An empty gateway name drops the gwName filter. The lookup then matches
-                        // the lineNumber on every gateway, and the gwName branch at 622 fills in
+                        // the lineNumber on every gateway, and the gwName case below fills in
                         // the name from whatever row is read last.
                         if (!string.IsNullOrEmpty(a_fmcGwData.name))
                         {
@@ -699,7 +699,7 @@ namespace FsCALBEREL_Modules.DB
                                             break;
                                         // A gwName that is already set on a_fmcGwData wins. The
                                         // stored gateway name is copied back only when the lookup
-                                        // ran without a gateway filter (see 566), so the caller
+                                        // ran without a gateway filter (see above), so the caller
                                         // learns which gateway the line belongs to.
                                         case "gwName":
                                             if (!string.IsNullOrEmpty(a_fmcGwData.name))
@@ -766,7 +766,7 @@ namespace FsCALBEREL_Modules.DB
                                             // The literal "dnd" in numberInt or numberExt is read
                                             // back as a state flag rather than as a number. It is
                                             // the same marker that SetOrUpdateFmcForwarding writes
-                                            // for fmcBinary forwards.
+                                            // for dnd forwards.
                                             if (dr.GetString(i) == "dnd")
                                             {
                                                 fmcForwarding.state |= ForwardState.internOn;
@@ -799,9 +799,9 @@ namespace FsCALBEREL_Modules.DB
                                     }
                                 }
                             }
-                            // Rows of type fmcSpecial are left out of fmcForwardings. If every row
+                            // Rows of type special are left out of fmcForwardings. If every row
                             // is left out, or the join matched no forward rows, fmcForwardings
-                            // stays unset (see 724) rather than becoming an empty array.
+                            // stays unset (see below) rather than becoming an empty array.
                             if (fmcForwarding.type != ForwardingType.special)
                             {
                                 fmcForwardings.Add(fmcForwarding);
@@ -850,7 +850,7 @@ namespace FsCALBEREL_Modules.DB
                 return res;
             }
 
-            // The stored user param is compared in serialised form at 808, so two param arrays
+            // The stored user param is compared in serialised form below, so two param arrays
             // count as equal exactly when they serialise to the same string.
             string extendedParam = a_fmcGwData.FmcUser.param.FmcGwFmcUserParamArrayToString();
             // fromName is quoted here by hand instead of through EscapeSql, so a null fromName
@@ -961,8 +961,8 @@ namespace FsCALBEREL_Modules.DB
             try
             {
                 // The agent name is cleared to an empty string, not NULL, and this happens for the
-                // lineNumber on every gateway. That still reads as "no agent" at 822, because an
-                // empty string counts there as no agent name.
+                // lineNumber on every gateway. That still reads as "no agent" in SetFmcUserEntry,
+                // because an empty string counts there as no agent name.
                 _sql = $"UPDATE '{GetStringOfTable(CALBEREL_DbDefaults.Table.FmcUser)}' SET 'agentName' = '' " +
                        $"WHERE lineNumber = '{EscapeSql(a_actualFmcUserData.lineNumber)}'";
 
@@ -1119,11 +1119,11 @@ namespace FsCALBEREL_Modules.DB
                     {
                         string extendedParam = fmcForwarding.param.FmcForwardParamArrayToString();
                         string internalNr = "";
-                        // This chooses what goes into numberInt: "dnd" for an fmcBinary forward
-                        // with dnd set; otherwise "campon" or "reject" when dnd is combined with
-                        // that flag; otherwise the number itself, but only when dnd is set.
-                        // Without dnd the column is stored as an empty string, whatever numberInt
-                        // holds.
+                        // This chooses what goes into numberInt: "dnd" for a dnd forward with
+                        // internOn set; otherwise "campon" or "reject" when internOn is combined
+                        // with that flag; otherwise the number itself, but only when internOn is
+                        // set. Without internOn the column is stored as an empty string, whatever
+                        // numberInt holds.
                         if (fmcForwarding.type == ForwardingType.dnd && fmcForwarding.state.HasFlag(ForwardState.internOn))
                         {
                             internalNr = "dnd";
@@ -1141,8 +1141,8 @@ namespace FsCALBEREL_Modules.DB
                             internalNr = fmcForwarding.numberInt;
                         }
 
-                        // The same mapping applies to numberExt, using the dndExt, campon2 and
-                        // reject2 flags. Without dndExt the column is stored empty.
+                        // The same mapping applies to numberExt, using the externOn, externCampOn
+                        // and externReject flags. Without externOn the column is stored empty.
                         string externalNr = "";
                         if (fmcForwarding.type == ForwardingType.dnd && fmcForwarding.state.HasFlag(ForwardState.externOn))
                         {
@@ -1385,7 +1385,7 @@ namespace FsCALBEREL_Modules.DB
         }
         /// <summary>
         /// An INTEGER column arrives as a long, while text is parsed. Anything else, such as
-        /// DBNull, falls back to forbidMultiJoin rather than to no flags.
+        /// DBNull, falls back to FORBID_MULTIJOIN rather than to no flags.
         /// </summary>
         public static ConfMemberExtendedFlags ReadExFlags(object a_value)
         {
@@ -1402,7 +1402,7 @@ namespace FsCALBEREL_Modules.DB
             return ConfMemberExtendedFlags.FORBID_MULTIJOIN;
         }
         /// <summary>
-        /// Text that is not an integer, including null or empty text, also gives forbidMultiJoin.
+        /// Text that is not an integer, including null or empty text, also gives FORBID_MULTIJOIN.
         /// </summary>
         public static ConfMemberExtendedFlags ReadExFlags(string a_value)
         {
@@ -1414,8 +1414,8 @@ namespace FsCALBEREL_Modules.DB
             return ConfMemberExtendedFlags.FORBID_MULTIJOIN;
         }
         /// <summary>
-        /// Only the soloConfMember and lastConfMember bits are persisted; every other flag is
-        /// dropped on write. The result for soloConfMember, for example, is just that flag's value.
+        /// Only the SOLO_CONFMEMBER and LAST_CONFMEMBER bits are persisted; every other flag is
+        /// dropped on write. The result for SOLO_CONFMEMBER, for example, is just that flag's value.
         /// </summary>
         public static int WriteExFlags(ConfMemberExtendedFlags a_flags)
         {
