@@ -70,8 +70,7 @@ namespace FsCALBEREL_Modules.Helper
 
         public static string GetXccCALBERELModule()
         {
-            string module = "managedcore";
-            return module;
+            return "managedcore";
         }
 
         public static bool IsLinux()
@@ -349,11 +348,11 @@ namespace FsCALBEREL_Modules.Helper
             {
                 // Entries alternate between pattern and replacer, separated by "||"; the first
                 // pattern that matches wins, and a trailing unpaired pattern is ignored.
-                string[] pRs = a_patternReplacer.Split(new string[] { "||" }, StringSplitOptions.RemoveEmptyEntries);
-                for (int i = 0; i + 1 < pRs.Length; i = i + 2)
+                string[] patternsAndReplacers = a_patternReplacer.Split(new string[] { "||" }, StringSplitOptions.RemoveEmptyEntries);
+                for (int i = 0; i + 1 < patternsAndReplacers.Length; i = i + 2)
                 {
-                    pattern = pRs[i];
-                    replacer = pRs[i + 1];
+                    pattern = patternsAndReplacers[i];
+                    replacer = patternsAndReplacers[i + 1];
                     Regex compiledRegex = new Regex(pattern, System.Text.RegularExpressions.RegexOptions.Compiled);
                     if (compiledRegex.IsMatch(a_string))
                     {
