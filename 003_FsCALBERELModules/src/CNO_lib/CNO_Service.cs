@@ -597,18 +597,18 @@ namespace FsCALBEREL_Modules.CNO_lib
                 a_rules.InternationalDialPrefix = (DBNull.Value.Equals(a_row["internationalDialPrefix"])) ? "" : (string)a_row["internationalDialPrefix"];
                 a_rules.LongDistanceDialPrefix = (DBNull.Value.Equals(a_row["longDistanceDialPrefix"])) ? "" : (string)a_row["longDistanceDialPrefix"];
 
-                string string_extended_1 = (DBNull.Value.Equals(a_row["extended_1"])) ? "" : (string)a_row["extended_1"];
-                if (!string.IsNullOrEmpty(string_extended_1))
+                string extended1Text = (DBNull.Value.Equals(a_row["extended_1"])) ? "" : (string)a_row["extended_1"];
+                if (!string.IsNullOrEmpty(extended1Text))
                 {
                     // The extended columns are parsed only when they hold text. Otherwise
                     // Extended_1 and Extended_2 keep whatever value a new CnoRules gives them.
-                    CALBEREL_Helper.TryGetDictionaryFromString(string_extended_1, out a_rules.Extended_1);
+                    CALBEREL_Helper.TryGetDictionaryFromString(extended1Text, out a_rules.Extended_1);
                 }
 
-                string string_extended_2 = (DBNull.Value.Equals(a_row["extended_2"])) ? "" : (string)a_row["extended_2"];
-                if (!string.IsNullOrEmpty(string_extended_2))
+                string extended2Text = (DBNull.Value.Equals(a_row["extended_2"])) ? "" : (string)a_row["extended_2"];
+                if (!string.IsNullOrEmpty(extended2Text))
                 {
-                    CALBEREL_Helper.TryGetDictionaryFromString(string_extended_2, out a_rules.Extended_2);
+                    CALBEREL_Helper.TryGetDictionaryFromString(extended2Text, out a_rules.Extended_2);
                 }
 
                 // This is reached only when every column read and cast succeeded. On any exception
