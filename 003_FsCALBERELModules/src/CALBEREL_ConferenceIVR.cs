@@ -56,7 +56,7 @@ namespace FsCALBEREL_Modules
                     break;
             }
             
-            this.FsApi = new FreeSWITCH.Native.Api((FreeSWITCH.Native.CoreSession)a_context.Session);
+            this.FsApi = new FreeSWITCH.Native.Api(a_context.Session);
             //Neuer Anruf (neue Session)
             if (Guid.TryParse(args[0], out Guid confId))
             {
@@ -88,18 +88,18 @@ namespace FsCALBEREL_Modules
                 LanguagePath = a_context.Session.GetVariable("sound_prefix");
                 FireGuidUuidMapEvent(a_context.Session.GetVariable("uuid"));
                 bool? AreTherePreexistingMembers = IsConferenceStarted(this.FsApi);
-                (string addConferenceCommand, bool playSoundBeforJoin, ConferenceMuteOnJoinFlags newMuteOnJoinState) FNAC = FormatAddMemberData(null, null, false, AreTherePreexistingMembers);
-                SetMuteOnJoinState(a_context.Session, FNAC.newMuteOnJoinState);
-                if (FNAC.playSoundBeforJoin)
+                (string addConferenceCommand, bool isModerator, ConferenceMuteOnJoinFlags newMuteOnJoinState) addMemberData = FormatAddMemberData(null, null, false, AreTherePreexistingMembers);
+                SetMuteOnJoinState(a_context.Session, addMemberData.newMuteOnJoinState);
+                if (addMemberData.isModerator)
                 {
                     System.Threading.Thread.Sleep(500);
-                    a_context.Session.Execute("conference", FNAC.addConferenceCommand);
+                    a_context.Session.Execute("conference", addMemberData.addConferenceCommand);
                 }
                 else
                 {
                     if (!Conf.flags.HasFlag(ConferenceFlags.WAIT_MOD) && !IsModeratorInside(this.FsApi, Conf.name)) 
                         StreamSound(a_context, this.LanguagePath + "/conference/8000/conf-the_moderator_is_not_yet_present_please_wait.wav");
-                    a_context.Session.Execute("conference", FNAC.addConferenceCommand);
+                    a_context.Session.Execute("conference", addMemberData.addConferenceCommand);
                 }
             }
             //Anrufumleitung an IVR (neue Session)
@@ -133,11 +133,11 @@ namespace FsCALBEREL_Modules
                 }
 
 
-                string tempString = "";
-                if (!string.IsNullOrEmpty(tempString = a_context.Session.GetVariable("sip_h_X-calberel-caller-e164")))
+                string callerE164 = "";
+                if (!string.IsNullOrEmpty(callerE164 = a_context.Session.GetVariable("sip_h_X-calberel-caller-e164")))
                 {
-                    CALBEREL_Log.WriteLine(LogLevel.Info, "CallerID \"sip_h_X-calberel-caller-e164\" is " + tempString);
-                    Conf.members[0].fromHeaders = new[] { tempString };
+                    CALBEREL_Log.WriteLine(LogLevel.Info, "CallerID \"sip_h_X-calberel-caller-e164\" is " + callerE164);
+                    Conf.members[0].fromHeaders = new[] { callerE164 };
                 }
 				else if (args[1] == "anonymous") 
 				{
@@ -150,8 +150,7 @@ namespace FsCALBEREL_Modules
                     Conf.members[0].fromHeaders = new[] { args[1] };
                 }
 
-                LogLevel logLevel = LogLevel.Info;
-                CALBEREL_Log.WriteLine(logLevel, "To:[{0}]; From:[{1}]; IVR language path:[{2}]", Conf.members[0].toHeader, Conf.members[0].fromHeaders[0], LanguagePath);
+                CALBEREL_Log.WriteLine(LogLevel.Info, "To:[{0}]; From:[{1}]; IVR language path:[{2}]", Conf.members[0].toHeader, Conf.members[0].fromHeaders[0], LanguagePath);
 
                 try
                 {
@@ -177,68 +176,68 @@ namespace FsCALBEREL_Modules
                     }
                     if (foundDialInIndex == -1 || !VerifyDbResult(dataRowCollection[foundDialInIndex]) || !this.AutoAuthEnabled)
                     {
-                        bool tempBolEnded = false;
+                        bool joined = false;
                         for (int i = 0; i < 3; i++)
                         {
-                            string tempPin = a_context.Session.PlayAndGetDigits(0, 12, 1, 8000, "#", $"{this.LanguagePath}/conference/8000/conf-pin.wav", "", @"[\d{0,12}]", "password", 4000);
-                            CALBEREL_Log.WriteLine(LogLevel.Debug, "PIN [{0}]", new string('*', tempPin?.Length ?? 0));
+                            string pin = a_context.Session.PlayAndGetDigits(0, 12, 1, 8000, "#", $"{this.LanguagePath}/conference/8000/conf-pin.wav", "", @"[\d{0,12}]", "password", 4000);
+                            CALBEREL_Log.WriteLine(LogLevel.Debug, "PIN [{0}]", new string('*', pin?.Length ?? 0));
                             CALBEREL_Log.WriteLine(LogLevel.Debug, "PIN Channel Var [{0}]", new string('*', a_context.Session.GetVariable("password")?.Length ?? 0));
-                            bool? tempBool;
-                            if (!string.IsNullOrEmpty(tempPin))
+                            bool? verified;
+                            if (!string.IsNullOrEmpty(pin))
                             {
-                                bool tempBolNotFound = true;
-                                tempBool = false;
+                                bool pinNotFound = true;
+                                verified = false;
                                 if(dataRowCollection != null && dataRowCollection.Count > 0)
                                 {
-                                    int tempInt = 0;
-                                    int tempInt2 = 0;
-                                    foreach (DataRow tempDataRow in dataRowCollection)
+                                    int matchCount = 0;
+                                    int rowIndex = 0;
+                                    foreach (DataRow dataRow in dataRowCollection)
                                     {
-                                        if ((string)tempDataRow["memberPin"] == tempPin || (string)tempDataRow["moderatorPin"] == tempPin)
+                                        if ((string)dataRow["memberPin"] == pin || (string)dataRow["moderatorPin"] == pin)
                                         {
-                                            tempInt++;
-                                            tempBool = VerifyDbResult(tempDataRow);
-                                            tempBolNotFound = false;
-                                            if(tempInt2 == foundDialInIndex)
+                                            matchCount++;
+                                            verified = VerifyDbResult(dataRow);
+                                            pinNotFound = false;
+                                            if(rowIndex == foundDialInIndex)
                                             {
-                                                tempInt = 1;
+                                                matchCount = 1;
                                                 break;
                                             }
 
                                         }
-                                        tempInt2++;
+                                        rowIndex++;
                                     }
-                                    if (!tempBolNotFound)
+                                    if (!pinNotFound)
                                     {
-                                        tempBolNotFound = tempInt > 1;
+                                        pinNotFound = matchCount > 1;
                                     }
                                 }
-                                if (tempBolNotFound && GetConfRoomDataByPin(tempPin, out DataRow tempDataRow2, EnumGetByPinOptions.PIN_AND_DIALINID))//Für Conferences die sich nicht im DIAL_IN verzeichnis befinden
+                                if (pinNotFound && GetConfRoomDataByPin(pin, out DataRow pinDataRow, EnumGetByPinOptions.PIN_AND_DIALINID))//Für Conferences die sich nicht im DIAL_IN verzeichnis befinden
                                 {
                                     CALBEREL_Log.WriteLine(LogLevel.Debug, "Member found by EnumGetByPinOptions.PIN_AND_DIALINID");
-                                    tempBool = VerifyDbResult(tempDataRow2);
+                                    verified = VerifyDbResult(pinDataRow);
                                 }
-                                else if (tempBolNotFound && GetConfRoomDataByPin(tempPin, out tempDataRow2, EnumGetByPinOptions.PIN))//AnyDevice Situation!
+                                else if (pinNotFound && GetConfRoomDataByPin(pin, out pinDataRow, EnumGetByPinOptions.PIN))//AnyDevice Situation!
                                 {
-                                    if ((string)tempDataRow2["moderatorPin"] != tempPin)
+                                    if ((string)pinDataRow["moderatorPin"] != pin)
                                     {
-                                        bool tempBolDialinid = false;
+                                        bool dialInIdFound = false;
                                         CALBEREL_Log.WriteLine(LogLevel.Debug, "Conference found by EnumGetByPinOptions.PIN");
                                         for (int j = 0; j < 3; j++)
                                         {
-                                            string tempPin2 = a_context.Session.PlayAndGetDigits(0, 12, 1, 8000, "#", $"{this.LanguagePath}/conference/8000/conf-memberid.wav", "", @"[\d{0,12}]", "dialinid", 4000);
-                                            CALBEREL_Log.WriteLine(LogLevel.Debug, "MemberId [{0}]", tempPin2);
+                                            string dialInId = a_context.Session.PlayAndGetDigits(0, 12, 1, 8000, "#", $"{this.LanguagePath}/conference/8000/conf-memberid.wav", "", @"[\d{0,12}]", "dialinid", 4000);
+                                            CALBEREL_Log.WriteLine(LogLevel.Debug, "MemberId [{0}]", dialInId);
                                             CALBEREL_Log.WriteLine(LogLevel.Debug, "MemberId Channel Var [{0}]", a_context.Session.GetVariable("dialinid"));
-                                            if (string.IsNullOrEmpty(tempPin2))
+                                            if (string.IsNullOrEmpty(dialInId))
                                             {
                                                 CALBEREL_Log.WriteLine(LogLevel.Debug, "Member found by EnumGetByPinOptions.PIN");
                                                 break;
                                             }
-                                            else if (GetConfRoomDataByPin(tempPin, out DataRow tempDataRow3, EnumGetByPinOptions.DIALINID, tempPin2))
+                                            else if (GetConfRoomDataByPin(pin, out DataRow dialInDataRow, EnumGetByPinOptions.DIALINID, dialInId))
                                             {
-                                                tempBolDialinid = true;
+                                                dialInIdFound = true;
                                                 CALBEREL_Log.WriteLine(LogLevel.Debug, "Member found by EnumGetByPinOptions.DIALINID");
-                                                tempDataRow2 = tempDataRow3;
+                                                pinDataRow = dialInDataRow;
                                                 break;
                                             }
                                             else if (j == 2)
@@ -247,8 +246,8 @@ namespace FsCALBEREL_Modules
                                             }
                                             StreamSound(a_context, this.LanguagePath + "/conference/8000/conf-bad_memberid.wav");
                                         }
-                                        tempBool = VerifyDbResult(tempDataRow2, !tempBolDialinid);
-                                        if (!tempBolDialinid)
+                                        verified = VerifyDbResult(pinDataRow, !dialInIdFound);
+                                        if (!dialInIdFound)
                                         {
                                             Conf.members[0].id = "";
                                             Conf.members[0].type = Role.member;
@@ -256,14 +255,14 @@ namespace FsCALBEREL_Modules
                                     }
                                     else
                                     {
-                                        tempBool = VerifyDbResult(tempDataRow2, true);
+                                        verified = VerifyDbResult(pinDataRow, true);
                                         Conf.members[0].id = "";
                                         Conf.members[0].type = Role.moderator;
                                     }
                                 }
                                 
                                 
-                                if (tempBool == true)
+                                if (verified == true)
                                 {
                                     if (IsLocked(this.FsApi))
                                     {
@@ -277,19 +276,19 @@ namespace FsCALBEREL_Modules
                                         SetConferenceLanguage(a_context.Session);
                                         LanguagePath = a_context.Session.GetVariable("sound_prefix");
                                         bool? AreTherePreexistingMembers = IsConferenceStarted(this.FsApi);
-                                        (string addConferenceCommand, bool playSoundBeforJoin, ConferenceMuteOnJoinFlags newMuteOnJoinState) FNAC = FormatAddMemberData(null, null, true, AreTherePreexistingMembers);
-                                        SetMuteOnJoinState(a_context.Session, FNAC.newMuteOnJoinState);
-                                        if (FNAC.playSoundBeforJoin)
+                                        (string addConferenceCommand, bool isModerator, ConferenceMuteOnJoinFlags newMuteOnJoinState) addMemberData = FormatAddMemberData(null, null, true, AreTherePreexistingMembers);
+                                        SetMuteOnJoinState(a_context.Session, addMemberData.newMuteOnJoinState);
+                                        if (addMemberData.isModerator)
                                         {
-                                            a_context.Session.Execute("conference", FNAC.addConferenceCommand);
+                                            a_context.Session.Execute("conference", addMemberData.addConferenceCommand);
                                         }
                                         else
                                         {
                                             if (!Conf.flags.HasFlag(ConferenceFlags.WAIT_MOD) && !IsModeratorInside(this.FsApi, Conf.name))
                                                 StreamSound(a_context, this.LanguagePath + "/conference/8000/conf-the_moderator_is_not_yet_present_please_wait.wav");
-                                            a_context.Session.Execute("conference", FNAC.addConferenceCommand);
+                                            a_context.Session.Execute("conference", addMemberData.addConferenceCommand);
                                         }
-                                        tempBolEnded = true;
+                                        joined = true;
                                         break;
                                     }
                                 }
@@ -303,7 +302,7 @@ namespace FsCALBEREL_Modules
                             }
                         }
                         //badpin 3rd try
-                        if (!tempBolEnded)
+                        if (!joined)
                         {
                             StreamSound(a_context, this.LanguagePath + "/conference/8000/conf-bad_pin_goodbye.wav");
                         }
@@ -324,17 +323,17 @@ namespace FsCALBEREL_Modules
                             LanguagePath = a_context.Session.GetVariable("sound_prefix");
 
                             bool? AreTherePreexistingMembers = IsConferenceStarted(this.FsApi);
-                            (string addConferenceCommand, bool playSoundBeforJoin, ConferenceMuteOnJoinFlags newMuteOnJoinState) FNAC = FormatAddMemberData(null, null, true, AreTherePreexistingMembers);
-                            SetMuteOnJoinState(a_context.Session, FNAC.newMuteOnJoinState);
-                            if (FNAC.playSoundBeforJoin)
+                            (string addConferenceCommand, bool isModerator, ConferenceMuteOnJoinFlags newMuteOnJoinState) addMemberData = FormatAddMemberData(null, null, true, AreTherePreexistingMembers);
+                            SetMuteOnJoinState(a_context.Session, addMemberData.newMuteOnJoinState);
+                            if (addMemberData.isModerator)
                             {
-                                a_context.Session.Execute("conference", FNAC.addConferenceCommand);
+                                a_context.Session.Execute("conference", addMemberData.addConferenceCommand);
                             }
                             else
                             {
                                 if (!Conf.flags.HasFlag(ConferenceFlags.WAIT_MOD) && !IsModeratorInside(this.FsApi, Conf.name))
                                     StreamSound(a_context, this.LanguagePath + "/conference/8000/conf-the_moderator_is_not_yet_present_please_wait.wav");
-                                a_context.Session.Execute("conference", FNAC.addConferenceCommand);
+                                a_context.Session.Execute("conference", addMemberData.addConferenceCommand);
                             }
                         }
                     }
