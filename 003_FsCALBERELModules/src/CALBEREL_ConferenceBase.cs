@@ -97,8 +97,8 @@ namespace FsCALBEREL_Modules
 
             // A room with no stored mute-on-join flags keeps NORMAL, so only the app-type check
             // below can mute the caller.
-            var value = Conf.muteOnJoinFlags;
-            if (value != null)
+            var confMuteOnJoinFlags = Conf.muteOnJoinFlags;
+            if (confMuteOnJoinFlags != null)
             {
                 // Set default
                 var muteOnJoinMasks = (
@@ -132,13 +132,13 @@ namespace FsCALBEREL_Modules
                 }
 
                 // Check flags
-                value = Conf.muteOnJoinFlags;
+                confMuteOnJoinFlags = Conf.muteOnJoinFlags;
                 // Item1 is the callee-side mask for the role and is checked first. Item2 is only
                 // used when the Item1 bits give nothing above NORMAL. Swapping the tuple order
                 // changes which setting wins.
-                muteOnJoinFlags = value.Value & muteOnJoinMasks.Item1;
+                muteOnJoinFlags = confMuteOnJoinFlags.Value & muteOnJoinMasks.Item1;
                 if (muteOnJoinFlags <= ConferenceMuteOnJoinFlags.None)
-                    muteOnJoinFlags = value.Value & muteOnJoinMasks.Item2;
+                    muteOnJoinFlags = confMuteOnJoinFlags.Value & muteOnJoinMasks.Item2;
 
                 // Check if default
                 if (muteOnJoinFlags < ConferenceMuteOnJoinFlags.None)
@@ -165,12 +165,12 @@ namespace FsCALBEREL_Modules
             if ((muteOnJoinFlags > ConferenceMuteOnJoinFlags.None) || (confMemberExFlags.HasValue && confMemberExFlags.Value > ConfMemberExtendedFlags.OTHER))
                 profileParameter.Add("mute");
 
-            string memberNamePart = (Conf.flags & ConferenceFlags.ADHOC) != 0 ? "defaultAdHoc" : "default";
+            string profileName = (Conf.flags & ConferenceFlags.ADHOC) != 0 ? "defaultAdHoc" : "default";
             // Example: name "abc", not ad hoc, moderator and muted gives
             // "abc@default++flags{moderator|mute}". With no flags it is just "abc@default".
             string result = profileParameter.Count == 0
-                                ? $"{Conf.name}@{memberNamePart}"
-                                : $"{Conf.name}@{memberNamePart}++flags{{{String.Join("|", profileParameter)}}}";
+                                ? $"{Conf.name}@{profileName}"
+                                : $"{Conf.name}@{profileName}++flags{{{String.Join("|", profileParameter)}}}";
             CALBEREL_Log.WriteLine(a_logFileInfo ?? CALBEREL_Log.FileInfo(),
                 LogLevel.DEBUG, "Put into Conference as {0} (mute={1}/{3}): {2}",
                     isModerator ? "Moderator" : "Member", muteOnJoinFlags, result,
@@ -220,9 +220,9 @@ namespace FsCALBEREL_Modules
                 var extendedStr = (string)a_dataRow["roomExtended"];
                 if (!string.IsNullOrEmpty(extendedStr) && CALBEREL_Helper.TryGetDictionaryFromString(extendedStr, out var extended))
                 {
-                    autoAuthEnabled = extended.TryGetValue("autoAuthEnabled", out var temp) && temp == "true";
-                    if (extended.TryGetValue("autoAuthWithAnnouncedDialInCall", out var tempValue))
-                        int.TryParse(tempValue, out autoAuthWithAnnouncedDialInCall);
+                    autoAuthEnabled = extended.TryGetValue("autoAuthEnabled", out var valAutoAuthEnabled) && valAutoAuthEnabled == "true";
+                    if (extended.TryGetValue("autoAuthWithAnnouncedDialInCall", out var valAutoAuthWithAnnouncedDialInCall))
+                        int.TryParse(valAutoAuthWithAnnouncedDialInCall, out autoAuthWithAnnouncedDialInCall);
                 }
 
                 if (!a_roomOnly)
@@ -654,10 +654,10 @@ namespace FsCALBEREL_Modules
         /// Exactly one row must match. A PIN that hits several rooms or members is rejected, not
         /// guessed.
         /// </summary>
-        protected bool GetConfRoomDataByPin(string a_digits, out DataRow a_dataRow, EnumGetByPinOptions a_pinOption, string a_pin = "")
+        protected bool GetConfRoomDataByPin(string a_digits, out DataRow a_dataRow, EnumGetByPinOptions a_pinOption, string a_dialInId = "")
         {
             a_dataRow = null;
-            DataTable tempTable;
+            DataTable dataTable;
             bool retVal = false;
             try
             {
@@ -680,16 +680,16 @@ namespace FsCALBEREL_Modules
                                                                         , SqlEscape(a_digits));
                         break;
                     case EnumGetByPinOptions.DIALINID:
-                        // The DIALINID search needs a_pin, which holds the dial-in id. a_digits is
+                        // The DIALINID search needs a_dialInId. a_digits is
                         // compared with the room's member PIN.
-                        if (string.IsNullOrEmpty(a_pin))
+                        if (string.IsNullOrEmpty(a_dialInId))
                             return retVal;
 
                         query = string.Format(@"SELECT DISTINCT {0}.id as id, {0}.type as type, {0}.to_header as to_header, {0}.cr_id as cr_id, {1}.language as language, {1}.extended as roomExtended, {0}.isInternal as isInternal, {0}.dialinId as dialinId, {1}.muteOnJoinFlags as muteOnJoinFlags, {0}.exFlags as exFlags, {1}.flags as flags  
                                                     FROM {0}, {1}
                                                     WHERE IFNULL({0}.dialinId, '') <> '' AND {0}.dialinId = '{2}' AND {1}.memberPin = '{3}' AND {0}.cr_id = {1}.id AND {1}.isHidden = '0';", "confMember"
                                                                         , "confRoom"
-                                                                        , SqlEscape(a_pin)
+                                                                        , SqlEscape(a_dialInId)
                                                                         , SqlEscape(a_digits));
                         break;
                 }
@@ -700,19 +700,19 @@ namespace FsCALBEREL_Modules
                     {
                         CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.DEBUG, "Query conference room by {0}", a_pinOption);
 
-                        if (!dbAccess.ExecuteWithResult(query, out tempTable) || tempTable.Rows.Count <= 0)
+                        if (!dbAccess.ExecuteWithResult(query, out dataTable) || dataTable.Rows.Count <= 0)
                         {
                             CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.DEBUG, "{0} - No Member found!", Conf.members[0].fromHeaders[0]);
                             return retVal;
                         }
 
-                        if (tempTable.Rows.Count > 1)
+                        if (dataTable.Rows.Count > 1)
                         {
                             CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, "{0}The DB get more like one members!", Conf.members[0].fromHeaders[0]);
                             return retVal;
                         }
 
-                        a_dataRow = tempTable.Rows[0];
+                        a_dataRow = dataTable.Rows[0];
                         retVal = true;
                     }
                 }
@@ -748,14 +748,14 @@ namespace FsCALBEREL_Modules
 
             try
             {
-                string tempStr = null;
-                // tempStr collects serialization messages. They are logged as errors, but only a
+                string serializationMessage = null;
+                // serializationMessage collects serialization messages. They are logged as errors, but only a
                 // null result stops the event.
-                string temp = FsXmlLibHelper.ObjectToXmlString(dbApiCmd, ref tempStr);
-                if (!string.IsNullOrEmpty(tempStr))
-                    CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, tempStr);
+                string xml = FsXmlLibHelper.ObjectToXmlString(dbApiCmd, ref serializationMessage);
+                if (!string.IsNullOrEmpty(serializationMessage))
+                    CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, serializationMessage);
 
-                if (temp == null)
+                if (xml == null)
                 {
                     CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, "Serialization of the {0} returns \"null\"!", Conf.ToString());
                     return false;
@@ -764,7 +764,7 @@ namespace FsCALBEREL_Modules
                 CALBEREL_Event eventData = CALBEREL_Event.GetNewEvent(CALBEREL_Event.Type.CONFERENCE, ToString());
                 eventData.AddHeader("Action", "guid_uuid_map");
 
-                eventData.AddBody(temp);
+                eventData.AddBody(xml);
 
                 // FireAndFree sends and releases the event, so eventData must not be used
                 // afterwards.
