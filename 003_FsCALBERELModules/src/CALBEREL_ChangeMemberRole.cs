@@ -24,10 +24,10 @@ namespace FsCALBEREL_Modules
             {
                 // Fewer than two parts after the split makes the indexing below throw, which the
                 // catch reports as -ERR.
-                string[] a_list = a_context.Arguments.Split(new string[] { "]|[" }, StringSplitOptions.RemoveEmptyEntries);
+                string[] l_args = a_context.Arguments.Split(new string[] { "]|[" }, StringSplitOptions.RemoveEmptyEntries);
 
-                string l_confId = a_list[0];
-                string l_memberId = a_list[1];
+                string l_confId = l_args[0];
+                string l_memberId = l_args[1];
 
                 Guid l_id;
                 System.Data.DataRowCollection l_data;
@@ -55,8 +55,8 @@ namespace FsCALBEREL_Modules
                 }
 
                 List<string> l_flags = new List<string>() { "moderator" };
-                // Bit 64 of Conf.flags selects the defaultAdHoc profile instead of default.
-                string l_profile = ( ( int )Conf.flags & 64 ) == 0 ? "default" : "defaultAdHoc";
+                // The ADHOC bit of Conf.flags selects the defaultAdHoc profile instead of default.
+                string l_profile = ( Conf.flags & ConferenceFlags.ADHOC ) == 0 ? "default" : "defaultAdHoc";
 
                 bool l_isMuted = IsMemberMuted( l_api, l_confId, l_memberId, out string l_memberUuid );
                 // A muted member is rejoined with the mute flag. The mute-on-join state is set on
