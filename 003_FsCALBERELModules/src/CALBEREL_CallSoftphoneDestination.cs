@@ -21,7 +21,7 @@ namespace FsCALBEREL_Modules
             string l_errMsg = "";
             CALBEREL_Log.WriteLine( LogLevel.INFO, "Arguments:{0}!", a_context.Arguments );
 
-            bool l_softPhoneEnabled = false;
+            bool l_callSoftphone = false;
             try
             {
                 if ( string.IsNullOrEmpty( a_context.Arguments ) )
@@ -57,19 +57,19 @@ namespace FsCALBEREL_Modules
                         if (l_table.Rows.Count == 0)
                         {
                             CALBEREL_Log.WriteLine(LogLevel.DEBUG, "return false because table.Rows.Count == 0");
-                            l_softPhoneEnabled = false;
+                            l_callSoftphone = false;
                         }
                         else if (l_table.Rows.Count > 1)
                         {
                             CALBEREL_Log.WriteLine(LogLevel.DEBUG, "return false because table.Rows.Count > 1");
-                            l_softPhoneEnabled = false;
+                            l_callSoftphone = false;
                         }
                         else
                         {
 
                             Boolean l_softphoneEnabled = CALBEREL_Convert.ToBooleanWithDBNullCheck(l_table.Rows[0]["softphoneEnabled"]);
                             Boolean l_followMeEnabled = CALBEREL_Convert.ToBooleanWithDBNullCheck(l_table.Rows[0]["followMeEnabled"]);
-                            l_softPhoneEnabled = l_followMeEnabled & l_softphoneEnabled;
+                            l_callSoftphone = l_followMeEnabled & l_softphoneEnabled;
                         }
 
                     }
@@ -96,8 +96,8 @@ namespace FsCALBEREL_Modules
             return;
 
             Done:
-            CALBEREL_Log.WriteLine(LogLevel.INFO, "{0}", l_softPhoneEnabled ? "YES" : "NO");
-            a_context.Stream.Write(l_softPhoneEnabled ? "true" : "false");
+            CALBEREL_Log.WriteLine(LogLevel.INFO, "{0}", l_callSoftphone ? "YES" : "NO");
+            a_context.Stream.Write(l_callSoftphone ? "true" : "false");
             return;
         }
 
