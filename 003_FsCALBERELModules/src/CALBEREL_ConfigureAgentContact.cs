@@ -55,13 +55,13 @@ namespace FsCALBEREL_Modules
 
                 var agentTimeoutInS = "30";
 
-                if (args.Length == 3 && int.TryParse(args[2], out var tempTimeout))
+                if (args.Length == 3 && int.TryParse(args[2], out var requestedTimeout))
                 {
                     // Values outside 4 to 90 seconds are pulled to the nearest bound: 2 becomes 4
                     // and 120 becomes 90. A non-numeric value keeps the 30-second default. The
                     // timeout is read only when exactly three arguments are given, so any fourth
                     // argument drops it.
-                    agentTimeoutInS = Math.Clamp(tempTimeout, 4, 90).ToString();
+                    agentTimeoutInS = Math.Clamp(requestedTimeout, 4, 90).ToString();
                 }
 
                 using (var db = CALBERELDb.AccessDatabase())
@@ -116,7 +116,7 @@ namespace FsCALBEREL_Modules
 
                     // By default the agent is reached on the extension. The line number is used
                     // instead only when the parameter's value is exactly lowercase "true".
-                    var tempAgentContact = fmcGwFmcUser.extension;
+                    var contactTarget = fmcGwFmcUser.extension;
 
                     if (fmcGwFmcUser.param != null)
                     {
@@ -125,7 +125,7 @@ namespace FsCALBEREL_Modules
                         if (agentContactAsE164 != null && agentContactAsE164.value == "true")
                         {
                             CALBEREL_Log.WriteLine(FileInfo(), LogLevel.NOTICE, "Set line number as contact target '" + fmcGwFmcUser.lineNumber + "'");
-                            tempAgentContact = fmcGwFmcUser.lineNumber;
+                            contactTarget = fmcGwFmcUser.lineNumber;
                         }
                     }
 
@@ -137,7 +137,7 @@ namespace FsCALBEREL_Modules
                     // Example result: {…}[leg_timeout=30]loopback/<extension>/<name>/XML. The
                     // variables in {} apply to every leg, and [leg_timeout] applies to this leg
                     // only.
-                    var correctAgentContact = $"{sipRedirectHeaderHandling}[leg_timeout={agentTimeoutInS}]loopback/{tempAgentContact}/{fmcGw.name}/XML";
+                    var correctAgentContact = $"{sipRedirectHeaderHandling}[leg_timeout={agentTimeoutInS}]loopback/{contactTarget}/{fmcGw.name}/XML";
 
                     CALBEREL_Log.WriteLine(FileInfo(), LogLevel.NOTICE, $"Contact {correctAgentContact} for agent {agentContact}");
 
@@ -145,13 +145,13 @@ namespace FsCALBEREL_Modules
 
                     // The database is written only when the stored name is empty or differs.
                     // Relinking the same agent skips the write.
-                    if (String.IsNullOrEmpty(fmcGwFmcUser.agentName) || fmcGwFmcUser!.agentName != agentContact)
+                    if (String.IsNullOrEmpty(fmcGwFmcUser.agentName) || fmcGwFmcUser.agentName != agentContact)
                     {
-                        fmcGwFmcUser!.agentName = agentContact;
+                        fmcGwFmcUser.agentName = agentContact;
 
-                        if (CALBEREL_DbHelper.SetAgentNameToUserEntry(db, fmcGwFmcUser!, out answer) == false)
+                        if (CALBEREL_DbHelper.SetAgentNameToUserEntry(db, fmcGwFmcUser, out answer) == false)
                         {
-                            CALBEREL_Log.WriteLine(FileInfo(), LogLevel.ERROR, $"Could not set agent name '{agentContact}' to line '{fmcGwFmcUser!.lineNumber}'! errorMsg '{answer}'!");
+                            CALBEREL_Log.WriteLine(FileInfo(), LogLevel.ERROR, $"Could not set agent name '{agentContact}' to line '{fmcGwFmcUser.lineNumber}'! errorMsg '{answer}'!");
                             goto Error;
                         }
                     }
