@@ -30,18 +30,18 @@ namespace FsCALBEREL_Modules {
 
         public void Run( AppContext a_context )
         {
-            Dictionary<string, string> l_dic = null;
+            Dictionary<string, string> l_argList = null;
 
 
             String l_errMsg = null;
 
             #region Evalute arguments
 
-            String l_value = a_context.Session.GetVariable( "CallCenterFallbackFwdDest" );
+            String l_fallbackFwdDest = a_context.Session.GetVariable( "CallCenterFallbackFwdDest" );
 
-            CALBEREL_Log.WriteLine( LogLevel.INFO, "CALBEREL_CallCenterFallbackForwarding CallCenterFallbackFwdDest -> " + l_value );
+            CALBEREL_Log.WriteLine( LogLevel.INFO, "CALBEREL_CallCenterFallbackForwarding CallCenterFallbackFwdDest -> " + l_fallbackFwdDest );
 
-            if (String.IsNullOrEmpty(l_value))
+            if (String.IsNullOrEmpty(l_fallbackFwdDest))
             {
                 CALBEREL_Log.WriteLine(LogLevel.ERR, "Variable 'CallCenterFallbackFwdDest' not found!");
                 return;
@@ -49,15 +49,15 @@ namespace FsCALBEREL_Modules {
 
             // Keys read below are count, sound, queue, and destN, gatewayN and timeoutN, where N
             // is the zero-based attempt index.
-            l_dic = CALBEREL_Helper.ArgumentlistToDictionary(l_value, out l_errMsg);
-            if (l_dic == null)
+            l_argList = CALBEREL_Helper.ArgumentlistToDictionary(l_fallbackFwdDest, out l_errMsg);
+            if (l_argList == null)
             {
                 CALBEREL_Log.WriteLine(LogLevel.ERR, l_errMsg);
                 return;
             }
 
             String l_count = null;
-            if (!l_dic.TryGetValue("count", out l_count))
+            if (!l_argList.TryGetValue("count", out l_count))
             {
                 CALBEREL_Log.WriteLine(LogLevel.ERR, "'count' is not set!");
                 return;
@@ -97,7 +97,7 @@ namespace FsCALBEREL_Modules {
             if (l_counter_int >= l_count_int)
             {
                 String l_sound;
-                if (l_dic.TryGetValue(string.Format("sound"), out l_sound))
+                if (l_argList.TryGetValue(string.Format("sound"), out l_sound))
                     a_context.Session.Execute("playback", l_sound);
 
 
@@ -113,7 +113,7 @@ namespace FsCALBEREL_Modules {
             }
 
             String l_dest;
-            if (!l_dic.TryGetValue(string.Format("dest{0}", l_counter_int), out l_dest))
+            if (!l_argList.TryGetValue(string.Format("dest{0}", l_counter_int), out l_dest))
             {
                 CALBEREL_Log.WriteLine(LogLevel.ERR, string.Format("'dest{0}' is not set!", l_counter_int));
                 return;
@@ -121,7 +121,7 @@ namespace FsCALBEREL_Modules {
 
 
             String l_gw;
-            if (!l_dic.TryGetValue(string.Format("gateway{0}", l_counter_int), out l_gw))
+            if (!l_argList.TryGetValue(string.Format("gateway{0}", l_counter_int), out l_gw))
             {
                 CALBEREL_Log.WriteLine(LogLevel.ERR, string.Format("'gateway{0}' is not set!", l_counter_int));
                 return;
@@ -130,7 +130,7 @@ namespace FsCALBEREL_Modules {
             // call_timeout is 30 when timeoutN is missing or does not parse.
             int l_callTimeout = 30;
             String l_callTimeoutStr;
-            if (!l_dic.TryGetValue(string.Format("timeout{0}", l_counter_int), out l_callTimeoutStr))
+            if (!l_argList.TryGetValue(string.Format("timeout{0}", l_counter_int), out l_callTimeoutStr))
             {
                 a_context.Session.SetVariable("call_timeout", "30");
 
@@ -167,13 +167,13 @@ namespace FsCALBEREL_Modules {
             a_context.Session.SetVariable("CallCenterFallbackFwdDestCounter", l_counter_int.ToString());
 
             // The queue is optional: without it the event has no CC-Queue header.
-            using ( CALBEREL_CallCenterEventForwardMemberTo l_callEvent = new CALBEREL_CallCenterEventForwardMemberTo( l_dic.GetValueOrDefault("queue"), a_context.Session.GetUuid(), l_dest ) )
+            using ( CALBEREL_CallCenterEventForwardMemberTo l_callEvent = new CALBEREL_CallCenterEventForwardMemberTo( l_argList.GetValueOrDefault("queue"), a_context.Session.GetUuid(), l_dest ) )
             {
                 l_callEvent.FireAndFree();
             }
 
             String l_sourceQueue;
-            if (l_dic.TryGetValue("queue", out l_sourceQueue))
+            if (l_argList.TryGetValue("queue", out l_sourceQueue))
             {
                 ClearAgentDelayForForwardedCall( l_sourceQueue, l_dest );
             }
@@ -214,7 +214,7 @@ namespace FsCALBEREL_Modules {
 
                     #region Clear agent delay state
 
-                    long l_nowUtcEpochSeconds = ( long )DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                    long l_nowUtcEpochSeconds = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
                     string l_rawAgentsResult = rpcCommand.Execute( "callcenter_config", "agent list" );
 
