@@ -34,7 +34,7 @@ namespace FsCALBEREL_Modules
 			SIP_GW
 		}
 
-		private CALBEREL_Event m_deviceChangedEventArgs = null;
+		private CALBEREL_Event m_deviceChangedEvent = null;
 
 		private dbApiCmd ArgXml { get; set; }
 
@@ -53,7 +53,7 @@ namespace FsCALBEREL_Modules
 			Error = false;
 			ErrorString = "";
 			Context = a_context;
-			m_deviceChangedEventArgs = null;
+			m_deviceChangedEvent = null;
 
 			try
 			{
@@ -180,9 +180,9 @@ namespace FsCALBEREL_Modules
 
 					// The device-changed event is set only by SetFmcUserEntry and is fired
 					// together with the result event.
-					if (m_deviceChangedEventArgs != null)
+					if (m_deviceChangedEvent != null)
 					{
-						m_deviceChangedEventArgs.FireAndFree();
+						m_deviceChangedEvent.FireAndFree();
 					}
 				}
 				
@@ -527,7 +527,7 @@ namespace FsCALBEREL_Modules
 								goto BAD_END;
 							}
 
-							if (!CALBEREL_DbHelper.SetFmcUserEntry(a_dbAccess, item, fmcUser, out message, out m_deviceChangedEventArgs))
+							if (!CALBEREL_DbHelper.SetFmcUserEntry(a_dbAccess, item, fmcUser, out message, out m_deviceChangedEvent))
 							{
 								CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, message);
 								goto BAD_END;
@@ -646,7 +646,7 @@ namespace FsCALBEREL_Modules
 						{
 							CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.INFO,
 								"User DND Data Changed:[{0}] LineNumber:[{1}] Int:[{2}] Ext:[{3}] Result:[{4}]\r\n\t{5}",
-								entry.changed ? "YES" : "NO", entry.lineName, ((int)entry.state & 0x02) != 0 ? "ON" : "OFF", ((int)entry.state & 0x04) != 0 ? "ON" : "OFF", entry.result, entry.message);
+								entry.changed ? "YES" : "NO", entry.lineName, (entry.state & ForwardState.internOn) != 0 ? "ON" : "OFF", (entry.state & ForwardState.externOn) != 0 ? "ON" : "OFF", entry.result, entry.message);
 						}
 						else
 						{
@@ -750,17 +750,17 @@ namespace FsCALBEREL_Modules
 								if (dataTable.Rows.Count == 0)
 								{
 									// New conference
-									string subjectString = "", subjectString_Hex = null;
+									string subjectString = "", hexError = null;
 									// Subject and group name are stored hex-encoded; GET and the
 									// custom listing decode them back.
-									if (!String.IsNullOrEmpty(room.subject) && !FsXmlLibHelper.TryStringToHexString(room.subject, ref subjectString, ref subjectString_Hex))
+									if (!String.IsNullOrEmpty(room.subject) && !FsXmlLibHelper.TryStringToHexString(room.subject, ref subjectString, ref hexError))
 									{
-										CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, subjectString_Hex);
+										CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, hexError);
 									}
 									string groupNameString = "";
-									if (!String.IsNullOrEmpty(room.groupName) && !FsXmlLibHelper.TryStringToHexString(room.groupName, ref groupNameString, ref subjectString_Hex))
+									if (!String.IsNullOrEmpty(room.groupName) && !FsXmlLibHelper.TryStringToHexString(room.groupName, ref groupNameString, ref hexError))
 									{
-										CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, subjectString_Hex);
+										CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, hexError);
 									}
 
 									// The stamp written here is what CLEANUP later compares
@@ -833,18 +833,18 @@ namespace FsCALBEREL_Modules
 
 								foreach (ConferenceMember entry in room.members)
 								{
-									string xmppString_Hex = null;
+									string hexError = null;
 									string displayNameString = "";
-									if (!String.IsNullOrEmpty(entry.displayName) && !FsXmlLibHelper.TryStringToHexString(entry.displayName, ref displayNameString, ref xmppString_Hex))
+									if (!String.IsNullOrEmpty(entry.displayName) && !FsXmlLibHelper.TryStringToHexString(entry.displayName, ref displayNameString, ref hexError))
 									{
-										CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, xmppString_Hex);
+										CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, hexError);
 									}
 
 									success = false;
 
 									// INSERT OR IGNORE keeps an existing member row unchanged, so
 									// a member already in the table is not moved to another room.
-									var sqlInsertOrReplace = string.Format(
+									var sqlInsertOrIgnore = string.Format(
 										"INSERT OR IGNORE INTO '{0}' ('id', 'timeStamp', 'dialinId', 'type', 'to_header', 'xmpp', 'displayName', 'dnReference', 'cr_id', 'isInternal', 'exFlags') VALUES('{1}', {2}, '{3}', '{4}', '{5}', '{6}', '{7}', '{8}', '{9}', '{10}', '{11}');"
 										, "confMember"
 										, EscapeSqlValue(entry.name)
@@ -863,7 +863,7 @@ namespace FsCALBEREL_Modules
 									// Add Member to Conference if not exist
 									try
 									{
-										success = a_dbAccess.ExecuteWithoutResult(sqlInsertOrReplace);
+										success = a_dbAccess.ExecuteWithoutResult(sqlInsertOrIgnore);
 									}
 									catch (Exception ex)
 									{
@@ -1005,29 +1005,29 @@ namespace FsCALBEREL_Modules
 							conf.flags = (ConferenceFlags)(conferenceData.Rows[0]["flags"] is DBNull ? 1 : (int)(long)conferenceData.Rows[0]["flags"]);
 							conf.muteOnJoinFlags = (ConferenceMuteOnJoinFlags)(conferenceData.Rows[0]["muteOnJoinFlags"] is DBNull ? 1 : (int)(long)conferenceData.Rows[0]["muteOnJoinFlags"]);
 
-							string hexString = null;
+							string hexError = null;
 							if (!String.IsNullOrEmpty(conf.subject))
 							{
 								string outString = null;
-								if (FsXmlLibHelper.TryHexStringToString(conf.subject, ref outString, ref hexString))
+								if (FsXmlLibHelper.TryHexStringToString(conf.subject, ref outString, ref hexError))
 								{
 									conf.subject = outString;
 								}
 								else
 								{
-									CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, hexString);
+									CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, hexError);
 								}
 							}
 							if (!String.IsNullOrEmpty(conf.groupName))
 							{
 								string outString = null;
-								if (FsXmlLibHelper.TryHexStringToString(conf.groupName, ref outString, ref hexString))
+								if (FsXmlLibHelper.TryHexStringToString(conf.groupName, ref outString, ref hexError))
 								{
 									conf.groupName = outString;
 								}
 								else
 								{
-									CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, hexString);
+									CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, hexError);
 								}
 							}
 
@@ -1053,13 +1053,13 @@ namespace FsCALBEREL_Modules
 									if (!String.IsNullOrEmpty(memb.displayName))
 									{
 										string outString = null;
-										if (FsXmlLibHelper.TryHexStringToString(memb.displayName, ref outString, ref hexString))
+										if (FsXmlLibHelper.TryHexStringToString(memb.displayName, ref outString, ref hexError))
 										{
 											memb.displayName = outString;
 										}
 										else
 										{
-											CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, hexString);
+											CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, hexError);
 										}
 									}
 
@@ -1198,14 +1198,14 @@ namespace FsCALBEREL_Modules
 						{
 							case ActionExtension.UpdateMembers:
 							{
-								int numRoomsChanged = 0;
+								int numMembersChanged = 0;
 
 								foreach (ConferenceMember member in room.members)
 								{
-									// setAdd stays true only for the full-field update; only that
+									// fullUpdate stays true only for the full-field update; only that
 									// path replaces the from-headers and counts toward the
 									// update-member header.
-									bool setAdd = true;
+									bool fullUpdate = true;
 									member.result = Result.ok;
 									string sql = null;
 									
@@ -1215,7 +1215,7 @@ namespace FsCALBEREL_Modules
 										sql = string.Format("UPDATE {0} SET type='{1}' WHERE id='{2}';",
 															"confMember", member.type, EscapeSqlValue(member.name));
 
-										setAdd = false;
+										fullUpdate = false;
 									}
 									else
 									{
@@ -1271,7 +1271,7 @@ namespace FsCALBEREL_Modules
 												EscapeSqlValue(member.name)
 											);
 
-											setAdd = false;
+											fullUpdate = false;
 										}
 										else
 										{
@@ -1311,9 +1311,9 @@ namespace FsCALBEREL_Modules
 											continue;
 										}
 
-										if (setAdd)
+										if (fullUpdate)
 										{
-											numRoomsChanged++;
+											numMembersChanged++;
 											// Remove member from header...
 											try
 											{
@@ -1404,7 +1404,7 @@ namespace FsCALBEREL_Modules
 									}
 								}
 
-								if (numRoomsChanged > 0)
+								if (numMembersChanged > 0)
 								{
 									ExecuteResultEvent.AddHeader("Action", "update-member");
 								}
@@ -1893,10 +1893,8 @@ namespace FsCALBEREL_Modules
 
 				default:
 				{
-					Type actionInterface = (typeof(Action));
-					
 					CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR,
-						$"Actiontype '{Enum.GetName(actionInterface, ArgXml.action)}' for internalNumberMap is not supported.");
+						$"Actiontype '{Enum.GetName(typeof(Action), ArgXml.action)}' for internalNumberMap is not supported.");
 
 					break;
 				}
@@ -2055,16 +2053,16 @@ namespace FsCALBEREL_Modules
 									sql.AppendFormat("\ttimeStamp:{0}\n", row["timeStamp"]);
 									sql.AppendFormat("\tstartTime:{0}\n", (row["startTime"] is DBNull) ? 0 : row["startTime"]);
 									sql.AppendFormat("\tendTime:{0}\n", (row["stopTime"] is DBNull) ? 0 : row["stopTime"]);
-									string decodedString = null;
+									string hexError = null;
 									string outString = "";
-									if(!FsXmlLibHelper.TryHexStringToString(  row["subject"] is DBNull ? "" :  (string)row["subject"], ref outString, ref decodedString))
+									if(!FsXmlLibHelper.TryHexStringToString(  row["subject"] is DBNull ? "" :  (string)row["subject"], ref outString, ref hexError))
 									{
-										CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, decodedString);
+										CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, hexError);
 									}
 									sql.AppendFormat("\tsubject:{0}\n", outString);
-									if (!FsXmlLibHelper.TryHexStringToString(row["groupName"] is DBNull ? "" : (string)row["groupName"], ref outString, ref decodedString))
+									if (!FsXmlLibHelper.TryHexStringToString(row["groupName"] is DBNull ? "" : (string)row["groupName"], ref outString, ref hexError))
 									{
-										CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, decodedString);
+										CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, hexError);
 									}
 									sql.AppendFormat("\tgroupName:{0}\n", outString);
 									sql.AppendFormat("\tcnoServiceId:{0}\n", row["cnoServiceId"]);
@@ -2091,11 +2089,11 @@ namespace FsCALBEREL_Modules
 									sql.AppendFormat("\tdialinId:{0}\n", row["dialinId"] is DBNull ? "" : row["dialinId"]);
 									sql.AppendFormat("\ttype:{0}\n", (row["type"] is DBNull) ? Role.unknown : ((string)row["type"]).StringToRole());
 									sql.AppendFormat("\tto_header:{0}\n", row["to_header"] is DBNull ? "" : row["to_header"]);
-									string decodedString = null;
+									string hexError = null;
 									string outString = "";
-									if(!FsXmlLibHelper.TryHexStringToString( row["displayName"]is DBNull ? "" : (string)row["displayName"], ref outString, ref decodedString))
+									if(!FsXmlLibHelper.TryHexStringToString( row["displayName"]is DBNull ? "" : (string)row["displayName"], ref outString, ref hexError))
 									{
-										CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, decodedString);
+										CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.ERROR, hexError);
 									}
 									sql.AppendFormat("\tdisplayName:{0}\n", outString);
 									sql.AppendFormat("\txmpp:{0}\n", row["xmpp"] is DBNull ? "" : row["xmpp"]);
