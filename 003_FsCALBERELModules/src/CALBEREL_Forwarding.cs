@@ -27,7 +27,7 @@ namespace FsCALBEREL_Modules
             string chanName = a_context.Session.GetVariable("channel_name");
             bool forwardingPermitted = a_context.Session.GetVariable("agent_forwarding_permitted") == "true";
             CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "ChannelName:" + chanName + "!");
-            string diversionNumber1 = a_context.Session.GetVariable("FwdDiversionAddrFormatted");
+            string diversionAddr = a_context.Session.GetVariable("FwdDiversionAddrFormatted");
             // Loopback legs ending in "a" or "b" without agent_forwarding_permitted return here
             // without hanging up, so the dialplan keeps control of the agent leg.
             if (!forwardingPermitted && chanName.StartsWith("loopback") && (chanName.EndsWith("a") || chanName.EndsWith("b")))
@@ -57,14 +57,14 @@ namespace FsCALBEREL_Modules
             bool outboundSpCallLeg = a_context.Session.GetVariable("outboundSpCallLeg") == "true";
             string original_callerIDNumber = null;
             string dispositionCause = a_context.Session.GetVariable("originate_disposition");
-            string agentNr = args[0];
+            string bridgePrefix = args[0];
             CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Disposition Cause {0}", dispositionCause);
             CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Forwarding Cause {0}", causeString);
             // An absent subscriber is bridged to fmc_number first; the switch below then runs with
             // the cause and disposition of that bridge.
             if (dispositionCause == "SUBSCRIBER_ABSENT")
             {
-                a_context.Session.Execute("bridge", $"{agentNr}/{a_context.Session.GetVariable("fmc_number")}");
+                a_context.Session.Execute("bridge", $"{bridgePrefix}/{a_context.Session.GetVariable("fmc_number")}");
                 causeString = a_context.Session.GetVariable("last_bridge_hangup_cause") ?? a_context.Session.GetVariable("bridge_hangup_cause") ?? causeString;
                 dispositionCause = a_context.Session.GetVariable("originate_disposition");
             }
@@ -86,23 +86,23 @@ namespace FsCALBEREL_Modules
                 case "NO_ANSWER":
                 case "ALLOTTED_TIMEOUT":
                     {
-                        string causeStringNoAnswerFromVariables = a_context.Session.GetVariable("FwdNoAnswer");
+                        string noAnswerDestination = a_context.Session.GetVariable("FwdNoAnswer");
                         // With no FwdNoAnswer target, the caller gets the busy tone and the call
                         // is hung up.
-                        if (string.IsNullOrEmpty(causeStringNoAnswerFromVariables))
+                        if (string.IsNullOrEmpty(noAnswerDestination))
                         {
                             playBusyTone = true;
                             break;
                         }
-                        CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "bridge to {0}/{1}!", agentNr, causeStringNoAnswerFromVariables);
+                        CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "bridge to {0}/{1}!", bridgePrefix, noAnswerDestination);
                         callEvent.AddHeader("ForwardingType", FsXmlLibForwarding.ForwardingTypeToString(ForwardingType.time));
-                        callEvent.AddHeader("Destination", causeStringNoAnswerFromVariables);
+                        callEvent.AddHeader("Destination", noAnswerDestination);
                         callEvent.FireAndFree(false);
                         // The exported Diversion header reaches the new leg, so the forward target
                         // sees the original address and the reason.
-                        if (!string.IsNullOrEmpty(diversionNumber1))
+                        if (!string.IsNullOrEmpty(diversionAddr))
                         {
-                            a_context.Session.Execute("export", "sip_h_Diversion=" + diversionNumber1 + ";reason=no-answer");
+                            a_context.Session.Execute("export", "sip_h_Diversion=" + diversionAddr + ";reason=no-answer");
                         }
                         // Legs that start from a softphone take the caller ID from the X-calberel
                         // headers; other legs keep the stored original caller number when there is
@@ -116,71 +116,71 @@ namespace FsCALBEREL_Modules
                         {
                             a_context.Session.Execute("export", "origination_caller_id_number=" + original_callerIDNumber);
                         }
-                        string fwdGw2;
-                        string result;
+                        string fwdGw;
+                        string fwdNrE164;
                         // When the target resolves to an internal gateway, the call moves to that
                         // dialplan context and this step ends without firing the final event or
                         // hanging up.
-                        if (TryGetInternalFwdInfo(a_context.Session.GetVariable("localGw"), causeStringNoAnswerFromVariables, out fwdGw2, out result))
+                        if (TryGetInternalFwdInfo(a_context.Session.GetVariable("localGw"), noAnswerDestination, out fwdGw, out fwdNrE164))
                         {
-                            a_context.Session.Transfer(result, "XML", fwdGw2);
+                            a_context.Session.Transfer(fwdNrE164, "XML", fwdGw);
                             return;
                         }
                         // routed_internal is emptied before the external bridge, and the
                         // destination is exported as nolocal, so it is set only on the B-leg.
                         a_context.Session.Execute("set", "routed_internal=");
-                        a_context.Session.Execute("export", "nolocal:calberel_forward_destination=" + causeStringNoAnswerFromVariables);
+                        a_context.Session.Execute("export", "nolocal:calberel_forward_destination=" + noAnswerDestination);
                         // The first argument is the bridge endpoint prefix, e.g. "sofia/gateway/x"
                         // with target "123" gives "sofia/gateway/x/123".
-                        a_context.Session.Execute("bridge", $"{agentNr}/{causeStringNoAnswerFromVariables}");
+                        a_context.Session.Execute("bridge", $"{bridgePrefix}/{noAnswerDestination}");
                         break;
                     }
                 case "RECOVERY_ON_TIMER_EXPIRE":
                     {
                         CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Timeout/Unavailable");
-                        string callleg1_UnavailableString = null;
+                        string unavailableDestination = null;
                         // A mobile softphone uses FwdUnavailableMobile and any other device uses
                         // FwdUnavailable.
                         if (a_context.Session.GetVariable("IsSoftphoneMobile") == "true")
                         {
                             CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Softphone Mobile is unavailable");
-                            callleg1_UnavailableString = a_context.Session.GetVariable("FwdUnavailableMobile");
+                            unavailableDestination = a_context.Session.GetVariable("FwdUnavailableMobile");
                         }
                         else
                         {
                             CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Softphone Desktop is unavailable");
-                            callleg1_UnavailableString = a_context.Session.GetVariable("FwdUnavailable");
+                            unavailableDestination = a_context.Session.GetVariable("FwdUnavailable");
                         }
                         // The Diversion header is exported before the reject check, so it is also
                         // set on calls that end with the busy tone.
-                        if (!string.IsNullOrEmpty(diversionNumber1))
+                        if (!string.IsNullOrEmpty(diversionAddr))
                         {
-                            a_context.Session.Execute("export", "sip_h_Diversion=" + diversionNumber1 + ";reason=unavailable");
+                            a_context.Session.Execute("export", "sip_h_Diversion=" + diversionAddr + ";reason=unavailable");
                         }
-                        if (string.IsNullOrEmpty(callleg1_UnavailableString) || callleg1_UnavailableString == "reject")
+                        if (string.IsNullOrEmpty(unavailableDestination) || unavailableDestination == "reject")
                         {
                             CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Hangup because reject is set!");
                             playBusyTone = true;
                             break;
                         }
-                        CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "bridge to {0}/{1}!", agentNr, callleg1_UnavailableString);
+                        CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "bridge to {0}/{1}!", bridgePrefix, unavailableDestination);
                         callEvent.AddHeader("ForwardingType", FsXmlLibForwarding.ForwardingTypeToString(ForwardingType.unavailable));
-                        callEvent.AddHeader("Destination", callleg1_UnavailableString);
+                        callEvent.AddHeader("Destination", unavailableDestination);
                         callEvent.FireAndFree(false);
                         // Here the softphone caller ID is always set, whether or not the leg is an
                         // outbound softphone leg.
                         a_context.Session.Execute("set", "effective_caller_id_name=${sip_h_X-calberel-callerName}");
                         a_context.Session.Execute("multiset", "effective_caller_id_number=${sip_h_X-calberel-oneNumber} sip_from_uri=${sip_h_X-calberel-oneNumber}@${sip_from_host}:${sip_from_port}");
-                        string callleg1_RouteTargetGwName;
-                        string int_call_fwdNumber;
-                        if (TryGetInternalFwdInfo(a_context.Session.GetVariable("localGw"), callleg1_UnavailableString, out callleg1_RouteTargetGwName, out int_call_fwdNumber))
+                        string fwdGw;
+                        string fwdNrE164;
+                        if (TryGetInternalFwdInfo(a_context.Session.GetVariable("localGw"), unavailableDestination, out fwdGw, out fwdNrE164))
                         {
-                            a_context.Session.Transfer(int_call_fwdNumber, "XML", callleg1_RouteTargetGwName);
+                            a_context.Session.Transfer(fwdNrE164, "XML", fwdGw);
                             return;
                         }
                         a_context.Session.Execute("set", "routed_internal=");
-                        a_context.Session.Execute("export", "nolocal:calberel_forward_destination=" + callleg1_UnavailableString);
-                        a_context.Session.Execute("bridge", $"{agentNr}/{callleg1_UnavailableString}");
+                        a_context.Session.Execute("export", "nolocal:calberel_forward_destination=" + unavailableDestination);
+                        a_context.Session.Execute("bridge", $"{bridgePrefix}/{unavailableDestination}");
                         break;
                     }
                 case "USER_BUSY":
@@ -188,33 +188,33 @@ namespace FsCALBEREL_Modules
                 // and every other cause uses FwdUnavailable.
                 default:
                     {
-                        string callleg1BusyDestination = "";
+                        string busyDestination = "";
                         if (causeString == "USER_BUSY")
                         {
                             bool softphoneTypeIsMobile = a_context.Session.GetVariable("SoftphoneTypeIsMobile") == "true";
-                            callleg1BusyDestination = (softphoneTypeIsMobile ? a_context.Session.GetVariable("FwdBusySpMobile") : a_context.Session.GetVariable("FwdBusy"));
+                            busyDestination = (softphoneTypeIsMobile ? a_context.Session.GetVariable("FwdBusySpMobile") : a_context.Session.GetVariable("FwdBusy"));
                             // "campon" means keep no forward target and only play the busy tone.
-                            if (callleg1BusyDestination == "campon")
+                            if (busyDestination == "campon")
                             {
                                 playBusyTone = true;
                                 break;
                             }
-                            if (!string.IsNullOrEmpty(diversionNumber1))
+                            if (!string.IsNullOrEmpty(diversionAddr))
                             {
-                                a_context.Session.Execute("export", "sip_h_Diversion=" + diversionNumber1 + ";reason=user-busy");
+                                a_context.Session.Execute("export", "sip_h_Diversion=" + diversionAddr + ";reason=user-busy");
                             }
                         }
                         else
                         {
-                            if (!string.IsNullOrEmpty(diversionNumber1))
+                            if (!string.IsNullOrEmpty(diversionAddr))
                             {
-                                a_context.Session.Execute("export", "sip_h_Diversion=" + diversionNumber1 + ";reason=unavailable");
+                                a_context.Session.Execute("export", "sip_h_Diversion=" + diversionAddr + ";reason=unavailable");
                             }
-                            callleg1BusyDestination = a_context.Session.GetVariable("FwdUnavailable");
+                            busyDestination = a_context.Session.GetVariable("FwdUnavailable");
                         }
                         // An empty target or "reject" ends the call with the busy tone instead of
                         // a forward.
-                        if (string.IsNullOrEmpty(callleg1BusyDestination) || callleg1BusyDestination == "reject")
+                        if (string.IsNullOrEmpty(busyDestination) || busyDestination == "reject")
                         {
                             CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Hangup because reject is set!");
                             playBusyTone = true;
@@ -226,9 +226,9 @@ namespace FsCALBEREL_Modules
                         {
                             break;
                         }
-                        CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "bridge to {0}/{1}!", agentNr, callleg1BusyDestination);
+                        CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "bridge to {0}/{1}!", bridgePrefix, busyDestination);
                         callEvent.AddHeader("ForwardingType", FsXmlLibForwarding.ForwardingTypeToString(ForwardingType.busy));
-                        callEvent.AddHeader("Destination", callleg1BusyDestination);
+                        callEvent.AddHeader("Destination", busyDestination);
                         callEvent.FireAndFree(false);
                         if (outboundSpCallLeg)
                         {
@@ -239,16 +239,16 @@ namespace FsCALBEREL_Modules
                         {
                             a_context.Session.Execute("export", "origination_caller_id_number=" + original_callerIDNumber);
                         }
-                        string fwdGw3;
-                        string fwdTarget2;
-                        if (TryGetInternalFwdInfo(a_context.Session.GetVariable("localGw"), callleg1BusyDestination, out fwdGw3, out fwdTarget2))
+                        string fwdGw;
+                        string fwdNrE164;
+                        if (TryGetInternalFwdInfo(a_context.Session.GetVariable("localGw"), busyDestination, out fwdGw, out fwdNrE164))
                         {
-                            a_context.Session.Transfer(fwdTarget2, "XML", fwdGw3);
+                            a_context.Session.Transfer(fwdNrE164, "XML", fwdGw);
                             return;
                         }
                         a_context.Session.Execute("set", "routed_internal=");
-                        a_context.Session.Execute("export", "nolocal:calberel_forward_destination=" + callleg1BusyDestination);
-                        a_context.Session.Execute("bridge", $"{agentNr}/{callleg1BusyDestination}");
+                        a_context.Session.Execute("export", "nolocal:calberel_forward_destination=" + busyDestination);
+                        a_context.Session.Execute("bridge", $"{bridgePrefix}/{busyDestination}");
                         break;
                     }
             }
