@@ -50,20 +50,19 @@ namespace FsCALBEREL_Modules
             // - Clip/Gateway settings
             CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "It is an AnyDevice or Softphone leg!");
             string clip = context.Session.GetVariable("calberel_clip");
-            string clipIndern = context.Session.GetVariable("calberel_clip_intern");
+            string clipIntern = context.Session.GetVariable("calberel_clip_intern");
             var clipMode = -1;
             var isCallerIDErrorFixActive = false;
             
-            string tmpStr = context.Session.GetVariable("calberel_clip_mode");
             // Only modes 0 to 2 count; any other value or text leaves clipMode at -1 and falls
             // back to the current number.
-            if(int.TryParse(tmpStr, out int tmpMode)
-                && (tmpMode >= 0 && tmpMode <= 2))
+            if(int.TryParse(context.Session.GetVariable("calberel_clip_mode"), out int parsedMode)
+                && (parsedMode >= 0 && parsedMode <= 2))
             {
-                clipMode = tmpMode;
+                clipMode = parsedMode;
                 // The setting counts as active only when at least one of the external or internal
                 // numbers is set.
-                isCallerIDErrorFixActive = !string.IsNullOrEmpty(clip) || !string.IsNullOrEmpty(clipIndern);
+                isCallerIDErrorFixActive = !string.IsNullOrEmpty(clip) || !string.IsNullOrEmpty(clipIntern);
             }
             if (!isCallerIDErrorFixActive || clipMode == -1)
             {
@@ -89,11 +88,11 @@ namespace FsCALBEREL_Modules
                     {
                         // Mode 0 sets a number for every destination: the internal one for
                         // internal targets when set, otherwise the external one.
-                        if (isDestInternal && !string.IsNullOrEmpty(clipIndern))
+                        if (isDestInternal && !string.IsNullOrEmpty(clipIntern))
                         {
-                            CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Set CLIP '" + clipIndern + "'!");
+                            CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Set CLIP '" + clipIntern + "'!");
                             context.Session.Execute("export", "nolocal:origination_caller_id_name=_undef_");
-                            context.Session.Execute("export", "nolocal:origination_caller_id_number=" + clipIndern);
+                            context.Session.Execute("export", "nolocal:origination_caller_id_number=" + clipIntern);
                         }
                         else
                         {
@@ -135,11 +134,11 @@ namespace FsCALBEREL_Modules
                     }
                     else
                     {
-                        if (!string.IsNullOrEmpty(clipIndern))
+                        if (!string.IsNullOrEmpty(clipIntern))
                         {
-                            CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Set CLIP '" + clipIndern + "'!");
+                            CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Set CLIP '" + clipIntern + "'!");
                             context.Session.Execute("export", "nolocal:origination_caller_id_name=_undef_");
-                            context.Session.Execute("export", "nolocal:origination_caller_id_number=" + clipIndern);
+                            context.Session.Execute("export", "nolocal:origination_caller_id_number=" + clipIntern);
                         }
                         else
                         {
