@@ -18,24 +18,24 @@ namespace FsCALBEREL_Modules
 
             // Arguments come as key:|value pairs joined by ]|[, e.g.
             // "addr:|100@host]|[reason:|no-answer" gives addr and reason.
-            string [] ary1 = (a_context.Arguments ?? string.Empty).Split(new[]{"]|["}, StringSplitOptions.None);
+            string [] pairs = (a_context.Arguments ?? string.Empty).Split(new[]{"]|["}, StringSplitOptions.None);
             // Split into at most two parts so a value may itself contain ":|"; pieces without the
             // separator are dropped. A repeated key makes ToDictionary throw.
-            Dictionary<string, string> dict = ary1.Select(p => p.Split(new[]{":|"}, 2, StringSplitOptions.None))
+            Dictionary<string, string> namedArgs = pairs.Select(p => p.Split(new[]{":|"}, 2, StringSplitOptions.None))
                 .Where(kv => kv.Length == 2)
                 .ToDictionary(kv => kv[0].Trim(), kv => kv[1]);
 
             // addr and reason are required; without them nothing is written to the stream.
-            if (!dict.TryGetValue("addr", out string addr) || string.IsNullOrWhiteSpace(addr)
-                || !dict.TryGetValue("reason", out string reason) || string.IsNullOrWhiteSpace(reason)
+            if (!namedArgs.TryGetValue("addr", out string addr) || string.IsNullOrWhiteSpace(addr)
+                || !namedArgs.TryGetValue("reason", out string reason) || string.IsNullOrWhiteSpace(reason)
             )
             {
                 CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Error, "Mandatory arguments addr/reason missing. Arguments:{0}!", a_context.Arguments);
                 return;
             }
             // stack and name are optional and stay null when absent.
-            dict.TryGetValue("stack", out string stack);
-            dict.TryGetValue("name", out string name);
+            namedArgs.TryGetValue("stack", out string stack);
+            namedArgs.TryGetValue("name", out string name);
             
             a_context.Stream.Write(DiversionStackHelper.AddHop(stack, addr, reason, name));
         }
