@@ -105,8 +105,8 @@ namespace FsCALBEREL_Modules
                         CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Error, errMsg = "Error: toHeader may not be null or empty!");
                         goto error;
                     }
-                    bool agentProfileContainsLocK = false;
-                    string agentprofile = null;
+                    bool hasAgentProfile = false;
+                    string internalGateway = null;
 
                     if (args.ContainsKey("uuid"))
                     { 
@@ -115,10 +115,10 @@ namespace FsCALBEREL_Modules
                         string agentProfile = LegA.GetVariable( "calberel_agent_profile" );
                         // A non-empty calberel_agent_profile blocks the redirecting-id lookup and
                         // lets the to-header lookup return inactive users as well.
-                        agentProfileContainsLocK = !string.IsNullOrEmpty(agentProfile);
+                        hasAgentProfile = !string.IsNullOrEmpty(agentProfile);
                         // The internalGateway channel variable is what reaches
                         // TryGetNumberViaToHeader as a_internalGateway.
-                        agentprofile = LegA.GetVariable("internalGateway");
+                        internalGateway = LegA.GetVariable("internalGateway");
                         CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "calberel_agent_profile:" + agentProfile);
                     }
                     
@@ -131,7 +131,7 @@ namespace FsCALBEREL_Modules
                     // to the gateway's global extension, a non-empty redirectingid argument is
                     // given and no agent profile is set. Otherwise the to header identifies the
                     // user.
-                    if( gateway.useRedirectingId && toHeader == gateway.globalExtension && args.ContainsKey("redirectingid") && !string.IsNullOrEmpty(args["redirectingid"]) && !agentProfileContainsLocK)
+                    if( gateway.useRedirectingId && toHeader == gateway.globalExtension && args.ContainsKey("redirectingid") && !string.IsNullOrEmpty(args["redirectingid"]) && !hasAgentProfile)
                     {
                         string redirectingId;
                         // A value of only whitespace passes the check above and fails here after
@@ -151,7 +151,7 @@ namespace FsCALBEREL_Modules
                         // m_agent_profile must be set before the to-header lookup, which reads it.
                         // The forward-target lookup further down reads it again.
                         m_agent_profile = LegA?.GetVariable("calberel_agent_profile");
-                        if (!TryGetNumberViaToHeader(dbAccess, gateway, toHeader, out userData, out errMsg, agentProfileContainsLocK, agentprofile))
+                        if (!TryGetNumberViaToHeader(dbAccess, gateway, toHeader, out userData, out errMsg, hasAgentProfile, internalGateway))
                             goto error;
                     }
 
@@ -420,7 +420,7 @@ namespace FsCALBEREL_Modules
 
                             bool replaceFromHeader = sipReplacement.HasFlag(AnyDeviceSipReplacement.FromHeader);
                             bool replaceCallerIdNumber = sipReplacement.HasFlag(AnyDeviceSipReplacement.ClipHeader);
-                            string ssFromUser = "";
+                            string newCallerIdNumber = "";
                             bool isConsultationTransfer = LegA.GetVariable("calberel_consultation_transfer") == "true";
                             bool isRoutedInternal = LegA.GetVariable("routed_internal") == "true";
                             string origCallerIdNumber = LegA.GetVariable("origination_caller_id_number");
@@ -458,8 +458,8 @@ namespace FsCALBEREL_Modules
                                         LegA.Execute("export", "sip_from_uri=" + toUri);
                                     }
 
-                                    ssFromUser = origCallerIdNumber;
-                                    CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Set caller ID number:" + ssFromUser + " because redirected outbound leg");
+                                    newCallerIdNumber = origCallerIdNumber;
+                                    CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Set caller ID number:" + newCallerIdNumber + " because redirected outbound leg");
                                 }
                             }
 
@@ -470,7 +470,7 @@ namespace FsCALBEREL_Modules
                             {
                                 string fmcRedirectingId = gateway.FmcUser.redirectingId;
                                 bool isNotSoftphone = !gateway.FmcUser.isSoftphoneEnabled;
-                                ssFromUser = isNotSoftphone && replaceCallerIdNumber ? fmcRedirectingId : origCallerIdNumber;
+                                newCallerIdNumber = isNotSoftphone && replaceCallerIdNumber ? fmcRedirectingId : origCallerIdNumber;
 
                                 string newUriUser = (isNotSoftphone && replaceFromHeader ? fmcRedirectingId : origCallerIdNumber) + "@${sip_from_host}:${sip_from_port}";
 
@@ -490,7 +490,7 @@ namespace FsCALBEREL_Modules
                                 // The caller ID number and the From header user are replaced
                                 // independently; each flag in sipReplacement controls only its own
                                 // part.
-                                if (replaceCallerIdNumber) ssFromUser = callerNumber;
+                                if (replaceCallerIdNumber) newCallerIdNumber = callerNumber;
 
                                 string effectiveFromUser = replaceFromHeader ? callerNumber : origCallerIdNumber;
 
@@ -499,23 +499,23 @@ namespace FsCALBEREL_Modules
                             }
                             else if (args.ContainsKey("from") && !string.IsNullOrEmpty(args["from"]))
                             {
-                                ssFromUser = args["from"];
-                                CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Set caller ID number:" + ssFromUser);
+                                newCallerIdNumber = args["from"];
+                                CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Set caller ID number:" + newCallerIdNumber);
                             }
                             else if (replaceSipFromHeader && !isAnyDeviceOutboundRoutedInternal)
                             {
-                                ssFromUser = LegA.GetVariable("sip_from_user");
-                                CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Set caller ID number:" + ssFromUser);
+                                newCallerIdNumber = LegA.GetVariable("sip_from_user");
+                                CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Set caller ID number:" + newCallerIdNumber);
                             }
 
                             // Whenever the number is overridden, the caller ID name is exported as
                             // "_undef_" with it, so the old name never travels with the new
                             // number.
-                            if (!string.IsNullOrEmpty(ssFromUser))
+                            if (!string.IsNullOrEmpty(newCallerIdNumber))
                             {
                                 LegA.Execute("export", "origination_caller_id_name=_undef_");
-                                LegA.Execute("export", "origination_caller_id_number=" + ssFromUser);
-                                CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Export origination_caller_id_number=" + ssFromUser);
+                                LegA.Execute("export", "origination_caller_id_number=" + newCallerIdNumber);
+                                CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Export origination_caller_id_number=" + newCallerIdNumber);
                             }
                         }
 
@@ -977,7 +977,7 @@ namespace FsCALBEREL_Modules
                 // The gateway's "main" number, converted to inbound callee form, is the prefix
                 // stripped from the to header. If it converts to an empty string, StartsWith
                 // always succeeds and this prefix strips nothing.
-                string supTelNuIstExtWo = GetConvertedNumber(new Dictionary<String, String> {
+                string mainNumber = GetConvertedNumber(new Dictionary<String, String> {
                             { "profile"   , a_gateway.name          } ,
                             { "number"    , "main"                  } ,
                             { "numberrole", "callee"                } ,
@@ -989,9 +989,9 @@ namespace FsCALBEREL_Modules
                     // the shorter prefixes would also match and leave part of the prefix in the
                     // extension. With main "4930123", in-prefix "9" and to "49301239456" the
                     // extension is "456"; testing the main number first would give "9456".
-                    if (a_toHeader.StartsWith(supTelNuIstExtWo + a_gateway.inPrefix))
+                    if (a_toHeader.StartsWith(mainNumber + a_gateway.inPrefix))
                     {
-                        a_gateway.FmcUser.extension = a_toHeader.Substring((supTelNuIstExtWo + a_gateway.inPrefix).Length);
+                        a_gateway.FmcUser.extension = a_toHeader.Substring((mainNumber + a_gateway.inPrefix).Length);
                         CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Trim Main No and In-Prefix -> extension {0}", a_gateway.FmcUser.extension);
                     }
                     else if (a_toHeader.StartsWith(a_gateway.inPrefix))
@@ -999,9 +999,9 @@ namespace FsCALBEREL_Modules
                         a_gateway.FmcUser.extension = a_toHeader.Substring(a_gateway.inPrefix.Length);
                         CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Trim In-Prefix -> extension {0}", a_gateway.FmcUser.extension);
                     }
-                    else if (a_toHeader.StartsWith(supTelNuIstExtWo))
+                    else if (a_toHeader.StartsWith(mainNumber))
                     {
-                        a_gateway.FmcUser.extension = a_toHeader.Substring(supTelNuIstExtWo.Length);
+                        a_gateway.FmcUser.extension = a_toHeader.Substring(mainNumber.Length);
                         CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Trim Main No -> extension {0}", a_gateway.FmcUser.extension);
                     }
                     else
@@ -1018,9 +1018,9 @@ namespace FsCALBEREL_Modules
                     a_gateway.FmcUser.extension = ext = a_toHeader;
                     if (!string.IsNullOrEmpty(ext))
                     {
-                        if (a_toHeader.StartsWith(supTelNuIstExtWo))
+                        if (a_toHeader.StartsWith(mainNumber))
                         {
-                            a_gateway.FmcUser.extension = a_toHeader.Substring(supTelNuIstExtWo.Length);
+                            a_gateway.FmcUser.extension = a_toHeader.Substring(mainNumber.Length);
                         }
                         CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Info, "Have no prefix");
                     }
@@ -1077,7 +1077,7 @@ namespace FsCALBEREL_Modules
 
                 a_fwdInfo = new CALBEREL_ForwardingInfo();
 
-                // Used only to log each change of type once; the INVVALUE start value means the
+                // Used only to log each change of type once; the unknown start value means the
                 // first entry is always logged.
                 ForwardingType lastForwardType = ForwardingType.unknown;
                 foreach (var item in a_fwds)
