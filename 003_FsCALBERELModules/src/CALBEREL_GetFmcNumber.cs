@@ -838,55 +838,50 @@ namespace FsCALBEREL_Modules
                     {
                         case "1":
                         default:
-                            string nrm1 = GetConvertedNumber(new Dictionary<String, String> {
+                            a_gateway.FmcUser.redirectingId = GetConvertedNumber(new Dictionary<String, String> {
                                     { "profile"   , a_gateway.name          } ,
                                     { "number"    , a_gateway.FmcUser.redirectingId      } ,
                                     { "numberrole", "callee"                } ,
                                     { "direction" , "inbound"               }
                             }, a_dbAccess);
-                            a_gateway.FmcUser.redirectingId = nrm1;
                             break;
                         case "2":
-                            string nrm2 = GetConvertedNumber(new Dictionary<String, String> {
+                            a_gateway.FmcUser.redirectingId = GetConvertedNumber(new Dictionary<String, String> {
                                     { "profile"   , a_gateway.name          } ,
                                     { "number"    , a_gateway.FmcUser.redirectingId      } ,
                                     { "numberrole", "callee"                } ,
                                     { "direction" , "inbound"               },
                                     { "outtype"   , "international"         }
                             }, a_dbAccess);
-                            a_gateway.FmcUser.redirectingId = nrm2;
                             break;
                         case "3":
                             CALBEREL_Log.WriteLine(CALBEREL_Log.FileInfo(), LogLevel.Error, "DiversionHeaderFormat of 3 is not supported!");
-                            string nrm3 = GetConvertedNumber(new Dictionary<String, String> {
+                            a_gateway.FmcUser.redirectingId = GetConvertedNumber(new Dictionary<String, String> {
                                     { "profile"   , a_gateway.name          } ,
                                     { "number"    , a_gateway.FmcUser.redirectingId      } ,
                                     { "numberrole", "callee"                } ,
                                     { "direction" , "inbound"               }
                             }, a_dbAccess);
-                            a_gateway.FmcUser.redirectingId = nrm3;
                             break;
                         case "4":
-                            string nrm4 = GetConvertedNumber(new Dictionary<String, String> {
+                            a_gateway.FmcUser.redirectingId = GetConvertedNumber(new Dictionary<String, String> {
                                     { "profile"   , a_gateway.name          } ,
                                     { "number"    , a_gateway.FmcUser.redirectingId      } ,
                                     { "numberrole", "callee"                } ,
                                     { "direction" , "inbound"               },
                                     { "outtype"   , "extension"             }
                             }, a_dbAccess);
-                            a_gateway.FmcUser.redirectingId = nrm4;
                             break;
                     }
                 }
                 else
                 {
-                    string nrmNone = GetConvertedNumber(new Dictionary<String, String> {
+                    a_gateway.FmcUser.redirectingId = GetConvertedNumber(new Dictionary<String, String> {
                                     { "profile"   , a_gateway.name          } ,
                                     { "number"    , a_gateway.FmcUser.redirectingId      } ,
                                     { "numberrole", "callee"                } ,
                                     { "direction" , "inbound"               }
                             }, a_dbAccess);
-                    a_gateway.FmcUser.redirectingId = nrmNone;
                 }
 
 
