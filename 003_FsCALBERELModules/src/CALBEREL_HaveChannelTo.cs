@@ -13,7 +13,7 @@ namespace FsCALBEREL_Modules
         public void Execute(ApiContext a_context)
         {
             ManagedSession? thisCallLeg = null;
-            ManagedSession? existingCalleeLegTemp = null;
+            ManagedSession? existingCalleeLeg = null;
 
             try
             {
@@ -62,7 +62,7 @@ namespace FsCALBEREL_Modules
                     return;
                 }                
 
-                existingCalleeLegTemp = new ManagedSession(calleeUuid);
+                existingCalleeLeg = new ManagedSession(calleeUuid);
 
 
                 if (string.IsNullOrEmpty(callLegUuid))
@@ -75,7 +75,7 @@ namespace FsCALBEREL_Modules
 
 
                 //Called party is using SP-Mobile -> Set Variable
-                if (TrySetCalleeIsUsingSoftphoneMobile(thisCallLeg, existingCalleeLegTemp, calleeState))
+                if (TrySetCalleeIsUsingSoftphoneMobile(thisCallLeg, existingCalleeLeg, calleeState))
                 {
                     CALBEREL_Log.WriteLine(() => "Called party is using SP-Mobile", LogLevel.Info);
                 }
@@ -90,7 +90,7 @@ namespace FsCALBEREL_Modules
             finally
             {
                 thisCallLeg?.Dispose();
-                existingCalleeLegTemp?.Dispose();
+                existingCalleeLeg?.Dispose();
             }
         }
 
