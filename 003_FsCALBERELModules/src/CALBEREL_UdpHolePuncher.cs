@@ -26,15 +26,15 @@ namespace FsCALBEREL_Modules
             }
 
             // Exactly one token is expected: the local address used as the source for IPv4 probes.
-            string[] a_parameters = a_context.Arguments.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] parameters = a_context.Arguments.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
-            if (a_parameters.Length != 1)
+            if (parameters.Length != 1)
             {
                 WriteLine(FileInfo(@"Run"), LogLevel.Error, @"""Arguments"" must have a length of one!");
                 return;
             }
 
-            string localIpAddress = a_parameters[0].Trim();
+            string localIpAddress = parameters[0].Trim();
             IPAddress localIp;
             if (!IPAddress.TryParse(localIpAddress, out localIp))
             {
@@ -52,7 +52,7 @@ namespace FsCALBEREL_Modules
             var audioPort = a_context.Session.GetVariable(@"local_media_port");
             if (!int.TryParse(audioPort, out int iaudioPort))
             {
-                WriteLine(FileInfo(@"Run"), LogLevel.Error, $@"CALBEREL_UdpHolePuncher unavailable for {@"audioPort"} '{audioPort}'");
+                WriteLine(FileInfo(@"Run"), LogLevel.Error, $@"CALBEREL_UdpHolePuncher unavailable for {nameof(audioPort)} '{audioPort}'");
                 return;
             }
             PerformHolePunching(localIp, iaudioPort, ipv4Candidates, ipv6Candidates);
@@ -62,7 +62,7 @@ namespace FsCALBEREL_Modules
             var videoPort = a_context.Session.GetVariable(@"local_video_port");
             if (!int.TryParse(videoPort, out int iVideoPort))
             {
-                WriteLine(FileInfo(@"Run"), LogLevel.Info, $@"CALBEREL_UdpHolePuncher unavailable for {@"videoPort"} '{videoPort}'");
+                WriteLine(FileInfo(@"Run"), LogLevel.Info, $@"CALBEREL_UdpHolePuncher unavailable for {nameof(videoPort)} '{videoPort}'");
                 return;
             }
             PerformHolePunching(localIp, iVideoPort, ipv4Candidates, ipv6Candidates);
@@ -88,9 +88,9 @@ namespace FsCALBEREL_Modules
                 IPHostEntry localIpHostEntry = null;
                 try { localIpHostEntry = Dns.GetHostEntry(localIp); }
                 catch (SocketException) { }
-                var localIpAddresses = localIpHostEntry?.AddressList.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetworkV6 && !a.IsIPv6LinkLocal);
+                var localIpv6Address = localIpHostEntry?.AddressList.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetworkV6 && !a.IsIPv6LinkLocal);
     
-                if(localIpAddresses == null)
+                if(localIpv6Address == null)
                 {
                     WriteLine(FileInfo(@"PerformHolePunching"), LogLevel.Warning, @"IPv6 address is not configured. CALBEREL_UdpHolePuncher for IPv6 candidates cannot be performed");
                     // Returning here skips only IPv6 probes for this port; the caller still goes
@@ -99,7 +99,7 @@ namespace FsCALBEREL_Modules
                 }
 
                 // Use local IPv6 address as the source
-                var ipv6EndPoint = new IPEndPoint(localIpAddresses, localPort);
+                var ipv6EndPoint = new IPEndPoint(localIpv6Address, localPort);
                 foreach (var candidate in ipv6Candidates)
                 {
                     ProcessCandidate(candidate, ipv6EndPoint);
@@ -167,7 +167,7 @@ namespace FsCALBEREL_Modules
                     // Shared binding is needed because the media engine already owns this local
                     // port; a bound socket avoids conflicts with that existing use.
                     socket.ExclusiveAddressUse = false;
-                    socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
+                    socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                     socket.Bind(localEndPoint);
                     // Fire and forget: no answer is read, the outgoing packet alone opens the
                     // path.
