@@ -167,14 +167,14 @@ namespace FsCALBEREL_Modules
                         l_fmcUser.followMe = FollowMe.enabled;
                         l_fmcUser.tag = @"server";
                         {
-                            FmcGwFmcUserParam l_fmcPara_1 = new FmcGwFmcUserParam();
-                            l_fmcPara_1.name = @"SoftphoneEnabled";
+                            FmcGwFmcUserParam l_softphoneEnabledParam = new FmcGwFmcUserParam();
+                            l_softphoneEnabledParam.name = @"SoftphoneEnabled";
                             // Gives "true" in lower case, as bool.ToString returns "True".
-                            l_fmcPara_1.value = true.ToString().ToLower();
-                            FmcGwFmcUserParam l_fmcPara_2 = new FmcGwFmcUserParam();
-                            l_fmcPara_2.name = @"DiversionHeaderFwdFormat";
-                            l_fmcPara_2.value = "o";
-                            l_fmcUser.param = new List<FmcGwFmcUserParam>() { l_fmcPara_1, l_fmcPara_2 }.ToArray();
+                            l_softphoneEnabledParam.value = true.ToString().ToLower();
+                            FmcGwFmcUserParam l_diversionFormatParam = new FmcGwFmcUserParam();
+                            l_diversionFormatParam.name = @"DiversionHeaderFwdFormat";
+                            l_diversionFormatParam.value = "o";
+                            l_fmcUser.param = new List<FmcGwFmcUserParam>() { l_softphoneEnabledParam, l_diversionFormatParam }.ToArray();
                         }
                         l_fmcGw.FmcUser = l_fmcUser;
 
