@@ -66,13 +66,13 @@ namespace FsCALBEREL_Modules
                             break;
                     }
 
-                    foreach (string uuid in uuids.Split(new char[1] { '|' },
+                    foreach (string uuidRoleEntry in uuids.Split(new char[1] { '|' },
                         StringSplitOptions.RemoveEmptyEntries))
                     {
                         // Each entry must contain a ':' or pair[1] throws; the catch below then
                         // reports "Exception occurred!". A repeated UUID makes Add throw the same
                         // way, before any session is changed.
-                        string[] pair = uuid.Split(':');
+                        string[] pair = uuidRoleEntry.Split(':');
                         uuidRoleMap.Add(pair[0], pair[1]);
                     }
 
