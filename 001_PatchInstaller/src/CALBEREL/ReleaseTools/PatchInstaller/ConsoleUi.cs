@@ -483,8 +483,8 @@ public sealed class ConsoleUi
         // closed with its header repainted with the red X.
         if (_phasePending || _phaseHadError)
         {
-            // The phase ended without reporting anything — show its header
-            // with a completion mark rather than leaving it out.
+            // The phase ended without reporting anything, or with an error — show its header
+            // with its final mark rather than leaving it out.
             WritePhaseHeader(_phaseHadError ? GlyphFail : GlyphOk,
                 _phaseHadError ? ConsoleColor.Red : ConsoleColor.Green,
                 ConsoleColor.Gray);
